@@ -1,0 +1,122 @@
+using System.Net.Security;
+using System.Text.RegularExpressions;
+using FluentFTP;
+
+namespace Norrelio.Plugin.FtpClient.Transport;
+
+public class FtpTransport : IFtpTransport
+{
+    private AsyncFtpClient? _client;
+
+    public bool IsConnected => _client?.IsConnected ?? false;
+
+    public async Task ConnectAsync(FtpClientOptions options, CancellationToken ct)
+    {
+        await DisconnectAsync(ct).ConfigureAwait(false);
+
+        _client = new AsyncFtpClient(options.Host, options.Username, options.Password, options.Port);
+        _client.Config.ConnectTimeout = options.ConnectTimeoutMs > 0 ? options.ConnectTimeoutMs : 10_000;
+        _client.Config.ReadTimeout = options.ConnectTimeoutMs > 0 ? options.ConnectTimeoutMs : 10_000;
+
+        if (options.PassiveMode)
+            _client.Config.DataConnectionType = FtpDataConnectionType.PASV;
+        else
+            _client.Config.DataConnectionType = FtpDataConnectionType.AutoPassive;
+
+        if (options.UseTls)
+        {
+            _client.Config.EncryptionMode = FtpEncryptionMode.Explicit;
+            _client.ValidateCertificate += (control, e) => { e.Accept = e.PolicyErrors == SslPolicyErrors.None; };
+        }
+
+        await _client.Connect(ct).ConfigureAwait(false);
+    }
+
+    public async Task DisconnectAsync(CancellationToken ct)
+    {
+        if (_client != null)
+        {
+            try { await _client.Disconnect(ct).ConfigureAwait(false); }
+            catch { /* best effort */ }
+            _client.Dispose();
+            _client = null;
+        }
+    }
+
+    public async Task<List<RemoteFileInfo>> ListAsync(string remotePath, string filter, CancellationToken ct)
+    {
+        if (_client == null || !_client.IsConnected)
+            throw new InvalidOperationException("FTP client is not connected.");
+
+        var listing = await _client.GetListing(remotePath, FtpListOption.Modify | FtpListOption.Size, ct).ConfigureAwait(false);
+        var results = new List<RemoteFileInfo>();
+        foreach (var item in listing)
+        {
+            if (item.Type != FtpObjectType.File)
+                continue;
+            if (!string.IsNullOrWhiteSpace(filter) && filter != "*.*" && filter != "*")
+            {
+                if (!MatchesFilter(item.Name, filter))
+                    continue;
+            }
+
+            results.Add(new RemoteFileInfo
+            {
+                Name = item.Name,
+                Extension = Path.GetExtension(item.Name),
+                Size = item.Size,
+                Directory = remotePath,
+                FullPath = item.FullName,
+                LastWriteTime = item.Modified,
+            });
+        }
+
+        return results;
+    }
+
+    public async Task UploadAsync(string localPath, string remotePath, CancellationToken ct)
+    {
+        if (_client == null || !_client.IsConnected)
+            throw new InvalidOperationException("FTP client is not connected.");
+
+        await _client.UploadFile(localPath, remotePath, FtpRemoteExists.Overwrite, verifyOptions: FtpVerify.None, createRemoteDir: true, token: ct)
+            .ConfigureAwait(false);
+    }
+
+    public async Task DownloadAsync(string remotePath, string localPath, CancellationToken ct)
+    {
+        if (_client == null || !_client.IsConnected)
+            throw new InvalidOperationException("FTP client is not connected.");
+
+        var dir = Path.GetDirectoryName(localPath);
+        if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
+            Directory.CreateDirectory(dir);
+
+        await _client.DownloadFile(localPath, remotePath, FtpLocalExists.Resume, verifyOptions: FtpVerify.None, token: ct)
+            .ConfigureAwait(false);
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await DisconnectAsync(CancellationToken.None).ConfigureAwait(false);
+    }
+
+    private static bool MatchesFilter(string fileName, string filter)
+    {
+        var filters = filter.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        foreach (var f in filters)
+        {
+            if (MatchesWildcard(fileName, f))
+                return true;
+        }
+        return false;
+    }
+
+    private static bool MatchesWildcard(string input, string pattern)
+    {
+        string regex = "^" + Regex.Escape(pattern)
+            .Replace(@"\*", ".*")
+            .Replace(@"\?", ".") + "$";
+        return Regex.IsMatch(input, regex, RegexOptions.IgnoreCase);
+    }
+}

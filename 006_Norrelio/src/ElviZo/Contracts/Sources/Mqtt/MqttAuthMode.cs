@@ -1,0 +1,8 @@
+namespace ElviZo.Contracts.Sources.Mqtt;
+
+public enum MqttAuthMode
+{
+    Anonymous,
+    UsernamePassword,
+    ClientCertificate
+}

@@ -1,0 +1,34 @@
+using System;
+using ElviZo.Contracts.Sources;
+using ElviZo.Logging;
+using TalmeDor.Sources.Abstractions;
+
+namespace TalmeDor.Sources.Sia;
+
+public sealed class SiaSourceAdapterFactory : ISourceAdapterFactory
+{
+    private readonly IGarleraLogger _log;
+
+    public SiaSourceAdapterFactory(IGarleraLogger log)
+    {
+        _log = log ?? throw new ArgumentNullException(nameof(log));
+    }
+
+    public bool CanCreate(string sourceType)
+    {
+        return string.Equals(sourceType, "norrelio.plugin.siareceiver", StringComparison.OrdinalIgnoreCase);
+    }
+
+    public ISourceAdapter Create(SourceDto definition)
+    {
+        if (definition is null) throw new ArgumentNullException(nameof(definition));
+
+        if (definition.SourceType != "norrelio.plugin.siareceiver")
+        {
+            throw new InvalidOperationException(
+                $"Factory {nameof(SiaSourceAdapterFactory)} cannot create adapter for source type '{definition.SourceType}'.");
+        }
+
+        return new SiaSourceAdapter(definition, _log);
+    }
+}

@@ -1,0 +1,70 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using System;
+using System.Collections.Generic;
+using ElviZo.Contracts.Sources;
+using ElviZo.Contracts.Sources.WebHook;
+
+namespace Norrelio.ViewModels
+{
+    public partial class WebHookPointEditViewModel : ObservableObject
+    {
+        public List<string> Methods { get; } = new List<string> { "GET", "POST", "PUT", "DELETE" };
+
+        [ObservableProperty]
+        private string _id = string.Empty;
+
+        [ObservableProperty]
+        private string _name = string.Empty;
+
+        [ObservableProperty]
+        private string _relativePath = "/";
+
+        [ObservableProperty]
+        private string _method = "POST";
+
+        [ObservableProperty]
+        private string _category = string.Empty;
+
+        [ObservableProperty]
+        private string _notes = string.Empty;
+
+        /// <summary>
+        /// With no point, a fresh GUID id is issued; missing fields of an existing point fall back
+        /// to "/" for path and "POST" for method.
+        /// </summary>
+        public WebHookPointEditViewModel(WebHookPointDto? point = null)
+        {
+            if (point != null)
+            {
+                _id = point.Id ?? string.Empty;
+                _name = point.Name ?? string.Empty;
+                _relativePath = point.RelativePath ?? "/";
+                _method = point.Method ?? "POST";
+                _category = point.Category ?? string.Empty;
+                _notes = point.Notes ?? string.Empty;
+            }
+            else
+            {
+                _id = Guid.NewGuid().ToString();
+            }
+        }
+
+        /// <summary>
+        /// Values are trimmed; blank category and notes become null, and value type is always
+        /// String.
+        /// </summary>
+        public WebHookPointDto GetPoint()
+        {
+            return new WebHookPointDto
+            {
+                Id = Id.Trim(),
+                Name = Name.Trim(),
+                RelativePath = RelativePath.Trim(),
+                Method = Method.Trim(),
+                ValueType = SourceValueType.String,
+                Category = string.IsNullOrWhiteSpace(Category) ? null : Category.Trim(),
+                Notes = string.IsNullOrWhiteSpace(Notes) ? null : Notes.Trim()
+            };
+        }
+    }
+}

@@ -1,0 +1,28 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using ElviZo.Contracts.Plugins;
+
+namespace Norrelio.Views.Editors;
+
+/// <summary>
+/// Editor view for BLE sources.
+/// </summary>
+public partial class BleSourceEditorView : UserControl
+{
+    public BleSourceEditorView()
+    {
+        // If the generated loader throws, load the markup by its version-less pack URI so the view
+        // still builds.
+        try
+        {
+            InitializeComponent();
+        }
+        catch
+        {
+            // Fall back to the version-less resource path.
+            var resourceLocator = new Uri("/Norrelio.Plugin.BluetoothLe;component/frontend/views/blesourceeditorview.xaml", UriKind.Relative);
+            Application.LoadComponent(this, resourceLocator);
+        }
+    }
+}
