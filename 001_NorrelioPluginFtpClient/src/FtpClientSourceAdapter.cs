@@ -15,7 +15,7 @@ namespace Norrelio.Plugin.FtpClient;
 
 public class FtpClientSourceAdapter : SourceAdapterBase
 {
-    private readonly IGarleraLogger? _logger;
+    private readonly IAviLogger? _logger;
     private readonly IServiceProvider? _serviceProvider;
     private FtpClientOptions _options = new();
     private ConnectionSupervisor? _supervisor;
@@ -27,7 +27,7 @@ public class FtpClientSourceAdapter : SourceAdapterBase
     public FtpClientSourceAdapter(
         SourceDto definition, 
         SourceCapabilities capabilities,
-        IGarleraLogger? logger = null,
+        IAviLogger? logger = null,
         IServiceProvider? serviceProvider = null)
         : base(definition, capabilities)
     {

@@ -96,7 +96,7 @@ public sealed class DbLinkSourceAdapter : SourceAdapterBase
         await SetConnectionStateAsync(
             SourceConnectionState.Connecting,
             $"Starting DB Link. Connecting to {_options.DbProvider}...",
-            lastSuccessfulCommunicationUtc: _lastSuccessfulCommunicationUtc).ConfigureAwait(false);
+            lastSuccessfulIoUtc: _lastSuccessfulCommunicationUtc).ConfigureAwait(false);
 
         try
         {
@@ -105,7 +105,7 @@ public sealed class DbLinkSourceAdapter : SourceAdapterBase
             await SetConnectionStateAsync(
                 SourceConnectionState.Connected,
                 $"Connected to {_options.DbProvider}. Discovered {_tables.Count} table(s) and {_storedProcs.Count} stored procedure(s).",
-                lastSuccessfulCommunicationUtc: _lastSuccessfulCommunicationUtc).ConfigureAwait(false);
+                lastSuccessfulIoUtc: _lastSuccessfulCommunicationUtc).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -114,7 +114,7 @@ public sealed class DbLinkSourceAdapter : SourceAdapterBase
                 SourceConnectionState.Error,
                 "Initial schema discovery failed.",
                 ex.Message,
-                lastSuccessfulCommunicationUtc: _lastSuccessfulCommunicationUtc).ConfigureAwait(false);
+                lastSuccessfulIoUtc: _lastSuccessfulCommunicationUtc).ConfigureAwait(false);
         }
 
         lock (_cacheSync)
@@ -154,7 +154,7 @@ public sealed class DbLinkSourceAdapter : SourceAdapterBase
         await SetConnectionStateAsync(
             SourceConnectionState.Disconnected,
             "DB Link stopped.",
-            lastSuccessfulCommunicationUtc: _lastSuccessfulCommunicationUtc).ConfigureAwait(false);
+            lastSuccessfulIoUtc: _lastSuccessfulCommunicationUtc).ConfigureAwait(false);
     }
 
     protected override async Task OnDisposeAsync()
@@ -484,7 +484,7 @@ public sealed class DbLinkSourceAdapter : SourceAdapterBase
                 await SetConnectionStateAsync(
                     SourceConnectionState.Connected,
                     $"Connected to {_options.DbProvider}. {_tables.Count} table(s), {_storedProcs.Count} SP(s).",
-                    lastSuccessfulCommunicationUtc: _lastSuccessfulCommunicationUtc).ConfigureAwait(false);
+                    lastSuccessfulIoUtc: _lastSuccessfulCommunicationUtc).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
             catch (Exception ex)
@@ -493,7 +493,7 @@ public sealed class DbLinkSourceAdapter : SourceAdapterBase
                     SourceConnectionState.Error,
                     "Schema poll failed. Will retry.",
                     ex.Message,
-                    lastSuccessfulCommunicationUtc: _lastSuccessfulCommunicationUtc).ConfigureAwait(false);
+                    lastSuccessfulIoUtc: _lastSuccessfulCommunicationUtc).ConfigureAwait(false);
 
                 try { await Task.Delay(TimeSpan.FromSeconds(10), ct).ConfigureAwait(false); }
                 catch (OperationCanceledException) { break; }

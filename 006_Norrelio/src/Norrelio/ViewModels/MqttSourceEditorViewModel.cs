@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using Norrelio.Services;
 using Norrelio.Services.Ipc;
 using ElviZo.Contracts.Ipc;
-using ElviZo.Contracts.ViewModels;
 using Wpf.Ui.Controls;
 using Norrelio.Views;
 using ElviZo.Contracts.Sources;

@@ -114,7 +114,7 @@ namespace Norrelio.ViewModels
                 };
 
                 var testRespEnv = await _ipcClient.SendAsync(testEnv, cts.Token);
-                if (testRespEnv.Code != IpcStatusCode.Success)
+                if (testRespEnv.Code != IpcResultCode.Success)
                 {
                     ErrorMessage = testRespEnv.ErrorMessage ?? "Connection test failed.";
                     return;
@@ -143,7 +143,7 @@ namespace Norrelio.ViewModels
                 };
 
                 var response = await _ipcClient.SendAsync(browseEnv, cts.Token);
-                if (response.Code != IpcStatusCode.Success)
+                if (response.Code != IpcResultCode.Success)
                 {
                     ErrorMessage = response.ErrorMessage ?? "Walk failed.";
                     return;

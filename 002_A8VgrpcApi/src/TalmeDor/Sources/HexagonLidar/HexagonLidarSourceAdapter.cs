@@ -16,7 +16,7 @@ namespace TalmeDor.Sources.HexagonLidar
 {
     public class HexagonLidarSourceAdapter : SourceAdapterBase
     {
-        private readonly IGarleraLogger _log;
+        private readonly IAviLogger _log;
         private CancellationTokenSource? _runCts;
         private Task? _supervisorTask;
 
@@ -26,14 +26,14 @@ namespace TalmeDor.Sources.HexagonLidar
         private readonly string _password;
         private readonly int _reconnectIntervalMs;
 
-        public HexagonLidarSourceAdapter(SourceDto definition, IGarleraLogger log)
+        public HexagonLidarSourceAdapter(SourceDto definition, IAviLogger log)
             : base(definition, new SourceCapabilities
             {
                 CanReadValues = true,
                 CanNotifyValueChanges = true
             })
         {
-            _log = log?.ForRegion("Hexagon.Lidar") ?? NullGarleraLogger.Instance;
+            _log = log?.ForRegion("Hexagon.Lidar") ?? NullAviLogger.Instance;
             _host = definition.HostOrUrl ?? "127.0.0.1";
             _port = definition.Port > 0 ? definition.Port : 50051;
 

@@ -7,9 +7,9 @@ namespace TalmeDor.Sources.HexagonLidar
 {
     public class HexagonLidarSourceAdapterFactory : ISourceAdapterFactory
     {
-        private readonly IGarleraLogger _log;
+        private readonly IAviLogger _log;
 
-        public HexagonLidarSourceAdapterFactory(IGarleraLogger log)
+        public HexagonLidarSourceAdapterFactory(IAviLogger log)
         {
             _log = log;
         }

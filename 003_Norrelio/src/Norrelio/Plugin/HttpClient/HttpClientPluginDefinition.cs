@@ -19,7 +19,7 @@ public class HttpClientPluginDefinition : ISourcePluginDefinition
     {
         // Falls back to the no-op logger when the host registers none, so the factory never
         // receives null.
-        var logger = services.GetService(typeof(IGarleraLogger)) as IGarleraLogger ?? NullGarleraLogger.Instance;
+        var logger = services.GetService(typeof(IAviLogger)) as IAviLogger ?? NullAviLogger.Instance;
         return new HttpClientSourceAdapterFactory(logger);
     }
 

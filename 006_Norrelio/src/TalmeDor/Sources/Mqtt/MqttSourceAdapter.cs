@@ -153,7 +153,7 @@ public sealed class MqttSourceAdapter : SourceAdapterBase
         await SetConnectionStateAsync(
             SourceConnectionState.Connecting,
             $"Starting MQTT supervisor for {_options.BrokerHost}:{_options.Port}.",
-            lastIoUtc: _lastIoUtc).ConfigureAwait(false);
+            lastSuccessfulIoUtc: _lastIoUtc).ConfigureAwait(false);
 
         // The supervisor loop is long-running; we do not await it here - the
         // base class returns as soon as OnStartAsync returns, and the loop
@@ -187,7 +187,7 @@ public sealed class MqttSourceAdapter : SourceAdapterBase
         // The client is dropped only after the supervisor has finished, so the loop cannot
         // reconnect behind this call.
         await DropClientAsync(CancellationToken.None).ConfigureAwait(false);
-        await SetConnectionStateAsync(SourceConnectionState.Disconnected, "Stopped.", lastIoUtc: _lastIoUtc).ConfigureAwait(false);
+        await SetConnectionStateAsync(SourceConnectionState.Disconnected, "Stopped.", lastSuccessfulIoUtc: _lastIoUtc).ConfigureAwait(false);
     }
 
     protected override async Task OnDisposeAsync()
@@ -514,7 +514,7 @@ public sealed class MqttSourceAdapter : SourceAdapterBase
                                 SourceConnectionState.Failed,
                                 $"Health check failed. Reconnect will be retried automatically.",
                                 error: "Client disconnected unexpectedly.",
-                                lastIoUtc: _lastIoUtc).ConfigureAwait(false);
+                                lastSuccessfulIoUtc: _lastIoUtc).ConfigureAwait(false);
                             await Task.Delay(reconnectMs, ct).ConfigureAwait(false);
                             continue;
                         }
@@ -534,7 +534,7 @@ public sealed class MqttSourceAdapter : SourceAdapterBase
                     SourceConnectionState.Failed,
                     "Supervisor loop failed. Reconnect will be retried automatically.",
                     error: ex.Message,
-                    lastIoUtc: _lastIoUtc).ConfigureAwait(false);
+                    lastSuccessfulIoUtc: _lastIoUtc).ConfigureAwait(false);
                 await Task.Delay(reconnectMs, ct).ConfigureAwait(false);
             }
         }
@@ -546,7 +546,7 @@ public sealed class MqttSourceAdapter : SourceAdapterBase
         await SetConnectionStateAsync(
             SourceConnectionState.Connecting,
             $"Connecting to MQTT broker {_options.BrokerHost}:{_options.Port}...",
-            lastIoUtc: _lastIoUtc).ConfigureAwait(false);
+            lastSuccessfulIoUtc: _lastIoUtc).ConfigureAwait(false);
 
         // The gate serialises creating, replacing and dropping the client with OnDisconnectedAsync
         // and DropClientAsync. Only one of them touches _client at a time.
@@ -603,7 +603,7 @@ public sealed class MqttSourceAdapter : SourceAdapterBase
             await SetConnectionStateAsync(
                 SourceConnectionState.Connected,
                 $"Connected to MQTT broker {_options.BrokerHost}:{_options.Port}.",
-                lastIoUtc: _lastIoUtc).ConfigureAwait(false);
+                lastSuccessfulIoUtc: _lastIoUtc).ConfigureAwait(false);
 
             // Prime the catalog / value cache so UI sees topics immediately.
             await BrowseCatalogAsync(forceRefresh: true, CancellationToken.None).ConfigureAwait(false);
@@ -621,7 +621,7 @@ public sealed class MqttSourceAdapter : SourceAdapterBase
                 SourceConnectionState.Failed,
                 $"Connection failed. Will retry in {_options.ReconnectIntervalMs} ms.",
                 error: ex.Message,
-                lastIoUtc: _lastIoUtc).ConfigureAwait(false);
+                lastSuccessfulIoUtc: _lastIoUtc).ConfigureAwait(false);
             return false;
         }
         finally
@@ -715,7 +715,7 @@ public sealed class MqttSourceAdapter : SourceAdapterBase
                 SourceConnectionState.Failed,
                 $"Broker disconnected (Reason: {e.Reason}). Reconnect will be retried automatically.",
                 error: e.Exception?.Message ?? e.Reason.ToString(),
-                lastIoUtc: _lastIoUtc).ConfigureAwait(false);
+                lastSuccessfulIoUtc: _lastIoUtc).ConfigureAwait(false);
         }
     }
 

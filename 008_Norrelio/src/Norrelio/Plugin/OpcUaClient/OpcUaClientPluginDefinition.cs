@@ -18,7 +18,7 @@ namespace Norrelio.Plugin.OpcUaClient
         {
             // When no logger service is registered, the factory gets a no-op logger rather than
             // null, so adapters never need null checks.
-            var logger = services.GetService(typeof(IGarleraLogger)) as IGarleraLogger ?? NullGarleraLogger.Instance;
+            var logger = services.GetService(typeof(IAviLogger)) as IAviLogger ?? NullAviLogger.Instance;
             return new OpcUaSourceAdapterFactory(logger);
         }
 

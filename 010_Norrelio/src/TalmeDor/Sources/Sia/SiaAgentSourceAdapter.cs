@@ -14,7 +14,7 @@ namespace TalmeDor.Sources.Sia;
 /// </summary>
 public sealed class SiaAgentSourceAdapter : SourceAdapterBase
 {
-    private readonly IGarleraLogger _log;
+    private readonly IAviLogger _log;
     private readonly SiaAgentSourceOptions _options;
     private CancellationTokenSource? _runCts;
     private Task? _supervisorTask;
@@ -49,7 +49,7 @@ public sealed class SiaAgentSourceAdapter : SourceAdapterBase
     /// </summary>
     private ushort _nextSeq = 1;
 
-    public SiaAgentSourceAdapter(SourceDto definition, IGarleraLogger log)
+    public SiaAgentSourceAdapter(SourceDto definition, IAviLogger log)
         : base(definition, new SourceCapabilities
         {
             CanBrowseCatalog = true,
@@ -60,7 +60,7 @@ public sealed class SiaAgentSourceAdapter : SourceAdapterBase
             CanNotifyValueChanges = true
         })
     {
-        _log = log?.ForRegion("SIA-AGENT") ?? NullGarleraLogger.Instance;
+        _log = log?.ForRegion("SIA-AGENT") ?? NullAviLogger.Instance;
         _options = SiaAgentSourceSettingsCodec.Decode(definition);
     }
 

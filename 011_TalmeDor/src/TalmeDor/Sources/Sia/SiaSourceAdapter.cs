@@ -16,14 +16,14 @@ namespace TalmeDor.Sources.Sia;
 /// </summary>
 public sealed class SiaSourceAdapter : SourceAdapterBase
 {
-    private readonly IGarleraLogger _log;
+    private readonly IAviLogger _log;
     private readonly SiaSourceOptions _options;
     private CancellationTokenSource? _runCts;
     private Task? _listenerTask;
 
     private const string SiaEventItemId = "SiaEvent";
 
-    public SiaSourceAdapter(SourceDto definition, IGarleraLogger log)
+    public SiaSourceAdapter(SourceDto definition, IAviLogger log)
         : base(
             definition,
             new SourceCapabilities
@@ -36,7 +36,7 @@ public sealed class SiaSourceAdapter : SourceAdapterBase
                 CanNotifyValueChanges = true
             })
     {
-        _log = log?.ForRegion("SIA") ?? NullGarleraLogger.Instance;
+        _log = log?.ForRegion("SIA") ?? NullAviLogger.Instance;
         _options = SiaSourceSettingsCodec.Decode(definition);
     }
 

@@ -7,9 +7,9 @@ namespace TalmeDor.Sources.Sia;
 
 public sealed class SiaSourceAdapterFactory : ISourceAdapterFactory
 {
-    private readonly IGarleraLogger _log;
+    private readonly IAviLogger _log;
 
-    public SiaSourceAdapterFactory(IGarleraLogger log)
+    public SiaSourceAdapterFactory(IAviLogger log)
     {
         _log = log ?? throw new ArgumentNullException(nameof(log));
     }

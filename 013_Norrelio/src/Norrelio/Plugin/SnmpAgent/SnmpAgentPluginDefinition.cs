@@ -39,7 +39,7 @@ public class SnmpAgentPluginDefinition : ISourcePluginDefinition
     {
         // Without a registered logger, the null logger keeps the later Info and Warn calls free of
         // null checks.
-        var logger = (ElviZo.Logging.IGarleraLogger?)services.GetService(typeof(IGarleraLogger)) ?? NullGarleraLogger.Instance;
+        var logger = (ElviZo.Logging.IAviLogger?)services.GetService(typeof(IAviLogger)) ?? NullAviLogger.Instance;
         try
         {
             // The mapping file is looked up next to the host executable, not in the working

@@ -4,7 +4,6 @@ using Lextm.SharpSnmpLib.Messaging;
 using Lextm.SharpSnmpLib.Pipeline;
 using ElviZo.Contracts.Sources;
 using ElviZo.Contracts.Sources.Snmp;
-using ElviZo.Contracts.Sources.Snmp.Ui;
 using ElviZo.Logging;
 using TalmeDor.Sources.Abstractions;
 

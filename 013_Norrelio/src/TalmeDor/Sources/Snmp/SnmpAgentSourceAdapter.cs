@@ -15,7 +15,7 @@ namespace TalmeDor.Sources.Snmp;
 
 public sealed class SnmpAgentSourceAdapter : SourceAdapterBase
 {
-    private readonly IGarleraLogger _log;
+    private readonly IAviLogger _log;
     private readonly ConcurrentDictionary<string, SourceValueData> _store = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<SnmpPointDto> _points;
     private readonly List<SnmpTrapDestinationDto> _trapDests;
@@ -28,7 +28,7 @@ public sealed class SnmpAgentSourceAdapter : SourceAdapterBase
     private SnmpEngine? _engine;
     private readonly ObjectStore _snmpStore = new ObjectStore();
 
-    public SnmpAgentSourceAdapter(SourceDto definition, IGarleraLogger log)
+    public SnmpAgentSourceAdapter(SourceDto definition, IAviLogger log)
         : base(definition, new SourceCapabilities
         {
             CanBrowseCatalog = true,
@@ -38,7 +38,7 @@ public sealed class SnmpAgentSourceAdapter : SourceAdapterBase
             CanNotifyValueChanges = true
         })
     {
-        _log = log?.ForRegion("SnmpAgent") ?? NullGarleraLogger.Instance;
+        _log = log?.ForRegion("SnmpAgent") ?? NullAviLogger.Instance;
         
         _points = SnmpAgentSettingsCodec.ReadPoints(definition);
         _trapDests = SnmpAgentSettingsCodec.ReadTrapDestinations(definition);

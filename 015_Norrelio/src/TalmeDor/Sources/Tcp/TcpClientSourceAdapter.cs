@@ -5,7 +5,7 @@ using ElviZo.Logging;
 
 namespace TalmeDor.Sources.Tcp;
 
-public sealed class TcpClientSourceAdapter(SourceDto definition, IGarleraLogger log)
+public sealed class TcpClientSourceAdapter(SourceDto definition, IAviLogger log)
     : SourceAdapterBase(definition, new SourceCapabilities
     {
         CanBrowseCatalog = true,
@@ -21,7 +21,7 @@ public sealed class TcpClientSourceAdapter(SourceDto definition, IGarleraLogger 
     private const string SendDataItemId = "tcp:send_data";
     private const string WriteTypeParam = "write_type";
     
-    private readonly IGarleraLogger _log = log?.ForRegion("TcpClient") ?? NullGarleraLogger.Instance;
+    private readonly IAviLogger _log = log?.ForRegion("TcpClient") ?? NullAviLogger.Instance;
 
     private TcpClient? _client;
     private CancellationTokenSource? _runCts;

@@ -4,9 +4,9 @@ using TalmeDor.Sources.Abstractions;
 
 namespace TalmeDor.Sources.Tcp;
 
-public sealed class TcpClientSourceAdapterFactory(IGarleraLogger log) : ISourceAdapterFactory
+public sealed class TcpClientSourceAdapterFactory(IAviLogger log) : ISourceAdapterFactory
 {
-    private readonly IGarleraLogger _log = log ?? throw new ArgumentNullException(nameof(log));
+    private readonly IAviLogger _log = log ?? throw new ArgumentNullException(nameof(log));
 
     /// <summary>
     /// The type name is compared case-insensitively here, but Create below needs an exact match, so

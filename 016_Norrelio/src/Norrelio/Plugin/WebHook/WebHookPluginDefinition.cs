@@ -6,7 +6,6 @@ using ElviZo.Contracts.Sources;
 using ElviZo.Logging;
 using TalmeDor.Sources.Abstractions;
 using TalmeDor.Sources.WebHook;
-using TalmeDor.Services.Connector;
 using Norrelio.Services.Ipc;
 using Norrelio.ViewModels;
 using Norrelio.Views.Editors;

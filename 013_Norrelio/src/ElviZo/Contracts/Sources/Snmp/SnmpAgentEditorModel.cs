@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using ElviZo.Abstractions.Logic;
-using ElviZo.Abstractions.Sources;
 using ElviZo.Contracts.Sources;
 
 namespace ElviZo.Contracts.Sources.Snmp;

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Text;
-using ElviZo.Abstractions.Logic;
-using ElviZo.Abstractions.Sources;
 using ElviZo.Contracts.Sources;
 
 namespace ElviZo.Contracts.Sources.Snmp;

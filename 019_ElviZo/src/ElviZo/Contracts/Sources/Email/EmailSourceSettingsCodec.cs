@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ElviZo.Contracts.Models;
 
 namespace ElviZo.Contracts.Sources.Email;
 
