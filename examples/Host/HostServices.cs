@@ -5,6 +5,7 @@ using ElviZo.Contracts.Plugins;
 using ElviZo.Contracts.Sources;
 using ElviZo.Logging;
 using Norrelio.Services.Ipc;
+using TalmeDor.Rules.Runtime;
 using TalmeDor.Sources.Abstractions;
 
 namespace Norrelio.Host;
@@ -198,7 +199,12 @@ public static class ValueText
     public static string Format(SourceValueData? value) =>
         value?.ByteArrayValue != null ? value.StringValue ?? "" : Convert.ToString(value?.ToObject(), CultureInfo.InvariantCulture) ?? "";
 
-    /// <summary>A value typed by the user: JSON when it starts with { or [, else text.</summary>
-    public static SourceValueData Parse(string text) =>
-        text.TrimStart().StartsWith('{') || text.TrimStart().StartsWith('[') ? SourceValueData.FromJson(text) : SourceValueData.FromString(text);
+    /// <summary>
+    /// A value typed by the user: JSON when it starts with { or [, else text, converted to the
+    /// item's type when that is a number or a bool.
+    /// </summary>
+    public static SourceValueData Parse(string text, SourceValueType? type = null) =>
+        text.TrimStart().StartsWith('{') || text.TrimStart().StartsWith('[') ? SourceValueData.FromJson(text)
+        : type is SourceValueType.Bool or SourceValueType.Int32 or SourceValueType.Int64 or SourceValueType.Double ? RuleValueConverter.ConvertToSourceValueData(text, type.Value)
+        : SourceValueData.FromString(text);
 }

@@ -64,7 +64,8 @@ async Task Run(string[] words)
             Print($"refresh: {snapshot?.Values.Count ?? 0} values");
             break;
         case "write":
-            var write = await adapter!.WriteAsync(new SourceWriteRequest { ItemId = item, Value = ValueText.Parse(string.Join(' ', words.Skip(3))) });
+            var type = (await adapter!.BrowseCatalogAsync(false))?.Items.FirstOrDefault(d => string.Equals(d.Id, item, StringComparison.OrdinalIgnoreCase))?.ValueType;
+            var write = await adapter.WriteAsync(new SourceWriteRequest { ItemId = item, Value = ValueText.Parse(string.Join(' ', words.Skip(3)), type) });
             Print(write.Success ? $"write: ok {ValueText.Format(write.ReadBackValue?.Value)}" : $"write: failed {write.Error}");
             break;
         case "exec":

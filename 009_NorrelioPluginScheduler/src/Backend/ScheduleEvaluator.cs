@@ -104,7 +104,7 @@ public static class ScheduleEvaluator
                     var lastRef = lastFired ?? now.AddSeconds(-1);
                     // Exclusive of the reference, so the occurrence just fired is never returned
                     // again.
-                    var nextLocalNullable = expr.GetNextOccurrence(lastRef.UtcDateTime, tzInfo, fromInclusive: false);
+                    var nextLocalNullable = expr.GetNextOccurrence(lastRef.UtcDateTime, tzInfo, inclusive: false);
 
                     if (nextLocalNullable.HasValue)
                     {

@@ -25,7 +25,7 @@ namespace Norrelio.Plugin.SignalGenerator.Frontend.ViewModels
         /// Lists every enum value for the combo boxes, so adding a member shows it in the form
         /// without further change here.
         /// </summary>
-        public Array OutputTypes => Enum.GetValues(typeof(SourceValueType));
+        public Array OutputTypes => Enum.GetValues<SourceValueType>().Distinct().ToArray();
         public Array GeneratorTypes => Enum.GetValues(typeof(GeneratorType));
 
         /// <summary>

@@ -1,0 +1,99 @@
+using System.Text.Json;
+using ElviZo.Contracts.Sources;
+using Norrelio.Plugin.SignalGenerator.Backend;
+using Norrelio.Plugin.SignalGenerator.Contracts;
+
+namespace Norrelio.Tests;
+
+/// <summary>Part 012, signal generator, run through the host.</summary>
+public sealed class SignalGeneratorTests : IAsyncDisposable
+{
+    private readonly TestHost _host = new();
+
+    private static SourceDto Source(bool autoStart, params SignalPointDto[] points) => new()
+    {
+        Name = "sig",
+        SourceType = "norrelio.plugin.signalgenerator",
+        Settings =
+        {
+            ["signal.baseIntervalMs"] = "20",
+            ["signal.timeScale"] = "1",
+            ["signal.autoStart"] = autoStart.ToString(),
+            ["signal.pointsJson"] = JsonSerializer.Serialize(points),
+        },
+    };
+
+    private static SignalPointDto Point(GeneratorType generator, SourceValueType output) =>
+        new() { Id = $"{generator}", GeneratorType = generator, OutputType = output };
+
+    [Fact]
+    public async Task Every_generator_publishes_values_of_its_output_type()
+    {
+        var points = Enum.GetValues<GeneratorType>().Select(g => Point(g, g switch
+        {
+            GeneratorType.SquareWave or GeneratorType.HeartbeatPulse => SourceValueType.Bool,
+            GeneratorType.StepWave => SourceValueType.Int,
+            GeneratorType.StateMachine or GeneratorType.SequencePlayer => SourceValueType.String,
+            GeneratorType.JsonTemplate => SourceValueType.Json,
+            _ => SourceValueType.Double,
+        })).ToArray();
+        await _host.UpsertAsync(Source(true, points));
+
+        foreach (var p in points)
+        {
+            var value = _host.WaitForValue("sig", p.Id).Value;
+            Assert.Equal(p.OutputType, value.ValueType);
+            Assert.NotNull(value.ToObject());
+        }
+        Assert.IsType<double>(_host.WaitForValue("sig", "SineWave").Value.ToObject());
+    }
+
+    [Fact]
+    public async Task Control_items_pause_scale_and_reset_at_run_time()
+    {
+        var adapter = await _host.UpsertAsync(Source(false, Point(GeneratorType.SineWave, SourceValueType.Double)));
+        await Task.Delay(150);
+        Assert.DoesNotContain(_host.Values, v => v.Value.ItemId == "SineWave");
+
+        await adapter.WriteAsync(new SourceWriteRequest { ItemId = "Control/Enabled", Value = SourceValueData.FromBool(true) });
+        _host.WaitForValue("sig", "SineWave");
+
+        await adapter.WriteAsync(new SourceWriteRequest { ItemId = "Control/TimeScale", Value = SourceValueData.FromDouble(0) });
+        Assert.Equal(1.0, (await adapter.ReadAsync(new SourceReadRequest { ItemId = "Control/TimeScale" })).ItemValue!.Value.DoubleValue);
+        await adapter.WriteAsync(new SourceWriteRequest { ItemId = "Control/TimeScale", Value = SourceValueData.FromDouble(2.5) });
+        Assert.Equal(2.5, (await adapter.ReadAsync(new SourceReadRequest { ItemId = "Control/TimeScale" })).ItemValue!.Value.DoubleValue);
+        Assert.True((await adapter.WriteAsync(new SourceWriteRequest { ItemId = "Control/Reset", Value = SourceValueData.FromBool(true) })).Success);
+    }
+
+    [Fact]
+    public async Task Browse_and_test_list_the_points_and_controls()
+    {
+        var adapter = await _host.UpsertAsync(Source(true, Point(GeneratorType.WhiteNoise, SourceValueType.Double)));
+        var catalog = await adapter.BrowseCatalogAsync(false);
+        Assert.Equal(["WhiteNoise", "Control/Enabled", "Control/TimeScale", "Control/Reset"], catalog!.Items.Select(i => i.Id));
+        Assert.Contains("1 configured signal point", (await adapter.TestConnectionAsync()).Detail);
+    }
+
+    [Fact]
+    public void The_engine_follows_time_and_parameters()
+    {
+        var engine = new SignalMathEngine();
+        var sine = Point(GeneratorType.SineWave, SourceValueType.Double);
+        sine.Parameters["Amplitude"] = 10.0;
+        sine.Parameters["FrequencyHz"] = 1.0;
+        sine.Parameters["Offset"] = 20.0;
+        Assert.Equal(30.0, engine.EvaluatePoint(sine, 0.25, 1).DoubleValue!.Value, 6);
+        Assert.Equal(10.0, engine.EvaluatePoint(sine, 0.75, 1).DoubleValue!.Value, 6);
+
+        var square = Point(GeneratorType.SquareWave, SourceValueType.Bool);
+        Assert.Equal(true, engine.EvaluatePoint(square, 0.1, 1).BoolValue);
+        Assert.Equal(false, engine.EvaluatePoint(square, 1.5, 1).BoolValue);
+
+        var template = Point(GeneratorType.JsonTemplate, SourceValueType.Json);
+        template.Parameters["TemplateText"] = "{\"tick\": {Tick}, \"other\": {x}}";
+        var json = engine.EvaluatePoint(template, 0, 7, new Dictionary<string, SourceValueData> { ["x"] = SourceValueData.FromInt32(5) });
+        Assert.Equal("{\"tick\": 7, \"other\": 5}", json.JsonValue);
+    }
+
+    public ValueTask DisposeAsync() => _host.DisposeAsync();
+}
