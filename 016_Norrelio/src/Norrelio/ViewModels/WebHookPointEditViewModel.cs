@@ -50,8 +50,8 @@ namespace Norrelio.ViewModels
         }
 
         /// <summary>
-        /// Values are trimmed; blank category and notes become null, and value type is always
-        /// String.
+        /// Values are trimmed; blank category and notes become null, and the value type keeps the
+        /// point's default (Json), since the adapter publishes every payload as JSON.
         /// </summary>
         public WebHookPointDto GetPoint()
         {
@@ -61,7 +61,6 @@ namespace Norrelio.ViewModels
                 Name = Name.Trim(),
                 RelativePath = RelativePath.Trim(),
                 Method = Method.Trim(),
-                ValueType = SourceValueType.String,
                 Category = string.IsNullOrWhiteSpace(Category) ? null : Category.Trim(),
                 Notes = string.IsNullOrWhiteSpace(Notes) ? null : Notes.Trim()
             };

@@ -175,7 +175,10 @@ namespace TalmeDor.Sources.WebHook
             // 1. Security: IP Whitelist
             if (_allowedIps.Count > 0)
             {
-                var remoteIp = context.Connection.RemoteIpAddress?.ToString();
+                // The listener is dual-mode, so an IPv4 caller arrives as ::ffff:a.b.c.d and is
+                // compared in its IPv4 form.
+                var address = context.Connection.RemoteIpAddress;
+                var remoteIp = (address is { IsIPv4MappedToIPv6: true } ? address.MapToIPv4() : address)?.ToString();
                 if (remoteIp == null || !_allowedIps.Contains(remoteIp))
                 {
                     _log.Warn($"[{SourceName}] Access denied for IP: {remoteIp ?? "unknown"}");
