@@ -200,11 +200,15 @@ public static class ValueText
         value?.ByteArrayValue != null ? value.StringValue ?? "" : Convert.ToString(value?.ToObject(), CultureInfo.InvariantCulture) ?? "";
 
     /// <summary>
-    /// A value typed by the user: JSON when it starts with { or [, else text, converted to the
+    /// A value typed by the user: JSON when it starts with { or [, else text, also converted to the
     /// item's type when that is a number or a bool.
     /// </summary>
-    public static SourceValueData Parse(string text, SourceValueType? type = null) =>
-        text.TrimStart().StartsWith('{') || text.TrimStart().StartsWith('[') ? SourceValueData.FromJson(text)
-        : type is SourceValueType.Bool or SourceValueType.Int32 or SourceValueType.Int64 or SourceValueType.Double ? RuleValueConverter.ConvertToSourceValueData(text, type.Value)
-        : SourceValueData.FromString(text);
+    public static SourceValueData Parse(string text, SourceValueType? type = null)
+    {
+        if (text.TrimStart().StartsWith('{') || text.TrimStart().StartsWith('[')) return SourceValueData.FromJson(text);
+        if (type is not (SourceValueType.Bool or SourceValueType.Int32 or SourceValueType.Int64 or SourceValueType.Double)) return SourceValueData.FromString(text);
+        var value = RuleValueConverter.ConvertToSourceValueData(text, type.Value);
+        value.StringValue ??= text;
+        return value;
+    }
 }

@@ -31,7 +31,7 @@ namespace Norrelio.ViewModels
         {
                 // The choices are "(auto)" followed by every SourceValueType name, so the strings
                 // here round-trip through Enum.TryParse in GetPoint.
-                foreach (var vt in Enum.GetValues(typeof(SourceValueType)).Cast<SourceValueType>()) ValueTypes.Add(vt.ToString());
+                foreach (var vt in Enum.GetValues(typeof(SourceValueType)).Cast<SourceValueType>().Distinct()) ValueTypes.Add(vt.ToString());
 
                 if (point != null)
                 {

@@ -127,11 +127,15 @@ public abstract class SourceAdapterBase : ISourceAdapter
         return Task.FromResult<SourceValuesSnapshot?>(snapshot);
     }
 
-    /// <summary>By default answers with the last published value of the item.</summary>
-    protected virtual Task<SourceReadResult> OnReadAsync(SourceReadRequest request, CancellationToken ct) =>
-        Task.FromResult(TryGetCachedValue(request.ItemId, out var value)
+    /// <summary>By default answers with the item's value from a refresh of that item (by default, the cache).</summary>
+    protected virtual async Task<SourceReadResult> OnReadAsync(SourceReadRequest request, CancellationToken ct)
+    {
+        var snapshot = await OnRefreshValuesAsync([request.ItemId], ct).ConfigureAwait(false);
+        var value = snapshot?.Values.FirstOrDefault(v => string.Equals(v.ItemId, request.ItemId, StringComparison.OrdinalIgnoreCase));
+        return value != null
             ? new SourceReadResult { Success = true, ItemValue = value }
-            : new SourceReadResult { Success = false, Error = $"No value for item '{request.ItemId}'." });
+            : new SourceReadResult { Success = false, Error = $"No value for item '{request.ItemId}'." };
+    }
 
     protected virtual Task<SourceWriteResult> OnWriteAsync(SourceWriteRequest request, CancellationToken ct) =>
         Task.FromResult(new SourceWriteResult { Success = false, Error = "Writing values is not supported by this source." });

@@ -240,8 +240,8 @@ public abstract class HttpSourceAdapterBase : SourceAdapterBase
             };
         }).ToList();
 
-        // Command ids use the raw point id after "cmd:". OnExecuteAsync looks that text up in the
-        // sanitized map.
+        // Command ids use the raw point id after "cmd:". OnExecuteAsync sanitizes that text and
+        // looks it up in the sanitized map.
         foreach (var p in _pointsById.Values)
         {
             items.Add(new SourceItemDescriptor
@@ -523,9 +523,10 @@ public abstract class HttpSourceAdapterBase : SourceAdapterBase
 
         if (request.ItemId.StartsWith("cmd:"))
         {
-            // The text after "cmd:", matched case-insensitively against sanitized ids.
+            // The text after "cmd:" (the raw point id the catalog lists), sanitized and matched
+            // case-insensitively against sanitized ids.
             var pointId = request.ItemId.Substring(4);
-            if (_pointsBySanitizedId.TryGetValue(pointId, out var point))
+            if (_pointsBySanitizedId.TryGetValue(SanitizeId(pointId), out var point))
             {
                 var message = request.Parameters.TryGetValue("Message", out var m) ? m.StringValue ?? "" : "";
                 
