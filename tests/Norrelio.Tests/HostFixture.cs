@@ -27,7 +27,7 @@ public sealed class TestHost : IAsyncDisposable
     {
         var response = await Host.Ipc.SendAsync(new IpcRequestEnvelope { Command = IpcCommand.UpsertSource, Payload = new UpsertSourceRequest { Source = source } });
         Assert.Equal(IpcResultCode.Success, response.Code);
-        return Host.Sources.Find(source.Name)!;
+        return Host.Sources.Adapters.Single(a => a.SourceId == source.Id);
     }
 
     public async Task<T> SendAsync<T>(IpcCommand command, object payload)

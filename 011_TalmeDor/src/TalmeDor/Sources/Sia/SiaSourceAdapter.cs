@@ -325,8 +325,9 @@ public sealed class SiaSourceAdapter : SourceAdapterBase
         }
         else
         {
-            // Parse event data, e.g., |N1601^Alarm Message^ or ri1601^Alarm Message^
-            var dataMatch = Regex.Match(data, @"(?:\|N)?(?:ri(?<ri>\d+))?(?<qual>\d)?(?<event>[A-Z0-9]{2,3})(?<zone>\d+)(?:\*(?<text>.*)\*)?");
+            // Parse event data, e.g., |N1601^Alarm Message^ or ri1601^Alarm Message^. A two-letter
+            // SIA code is taken first, so the digits after it are all zone ("1BA12" is BA, zone 12).
+            var dataMatch = Regex.Match(data, @"(?:\|N)?(?:ri(?<ri>\d+))?(?<qual>\d)?(?<event>[A-Z]{2}|[A-Z0-9]{2,3})(?<zone>\d+)(?:\*(?<text>.*)\*)?");
             if (dataMatch.Success)
             {
                 string qualStr = dataMatch.Groups["qual"].Value;

@@ -1,0 +1,153 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using ElviZo.Contracts.Sources;
+using Norrelio.ViewModels;
+using TalmeDor.Sources.Abstractions;
+using TalmeDor.Sources.Sia;
+
+namespace Norrelio.Tests;
+
+/// <summary>Parts 010 (SIA agent) and 011 (SIA receiver), talking DC-09 to each other through the host.</summary>
+public sealed class SiaTests : IAsyncDisposable
+{
+    private const string Key = "0123456789ABCDEF0123456789ABCDEF";
+    private const string Event = "{\"Account\":\"1234\",\"EventCode\":\"BA\",\"Qualifier\":\"1\",\"Zone\":\"12\",\"Text\":\"door\"}";
+    private readonly TestHost _host = new();
+    private readonly int _port = FreePort();
+
+    private static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    private Task<ISourceAdapter> Receiver(string protocol, string? key = null) => _host.UpsertAsync(new SourceDto
+    {
+        Name = "arc", SourceType = "norrelio.plugin.siareceiver", Port = _port,
+        Settings = key == null ? new() { ["sia.protocol"] = protocol } : new() { ["sia.protocol"] = protocol, ["sia.encryptionAlgorithm"] = "AES128", ["sia.encryptionKey"] = key },
+    });
+
+    private Task<ISourceAdapter> Agent(string protocol, string? key = null, int timeoutMs = 10000, int queueLimit = 50)
+    {
+        var source = new SourceDto
+        {
+            Name = "panel", SourceType = "norrelio.plugin.siaagent", HostOrUrl = "127.0.0.1", Port = _port,
+            Settings = { ["siaAgent.protocol"] = protocol, ["siaAgent.retryIntervalMs"] = "500", ["siaAgent.messageTimeoutMs"] = $"{timeoutMs}", ["siaAgent.queueLimit"] = $"{queueLimit}" },
+        };
+        if (key != null) (source.Settings["siaAgent.encryptionAlgorithm"], source.Settings["siaAgent.encryptionKey"]) = ("AES128", key);
+        return _host.UpsertAsync(source);
+    }
+
+    private static SourceWriteRequest Message(string json = Event) => new() { ItemId = "SiaMessage", Value = SourceValueData.FromJson(json) };
+
+    private void AssertEventReceived()
+    {
+        Assert.Equal("1234", _host.WaitForValue("arc", "notif:EVENT:SiaEvent:Account").Value.StringValue);
+        Assert.Equal("BA", _host.WaitForValue("arc", "notif:EVENT:SiaEvent:EventCode").Value.StringValue);
+        Assert.Equal(12, _host.WaitForValue("arc", "notif:EVENT:SiaEvent:Zone").Value.Int32Value);
+        Assert.Equal("door", _host.WaitForValue("arc", "notif:EVENT:SiaEvent:Text").Value.StringValue);
+        Assert.Equal("EVENT", _host.WaitForValue("arc", "notif:_meta:family").Value.StringValue);
+    }
+
+    [Theory]
+    [InlineData("TCP", null)]
+    [InlineData("UDP", Key)]
+    public async Task The_agent_delivers_a_message_that_the_receiver_publishes_and_acks(string protocol, string? key)
+    {
+        await Receiver(protocol, key);
+        var agent = await Agent(protocol, key);
+        Assert.True((await agent.WriteAsync(Message())).Success);
+        Assert.Equal(1, _host.WaitForValue("panel", "QueueCount", v => v.Value.Int32Value == 1).Value.Int32Value);
+        AssertEventReceived();
+        _host.WaitForValue("panel", "QueueCount", v => v.Value.Int32Value == 0);
+    }
+
+    [Fact]
+    public async Task The_agent_retries_until_acked_and_drops_a_message_past_its_timeout()
+    {
+        var lost = await Agent("TCP", timeoutMs: 1000);
+        await lost.WriteAsync(Message("{\"Account\":\"9\",\"EventCode\":\"FA\",\"Zone\":\"1\"}"));
+        await Task.Delay(2500);
+        Assert.Equal(0, (await lost.RefreshValuesAsync(["QueueCount"]))!.Values.Single().Value.Int32Value);
+
+        var agent = await Agent("TCP");
+        await agent.WriteAsync(Message());
+        await Task.Delay(1200);
+        await Receiver("TCP");
+        AssertEventReceived();
+        Assert.DoesNotContain(_host.Values, v => v.Value.ItemId.EndsWith(":Account") && v.Value.Value.StringValue == "9");
+    }
+
+    [Fact]
+    public async Task The_queue_limit_and_duplicate_check_refuse_the_excess()
+    {
+        var agent = await Agent("TCP", queueLimit: 1);
+        Assert.True((await agent.WriteAsync(Message())).Success);
+        Assert.False((await agent.WriteAsync(Message())).Success);
+        Assert.False((await agent.WriteAsync(Message(Event.Replace("door", "window")))).Success);
+        Assert.Equal("JSON payload expected for SiaMessage.", (await agent.WriteAsync(new SourceWriteRequest { ItemId = "SiaMessage", Value = SourceValueData.FromString("x") })).Error);
+    }
+
+    [Fact]
+    public async Task The_event_code_list_is_readable()
+    {
+        var agent = await Agent("TCP");
+        var codes = (await agent.ReadAsync(new SourceReadRequest { ItemId = "sia:eventCodes" })).ItemValue!.Value.JsonValue;
+        Assert.Contains("{\"Code\":\"BA\",\"Description\":\"Burglary Alarm\"}", codes);
+    }
+
+    [Fact]
+    public async Task The_receiver_acks_a_good_frame_and_ignores_a_bad_crc()
+    {
+        await Receiver("TCP");
+        _host.WaitForState("arc", SourceConnectionState.Connected);
+        async Task<string> Send(string frame)
+        {
+            using var client = new TcpClient();
+            await client.ConnectAsync(IPAddress.Loopback, _port);
+            await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes(frame));
+            var buffer = new byte[256];
+            try { return Encoding.ASCII.GetString(buffer, 0, await client.GetStream().ReadAsync(buffer).AsTask().WaitAsync(TimeSpan.FromSeconds(2))); }
+            catch (Exception e) when (e is TimeoutException or IOException) { return ""; }
+        }
+        var payload = "\"SIA-DCS\"0007#1234[1BA12*door*]";
+        var frame = $"\n{payload.Length + 8:X4}{SiaCrc.Calculate(payload):X4}{payload}\r";
+        Assert.Contains("\"*ACK\"0007#1234[]", await Send(frame));
+        AssertEventReceived();
+        Assert.Equal("", await Send(frame.Replace(payload, payload.Replace("door", "DOOR"))));
+    }
+
+    [Fact]
+    public async Task Editor_save_upserts_agent_and_receiver()
+    {
+        var receiverVm = (SiaSourceEditorViewModel)_host.Host.Plugins.Single(p => p.SourceTypeId == "norrelio.plugin.siareceiver").CreateEditorViewModel(_host.Host, null)!;
+        receiverVm.Name = "arc";
+        receiverVm.Port = _port;
+        await receiverVm.SaveCommand.ExecuteAsync(null);
+        var agentVm = (SiaAgentSourceEditorViewModel)_host.Host.Plugins.Single(p => p.SourceTypeId == "norrelio.plugin.siaagent").CreateEditorViewModel(_host.Host, null)!;
+        agentVm.Name = "panel";
+        agentVm.Host = "127.0.0.1";
+        agentVm.Port = _port;
+        await agentVm.SaveCommand.ExecuteAsync(null);
+
+        Assert.True((await _host.Host.Sources.Find("panel")!.WriteAsync(Message())).Success);
+        AssertEventReceived();
+    }
+
+    [Fact]
+    public void Crc_and_encryption_follow_their_rules()
+    {
+        Assert.Equal(0x31C3, SiaCrc.Calculate("123456789"));
+        Assert.Equal(0xBB3D, SiaCrc.CalculateArc("123456789"));
+        var hex = SiaEncryptor.Encrypt("1BA12*door*", Key);
+        Assert.Matches("^[0-9A-F]+$", hex);
+        Assert.Equal("1BA12*door*", SiaDecryptor.Decrypt(hex, Key).TrimEnd('\0'));
+        Assert.NotEqual(hex, SiaEncryptor.Encrypt("1BA12*door*", "other"));
+    }
+
+    public ValueTask DisposeAsync() => _host.DisposeAsync();
+}
