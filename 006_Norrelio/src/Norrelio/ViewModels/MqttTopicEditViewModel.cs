@@ -60,7 +60,7 @@ public partial class MqttTopicEditViewModel : ObservableObject
     {
         // "(auto)" is kept as the first entry, and each enum name is appended after it, so the
         // list always offers one more choice than SourceValueType has values.
-        foreach (var vt in Enum.GetValues<SourceValueType>())
+        foreach (var vt in Enum.GetValues<SourceValueType>().Distinct())
         {
             ValueTypes.Add(vt.ToString());
         }

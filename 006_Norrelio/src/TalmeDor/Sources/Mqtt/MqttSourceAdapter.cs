@@ -94,12 +94,18 @@ public sealed class MqttSourceAdapter : SourceAdapterBase
             _log.Info($"[{SourceName}] [TestConnection] Initiating test connection to {_options.BrokerHost}:{_options.Port} (TLS: {_options.UseTls || _options.Port == 8883}, AuthMode: {_options.AuthMode})");
             testClient = _factory.CreateMqttClient();
             var opts = BuildConnectOptions(testClient);
+            // The test client takes its own id, so the broker does not hand it the running
+            // client's session (which would disconnect the live source).
+            opts.ClientId += "-test";
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             // The timeout is linked to ct, so either the caller or ConnectTimeoutMs can end the
             // attempt.
             cts.CancelAfter(_options.ConnectTimeoutMs);
 
-            await testClient.ConnectAsync(opts, cts.Token).ConfigureAwait(false);
+            // The client returns the broker's refusal (bad credentials, say) as a result code.
+            var connected = await testClient.ConnectAsync(opts, cts.Token).ConfigureAwait(false);
+            if (connected.ResultCode != MqttClientConnectResultCode.Success)
+                throw new InvalidOperationException($"The broker refused the connection: {connected.ResultCode}.");
             // The disconnect ignores ct so the test session is closed even if the caller has
             // cancelled.
             await testClient.DisconnectAsync(cancellationToken: CancellationToken.None).ConfigureAwait(false);

@@ -1,0 +1,227 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
+using ElviZo.Contracts.Sources;
+using ElviZo.Contracts.Sources.Mqtt;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using MQTTnet;
+using MQTTnet.Protocol;
+using MQTTnet.Server;
+using Norrelio.ViewModels;
+using TalmeDor.Sources.Abstractions;
+
+namespace Norrelio.Tests;
+
+/// <summary>Part 006, MQTT, run through the host against an MQTTnet broker on 127.0.0.1.</summary>
+public sealed class MqttTests : IAsyncDisposable
+{
+    private readonly TestHost _host = new();
+    private readonly int _port = FreePort();
+    private MqttServer? _broker;
+    private readonly ConcurrentQueue<MqttApplicationMessage> _published = new();
+
+    private static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    private async Task StartBroker(X509Certificate2? serverCert = null, string? password = null)
+    {
+        var factory = new MqttServerFactory();
+        var builder = factory.CreateServerOptionsBuilder();
+        builder = serverCert == null
+            ? builder.WithDefaultEndpoint().WithDefaultEndpointPort(_port)
+            : builder.WithoutDefaultEndpoint().WithEncryptedEndpoint().WithEncryptedEndpointPort(_port).WithEncryptionCertificate(serverCert)
+                .WithClientCertificate((_, cert, _, _) => cert?.Subject == "CN=panel");
+        _broker = factory.CreateMqttServer(builder.Build());
+        _broker.ValidatingConnectionAsync += e =>
+        {
+            if (password != null && e.Password != password) e.ReasonCode = MqttConnectReasonCode.BadUserNameOrPassword;
+            return Task.CompletedTask;
+        };
+        _broker.InterceptingPublishAsync += e => { _published.Enqueue(e.ApplicationMessage); return Task.CompletedTask; };
+        await _broker.StartAsync();
+    }
+
+    private Task Inject(string topic, string payload) =>
+        _broker!.InjectApplicationMessage(new InjectedMqttApplicationMessage(new MqttApplicationMessageBuilder().WithTopic(topic).WithPayload(payload).Build()) { SenderClientId = "device" });
+
+    private static readonly MqttTopicDto[] Topics =
+    [
+        new() { Id = "temp", Topic = "plant/+/temp", ValueType = SourceValueType.Double },
+        new() { Id = "flag", Topic = "site/flag", ValueType = SourceValueType.Bool },
+        new() { Id = "big", Topic = "site/big", ValueType = SourceValueType.Int64 },
+        new() { Id = "doc", Topic = "site/doc/#", ValueType = SourceValueType.Json },
+        new() { Id = "cmd", Topic = "plant/cmd", Subscribe = false, Publish = true, QoS = 1, Retain = true, ValueType = SourceValueType.Int32 },
+    ];
+
+    private Task<ISourceAdapter> Upsert(Dictionary<string, string>? extra = null, string host = "127.0.0.1")
+    {
+        var source = new SourceDto
+        {
+            Name = "mqtt", SourceType = "norrelio.plugin.mqtt", HostOrUrl = host, Port = _port,
+            Settings = { ["mqtt.reconnectIntervalMs"] = "300", ["mqtt.topicsJson"] = JsonSerializer.Serialize(Topics) },
+        };
+        foreach (var (k, v) in extra ?? []) source.Settings[k] = v;
+        return _host.UpsertAsync(source);
+    }
+
+    [Fact]
+    public async Task Subscribed_topics_publish_typed_values_and_the_source_reconnects()
+    {
+        await StartBroker();
+        await Upsert();
+        _host.WaitForState("mqtt", SourceConnectionState.Connected);
+        await Task.Delay(300);
+        await Inject("plant/a/temp", "21.5");
+        await Inject("plant/a/b/temp", "99");
+        await Inject("site/flag", "true");
+        await Inject("site/big", "5000000000");
+        await Inject("site/doc", "{\"a\":1}");
+        Assert.Equal(21.5, _host.WaitForValue("mqtt", "temp").Value.DoubleValue);
+        Assert.Equal(true, _host.WaitForValue("mqtt", "flag").Value.BoolValue);
+        Assert.Equal(5000000000L, _host.WaitForValue("mqtt", "big").Value.Int64Value);
+        Assert.Equal("{\"a\":1}", _host.WaitForValue("mqtt", "doc").Value.JsonValue);
+        Assert.Single(_host.Values, v => v.Value.ItemId == "temp");
+
+        await _broker!.StopAsync();
+        await _broker.StartAsync();
+        _host.WaitForState("mqtt", SourceConnectionState.Connected, 2);
+    }
+
+    [Fact]
+    public async Task Writes_publish_to_the_topic_or_by_direct_access_with_qos_and_retain()
+    {
+        await StartBroker();
+        var adapter = await Upsert();
+        _host.WaitForState("mqtt", SourceConnectionState.Connected);
+        Assert.True((await adapter.WriteAsync(new SourceWriteRequest { ItemId = "cmd", Value = SourceValueData.FromInt32(5) })).Success);
+        var sent = TestHost.WaitFor(() => _published.FirstOrDefault(m => m.Topic == "plant/cmd"));
+        Assert.Equal(("5", MqttQualityOfServiceLevel.AtLeastOnce, true), (sent.ConvertPayloadToString(), sent.QualityOfServiceLevel, sent.Retain));
+
+        var direct = SourceValueData.FromJson("{\"Topic\":\"any/where\",\"Payload\":{\"x\":1},\"QoS\":2,\"Retain\":false}");
+        Assert.True((await adapter.WriteAsync(new SourceWriteRequest { ItemId = "Direct Access", Value = direct })).Success);
+        sent = TestHost.WaitFor(() => _published.FirstOrDefault(m => m.Topic == "any/where"));
+        Assert.Equal(("{\"x\":1}", MqttQualityOfServiceLevel.ExactlyOnce, false), (sent.ConvertPayloadToString(), sent.QualityOfServiceLevel, sent.Retain));
+        Assert.False((await adapter.WriteAsync(new SourceWriteRequest { ItemId = "temp", Value = SourceValueData.FromString("1") })).Success);
+    }
+
+    [Fact]
+    public async Task Read_and_browse_answer_from_the_topics()
+    {
+        await StartBroker();
+        var adapter = await Upsert();
+        _host.WaitForState("mqtt", SourceConnectionState.Connected);
+        await Task.Delay(300);
+        await Inject("plant/b/temp", "7");
+        _host.WaitForValue("mqtt", "temp");
+        Assert.Equal(7.0, (await adapter.ReadAsync(new SourceReadRequest { ItemId = "temp" })).ItemValue!.Value.DoubleValue);
+        var catalog = await adapter.BrowseCatalogAsync(false);
+        Assert.Equal(["Direct Access", "big", "cmd", "doc", "flag", "temp"], catalog!.Items.Select(i => i.Id).Order(StringComparer.Ordinal));
+    }
+
+    [Fact]
+    public async Task Test_connection_leaves_the_live_session_connected()
+    {
+        await StartBroker();
+        var adapter = await Upsert();
+        _host.WaitForState("mqtt", SourceConnectionState.Connected);
+        Assert.True((await adapter.TestConnectionAsync()).Success);
+        await Task.Delay(500);
+        Assert.DoesNotContain(_host.States, s => s.State == SourceConnectionState.Error);
+        Assert.Single(await _broker!.GetClientsAsync());
+    }
+
+    [Fact]
+    public async Task Username_and_password_are_checked_by_the_broker()
+    {
+        await StartBroker(password: "secret");
+        var settings = new Dictionary<string, string> { ["mqtt.authMode"] = "UsernamePassword", ["mqtt.username"] = "u", ["mqtt.password"] = "wrong" };
+        Assert.False((await (await Upsert(settings)).TestConnectionAsync()).Success);
+        settings["mqtt.password"] = "secret";
+        await Upsert(settings);
+        _host.WaitForState("mqtt", SourceConnectionState.Connected);
+    }
+
+    [Fact]
+    public async Task Tls_with_a_client_certificate_connects_to_a_trusted_broker()
+    {
+        // A throwaway CA, trusted for this user, whose certificate revocation list is served on
+        // 127.0.0.1 (the adapter checks the broker's chain, revocation included).
+        var crlServer = WebApplication.CreateSlimBuilder();
+        crlServer.WebHost.UseUrls("http://127.0.0.1:0");
+        await using var crlApp = crlServer.Build();
+        byte[] crl = [];
+        crlApp.MapGet("/ca.crl", () => Results.Bytes(crl));
+        await crlApp.StartAsync();
+
+        using var caKey = RSA.Create(2048);
+        var caRequest = new CertificateRequest("CN=Test CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        caRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
+        caRequest.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(caRequest.PublicKey, false));
+        using var ca = caRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        crl = new CertificateRevocationListBuilder().Build(ca, 1, DateTimeOffset.UtcNow.AddDays(1), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        X509Certificate2 Issue(string subject, params X509Extension[] extensions)
+        {
+            using var key = RSA.Create(2048);
+            var request = new CertificateRequest(subject, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            request.CertificateExtensions.Add(CertificateRevocationListBuilder.BuildCrlDistributionPointExtension([$"{crlApp.Urls.Single()}/ca.crl"]));
+            foreach (var e in extensions) request.CertificateExtensions.Add(e);
+            using var cert = request.Create(ca, DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddHours(1), RandomNumberGenerator.GetBytes(8));
+            return X509CertificateLoader.LoadPkcs12(cert.CopyWithPrivateKey(key).Export(X509ContentType.Pfx), null);
+        }
+        var san = new SubjectAlternativeNameBuilder();
+        san.AddDnsName("localhost");
+        using var server = Issue("CN=localhost", san.Build());
+        using var client = Issue("CN=panel");
+        var pfx = Path.GetTempFileName();
+        await File.WriteAllBytesAsync(pfx, client.Export(X509ContentType.Pfx, "pw"));
+
+        using var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        root.Open(OpenFlags.ReadWrite);
+        root.Add(X509CertificateLoader.LoadCertificate(ca.RawData));
+        try
+        {
+            await StartBroker(server);
+            await Upsert(new() { ["mqtt.useTls"] = "true", ["mqtt.authMode"] = "ClientCertificate", ["mqtt.clientCertPath"] = pfx, ["mqtt.clientCertPassword"] = "pw" }, "localhost");
+            _host.WaitForState("mqtt", SourceConnectionState.Connected);
+        }
+        finally
+        {
+            root.Remove(ca);
+            File.Delete(pfx);
+        }
+    }
+
+    [Fact]
+    public async Task Editor_save_upserts_the_source_with_its_topics()
+    {
+        await StartBroker();
+        var vm = (MqttSourceEditorViewModel)_host.Host.Plugins.Single(p => p.SourceTypeId == "norrelio.plugin.mqtt").CreateEditorViewModel(_host.Host, null)!;
+        var topic = new MqttTopicEditViewModel { Name = "Temp", Topic = "plant/+/temp", ValueTypeString = "Double" };
+        vm.Topics.Add(topic.GetTopic());
+        (vm.Name, vm.Host, vm.Port) = ("mqtt", "127.0.0.1", _port);
+        await vm.SaveCommand.ExecuteAsync(null);
+
+        _host.WaitForState("mqtt", SourceConnectionState.Connected);
+        await Task.Delay(300);
+        await Inject("plant/x/temp", "3.5");
+        Assert.Equal(3.5, _host.WaitForValue("mqtt", topic.Id).Value.DoubleValue);
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await _host.DisposeAsync();
+        _broker?.Dispose();
+    }
+}
