@@ -757,7 +757,8 @@ public sealed class ModbusTcpSourceAdapter : SourceAdapterBase
             Notes = point.Notes,
             Kind = SourceItemKind.Variable,
             Access = BuildAccess(point),
-            ValueType = point.ValueType ?? SourceValueType.Int32,
+            // Coils and discrete inputs are read as Bool, registers as Int32.
+            ValueType = point.ValueType ?? (point.Area is ModbusPointArea.Coils or ModbusPointArea.DiscreteInputs ? SourceValueType.Boolean : SourceValueType.Int32),
             IsBrowsable = true,
             IsCached = true,
             SupportsMonitoring = true,
