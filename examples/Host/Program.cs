@@ -1,6 +1,7 @@
 // The example host: loads the plug-ins as the GUI and the service do, upserts the sources of a
 // JSON file through the IPC client, prints every state change and published value, and takes
 // commands from standard input (see README.md).
+using System.Text.Json;
 using ElviZo.Contracts.Ipc;
 using ElviZo.Contracts.Sources;
 using ElviZo.Utils;
@@ -70,12 +71,27 @@ async Task Run(string[] words)
             break;
         case "exec":
             var request = new SourceCommandRequest { ItemId = item };
-            foreach (var arg in words.Skip(3))
+            var rest = string.Join(' ', words.Skip(3));
+            var declared = (await adapter!.BrowseCatalogAsync(false))?.Items.FirstOrDefault(d => string.Equals(d.Id, item, StringComparison.OrdinalIgnoreCase))?.Parameters ?? [];
+            SourceValueType? TypeOf(string name) => declared.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase))?.ValueType;
+            if (rest.StartsWith('{'))
             {
-                var eq = arg.IndexOf('=');
-                if (eq > 0) request.Parameters[arg[..eq]] = ValueText.Parse(arg[(eq + 1)..]);
+                // Parameters as one JSON object: strings as text, anything else as JSON.
+                foreach (var p in JsonDocument.Parse(rest).RootElement.EnumerateObject())
+                    request.Parameters[p.Name] = p.Value.ValueKind == JsonValueKind.String ? SourceValueData.FromString(p.Value.GetString()) : SourceValueData.FromJson(p.Value.GetRawText());
             }
-            var exec = await adapter!.ExecuteAsync(request);
+            else
+            {
+                // name=value words; a word without '=' belongs to the value before it (Sql=SELECT * FROM t).
+                string? last = null;
+                foreach (var word in words.Skip(3))
+                {
+                    var eq = word.IndexOf('=');
+                    if (eq > 0) request.Parameters[last = word[..eq]] = ValueText.Parse(word[(eq + 1)..], TypeOf(last));
+                    else if (last != null) request.Parameters[last] = ValueText.Parse($"{request.Parameters[last].StringValue} {word}", TypeOf(last));
+                }
+            }
+            var exec = await adapter.ExecuteAsync(request);
             Print(exec.Success ? $"exec: ok {exec.Message} {ValueText.Format(exec.ResultValue)}".TrimEnd() : $"exec: failed {exec.Error}");
             break;
         default:

@@ -286,7 +286,7 @@ public sealed class DbLinkSourceAdapter : SourceAdapterBase
                 {
                     Name    = t.Name,
                     Schema  = t.Schema,
-                    RowCount= 0
+                    RowCount= t.RowCount
                 }).ToList();
                 var tablesJson = JsonSerializer.Serialize(tablesJsonList);
                 values.Add(new SourceItemValue

@@ -73,10 +73,12 @@ public sealed class SchemaDiscoveryService
     {
         try
         {
-            // Wraps the full name in double quotes and doubles any embedded quote, so a"b becomes
-            // "a""b". This quoted form is used by the PostgreSQL regclass lookup and by the
-            // COUNT(*) fallback.
-            var quotedName = "\"" + table.FullName.Replace("\"", "\"\"") + "\"";
+            // Wraps the schema and the table name each in double quotes and doubles any embedded
+            // quote, so public.a"b becomes "public"."a""b". This quoted form is used by the
+            // PostgreSQL regclass lookup and by the COUNT(*) fallback.
+            var quotedName = string.Join(".", new[] { table.Schema, table.Name }
+                .Where(part => !string.IsNullOrEmpty(part))
+                .Select(part => "\"" + part.Replace("\"", "\"\"") + "\""));
             // PostgreSQL, MySQL and SQL Server read catalog estimates, which are cheap but can be
             // stale. Any other provider, Oracle included, runs an exact COUNT(*), which scans the
             // table.
@@ -241,7 +243,8 @@ public sealed class SchemaDiscoveryService
                 Name = colName,
                 DataType = reader.GetString(1),
                 IsNullable = isNullable,
-                MaxLength = reader.IsDBNull(3) ? null : Convert.ToInt32(reader.GetValue(3)),
+                // MySQL reports 4294967295 for LONGTEXT and the like; such lengths are capped.
+                MaxLength = reader.IsDBNull(3) ? null : (int)Math.Min(Convert.ToInt64(reader.GetValue(3)), int.MaxValue),
                 OrdinalPosition = reader.IsDBNull(4) ? 0 : Convert.ToInt32(reader.GetValue(4)),
                 IsPrimaryKey = primaryKeyColumns.Contains(colName, StringComparer.OrdinalIgnoreCase)
             });
@@ -435,7 +438,8 @@ public sealed class SchemaDiscoveryService
         {
             "postgresql" => @"SELECT parameter_name, data_type, parameter_mode, ordinal_position
                               FROM information_schema.parameters
-                              WHERE specific_schema = @schema AND specific_name = @procName
+                              WHERE specific_schema = @schema AND specific_name IN
+                                  (SELECT specific_name FROM information_schema.routines WHERE routine_schema = @schema AND routine_name = @procName)
                               ORDER BY ordinal_position",
             "mysql" => @"SELECT PARAMETER_NAME, DATA_TYPE, PARAMETER_MODE, ORDINAL_POSITION
                          FROM INFORMATION_SCHEMA.PARAMETERS

@@ -1,0 +1,169 @@
+using System.Data.Common;
+using System.Text.Json;
+using ElviZo.Contracts.Sources;
+using MySqlConnector;
+using Norrelio.ViewModels;
+using Npgsql;
+using TalmeDor.Sources.Abstractions;
+
+namespace Norrelio.Tests;
+
+/// <summary>
+/// Part 018, DbLink, run through the host against PostgreSQL and MariaDB on 127.0.0.1 (user and
+/// database dblink / dblink_test, made by .ci/test). Each test seeds the same schema afresh.
+/// </summary>
+public sealed class DbLinkTests : IAsyncDisposable
+{
+    private const string PgConnection = "Host=127.0.0.1;Port=5432;Database=dblink_test;Username=dblink;Password=dblink";
+    private const string MyConnection = "Server=127.0.0.1;Port=3306;Database=dblink_test;Uid=dblink;Pwd=dblink";
+    private readonly TestHost _host = new();
+
+    private static readonly string[] PgSeed =
+    [
+        "DROP TABLE IF EXISTS orders, customers",
+        "DROP FUNCTION IF EXISTS order_total",
+        "CREATE TABLE customers (id serial PRIMARY KEY, name text NOT NULL)",
+        "CREATE TABLE orders (id serial PRIMARY KEY, customer_id int REFERENCES customers(id), amount numeric(10,2), note text)",
+        "CREATE FUNCTION order_total(cust int) RETURNS numeric LANGUAGE sql AS $$ SELECT coalesce(sum(amount), 0) FROM orders WHERE customer_id = cust $$",
+    ];
+
+    private static readonly string[] MySeed =
+    [
+        "DROP TABLE IF EXISTS orders, customers",
+        "DROP PROCEDURE IF EXISTS add_customer",
+        "CREATE TABLE customers (id int AUTO_INCREMENT PRIMARY KEY, name varchar(100) NOT NULL)",
+        "CREATE TABLE orders (id int AUTO_INCREMENT PRIMARY KEY, customer_id int, amount decimal(10,2), note LONGTEXT, FOREIGN KEY (customer_id) REFERENCES customers(id))",
+        "CREATE PROCEDURE add_customer(IN n varchar(100)) INSERT INTO customers (name) VALUES (n)",
+    ];
+
+    private static readonly string[] Rows =
+    [
+        "INSERT INTO customers (name) VALUES ('Ada'), ('Bob'), ('Cy')",
+        "INSERT INTO orders (customer_id, amount, note) VALUES (1, 10.5, 'first'), (1, 4.5, 'second'), (2, 7, 'third')",
+    ];
+
+    private async Task<ISourceAdapter> Seed(string provider)
+    {
+        await using DbConnection db = provider == "PostgreSQL" ? new NpgsqlConnection(PgConnection) : new MySqlConnection(MyConnection);
+        await db.OpenAsync();
+        foreach (var sql in (provider == "PostgreSQL" ? PgSeed : MySeed).Concat(Rows).Append(provider == "PostgreSQL" ? "ANALYZE customers, orders" : "ANALYZE TABLE customers, orders"))
+        {
+            await using var cmd = db.CreateCommand();
+            cmd.CommandText = sql;
+            await cmd.ExecuteNonQueryAsync();
+        }
+        var adapter = await _host.UpsertAsync(Source(provider));
+        _host.WaitForState("db", SourceConnectionState.Connected);
+        return adapter;
+    }
+
+    private static SourceDto Source(string provider, string? connection = null) => new()
+    {
+        Name = "db", SourceType = "norrelio.plugin.dblink",
+        Settings =
+        {
+            ["DbProvider"] = provider,
+            ["ConnectionString"] = connection ?? (provider == "PostgreSQL" ? PgConnection : MyConnection),
+            ["SchemaFilter"] = provider == "PostgreSQL" ? "public" : "dblink_test",
+            ["MaxRowsPerQuery"] = "2",
+            ["PollIntervalSeconds"] = "5",
+        },
+    };
+
+    private static string Schema(string provider) => provider == "PostgreSQL" ? "public" : "dblink_test";
+
+    private static Dictionary<string, SourceValueData> Args(params (string Name, object Value)[] args) =>
+        args.ToDictionary(a => a.Name, a => SourceValueData.FromObject(a.Value), StringComparer.OrdinalIgnoreCase);
+
+    [Theory]
+    [InlineData("PostgreSQL")]
+    [InlineData("MySQL")]
+    public async Task Test_connection_opens_and_selects(string provider)
+    {
+        var ok = await (await _host.UpsertAsync(Source(provider))).TestConnectionAsync();
+        Assert.True(ok.Success, ok.Error);
+        var bad = await (await _host.UpsertAsync(Source(provider, (provider == "PostgreSQL" ? PgConnection : MyConnection).Replace("=dblink;", "=wrong;")))).TestConnectionAsync();
+        Assert.False(bad.Success);
+    }
+
+    [Theory]
+    [InlineData("PostgreSQL")]
+    [InlineData("MySQL")]
+    public async Task Discovery_publishes_tables_rows_counts_and_routines(string provider)
+    {
+        var adapter = await Seed(provider);
+        var tables = JsonDocument.Parse(_host.WaitForValue("db", "dblink:tables").Value.JsonValue!).RootElement;
+        Assert.Equal([("customers", 3L), ("orders", 3L)], tables.EnumerateArray().Select(t => (t.GetProperty("Name").GetString()!, t.GetProperty("RowCount").GetInt64())).OrderBy(t => t.Item1));
+        var orders = $"dblink:table:{Schema(provider)}_orders";
+        Assert.Equal(3L, _host.WaitForValue("db", orders + ":count").Value.Int64Value);
+        Assert.Equal(2, JsonDocument.Parse(_host.WaitForValue("db", orders).Value.JsonValue!).RootElement.GetArrayLength());
+        Assert.Contains(provider == "PostgreSQL" ? "\"Parameters\":\"cust\"" : "\"Parameters\":\"n\"", _host.WaitForValue("db", "dblink:storedprocs").Value.JsonValue);
+        Assert.Equal(3L, (await adapter.ReadAsync(new SourceReadRequest { ItemId = orders + ":count" })).ItemValue!.Value.Int64Value);
+        var catalog = (await adapter.BrowseCatalogAsync(false))!.Items.Select(i => i.Id).ToList();
+        Assert.Contains($"dblink:table:{Schema(provider)}_customers", catalog);
+        Assert.Contains("dblink:cmd:query", catalog);
+    }
+
+    [Theory]
+    [InlineData("PostgreSQL")]
+    [InlineData("MySQL")]
+    public async Task Rows_are_inserted_updated_and_deleted_by_primary_key(string provider)
+    {
+        var adapter = await Seed(provider);
+        Task<SourceCommandResult> Run(string command, params (string, object)[] args) =>
+            adapter.ExecuteAsync(new SourceCommandRequest { ItemId = command, Parameters = Args(args) });
+        async Task<string> Names() => (await Run("dblink:cmd:query", ("Sql", "SELECT name FROM customers ORDER BY id"))).ResultValue!.JsonValue!;
+
+        Assert.True((await Run("dblink:cmd:insert", ("Table", "customers"), ("name", "Dee"))).Success);
+        Assert.True((await Run("dblink:cmd:update", ("Table", "customers"), ("id", 2), ("name", "Bobby"))).Success);
+        Assert.True((await Run("dblink:cmd:delete", ("Table", "customers"), ("id", 3))).Success);
+        var write = await adapter.WriteAsync(new SourceWriteRequest { ItemId = "dblink:tables", Value = SourceValueData.FromJson("{\"Action\":\"UPDATE\",\"Table\":\"customers\",\"Data\":{\"id\":1,\"name\":\"Ada L\"}}") });
+        Assert.True(write.Success, write.Error);
+        Assert.Equal("[{\"name\":\"Ada L\"},{\"name\":\"Bobby\"},{\"name\":\"Dee\"}]", await Names());
+
+        Assert.False((await Run("dblink:cmd:update", ("Table", "customers"), ("name", "x"))).Success);
+        Assert.False((await Run("dblink:cmd:delete", ("Table", "customers"))).Success);
+        Assert.False((await Run("dblink:cmd:insert", ("Table", "nope"), ("name", "x"))).Success);
+    }
+
+    [Theory]
+    [InlineData("PostgreSQL")]
+    [InlineData("MySQL")]
+    public async Task Queries_run_selects_only(string provider)
+    {
+        var adapter = await Seed(provider);
+        var select = await adapter.ExecuteAsync(new SourceCommandRequest { ItemId = "dblink:cmd:query", Parameters = Args(("Sql", "SELECT count(*) AS n FROM orders")) });
+        Assert.Equal("[{\"n\":3}]", select.ResultValue!.JsonValue);
+        foreach (var sql in new[] { "DELETE FROM orders", "UPDATE orders SET amount = 0", "  drop table orders" })
+            Assert.False((await adapter.ExecuteAsync(new SourceCommandRequest { ItemId = "dblink:cmd:query", Parameters = Args(("Sql", sql)) })).Success, sql);
+        Assert.Equal("[{\"n\":3}]", (await adapter.ExecuteAsync(new SourceCommandRequest { ItemId = "dblink:cmd:query", Parameters = Args(("Sql", "SELECT count(*) AS n FROM orders")) })).ResultValue!.JsonValue);
+    }
+
+    [Fact]
+    public async Task Routines_run_with_their_parameters()
+    {
+        var pg = await Seed("PostgreSQL");
+        var total = await pg.ExecuteAsync(new SourceCommandRequest { ItemId = "dblink:sp:public_order_total", Parameters = Args(("cust", 1)) });
+        Assert.True(total.Success, total.Error);
+        Assert.Equal("[{\"order_total\":15.00}]", total.ResultValue!.JsonValue);
+
+        await _host.DisposeAsync();
+        var my = await Seed("MySQL");
+        Assert.True((await my.ExecuteAsync(new SourceCommandRequest { ItemId = "dblink:sp:dblink_test_add_customer", Parameters = Args(("n", "Eve")) })).Success);
+        var names = await my.ExecuteAsync(new SourceCommandRequest { ItemId = "dblink:cmd:query", Parameters = Args(("Sql", "SELECT name FROM customers WHERE id = 4")) });
+        Assert.Equal("[{\"name\":\"Eve\"}]", names.ResultValue!.JsonValue);
+    }
+
+    [Fact]
+    public async Task Editor_save_upserts_a_source_that_connects()
+    {
+        var vm = (DbLinkSourceEditorViewModel)_host.Host.Plugins.Single(p => p.SourceTypeId == "norrelio.plugin.dblink").CreateEditorViewModel(_host.Host, null)!;
+        (vm.Name, vm.DbProvider, vm.Host, vm.Port, vm.Database, vm.Username, vm.Password, vm.SchemaFilter) =
+            ("db", "PostgreSQL", "127.0.0.1", "5432", "dblink_test", "dblink", "dblink", "public");
+        await vm.SaveCommand.ExecuteAsync(null);
+        _host.WaitForState("db", SourceConnectionState.Connected);
+        Assert.Equal(PgConnection, _host.Host.Sources.GetDefinitions().Single().Settings["ConnectionString"], ignoreCase: true);
+    }
+
+    public ValueTask DisposeAsync() => _host.DisposeAsync();
+}
