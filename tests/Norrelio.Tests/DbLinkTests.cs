@@ -12,11 +12,10 @@ namespace Norrelio.Tests;
 /// Part 018, DbLink, run through the host against PostgreSQL and MariaDB on 127.0.0.1 (user and
 /// database dblink / dblink_test, made by .ci/test). Each test seeds the same schema afresh.
 /// </summary>
-public sealed class DbLinkTests : IAsyncDisposable
+public sealed class DbLinkTests : HostTests
 {
     private const string PgConnection = "Host=127.0.0.1;Port=5432;Database=dblink_test;Username=dblink;Password=dblink";
     private const string MyConnection = "Server=127.0.0.1;Port=3306;Database=dblink_test;Uid=dblink;Pwd=dblink";
-    private readonly TestHost _host = new();
 
     private static readonly string[] PgSeed =
     [
@@ -165,5 +164,4 @@ public sealed class DbLinkTests : IAsyncDisposable
         Assert.Equal(PgConnection, _host.Host.Sources.GetDefinitions().Single().Settings["ConnectionString"], ignoreCase: true);
     }
 
-    public ValueTask DisposeAsync() => _host.DisposeAsync();
 }

@@ -21,10 +21,9 @@ namespace Norrelio.Tests;
 /// Part 019, email client, run through the host against Dovecot on 127.0.0.1 (IMAP 10143/10993,
 /// POP3 10110/10995, started by .ci/test) and an SMTP server with AUTH run by the test.
 /// </summary>
-public sealed class EmailTests : IAsyncDisposable
+public sealed class EmailTests : HostTests
 {
     private const string User = "u@test.local";
-    private readonly TestHost _host = new();
     private readonly ConcurrentQueue<MimeMessage> _smtpReceived = new();
     private readonly CancellationTokenSource _smtpStop = new();
     private readonly int _smtpPort;
@@ -168,9 +167,9 @@ public sealed class EmailTests : IAsyncDisposable
         Assert.Equal("Imap", EmailSourceSettingsCodec.ToEditorModel(_host.Host.Sources.GetDefinitions().Single()).Protocol);
     }
 
-    public async ValueTask DisposeAsync()
+    public override async Task DisposeAsync()
     {
-        await _host.DisposeAsync();
+        await base.DisposeAsync();
         await _smtpStop.CancelAsync();
     }
 }

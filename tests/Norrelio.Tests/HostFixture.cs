@@ -56,3 +56,13 @@ public sealed class TestHost : IAsyncDisposable
 
     public ValueTask DisposeAsync() => new(Host.Sources.StopAllAsync());
 }
+
+/// <summary>Base of the test classes that run sources through the host: xunit disposes it after each test.</summary>
+public abstract class HostTests : IAsyncLifetime
+{
+    protected readonly TestHost _host = new();
+
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public virtual Task DisposeAsync() => _host.DisposeAsync().AsTask();
+}

@@ -9,9 +9,8 @@ using Norrelio.ViewModels;
 namespace Norrelio.Tests;
 
 /// <summary>Part 003, HTTP client, run through the host against Kestrel on 127.0.0.1.</summary>
-public sealed class HttpClientTests : IAsyncDisposable
+public sealed class HttpClientTests : HostTests
 {
-    private readonly TestHost _host = new();
     private readonly WebApplication _server;
     private readonly string _baseUrl;
 
@@ -117,9 +116,9 @@ public sealed class HttpClientTests : IAsyncDisposable
         Assert.Equal(("Bearer", "tok"), (saved.Settings["http.authMethod"], saved.Settings["http.authToken"]));
     }
 
-    public async ValueTask DisposeAsync()
+    public override async Task DisposeAsync()
     {
-        await _host.DisposeAsync();
+        await base.DisposeAsync();
         await _server.DisposeAsync();
     }
 }

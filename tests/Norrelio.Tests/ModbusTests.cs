@@ -10,9 +10,8 @@ using TalmeDor.Sources.Abstractions;
 namespace Norrelio.Tests;
 
 /// <summary>Part 005, Modbus TCP, run through the host against Debian's pymodbus on 127.0.0.1.</summary>
-public sealed class ModbusTests : IAsyncDisposable
+public sealed class ModbusTests : HostTests
 {
-    private readonly TestHost _host = new();
     private readonly int _port;
     private Process _device;
 
@@ -119,9 +118,9 @@ public sealed class ModbusTests : IAsyncDisposable
         Assert.Equal(8, _host.WaitForValue("plc", point.Id).Value.Int32Value);
     }
 
-    public async ValueTask DisposeAsync()
+    public override async Task DisposeAsync()
     {
-        await _host.DisposeAsync();
+        await base.DisposeAsync();
         _device.Kill();
     }
 }

@@ -18,9 +18,8 @@ using TalmeDor.Sources.Abstractions;
 namespace Norrelio.Tests;
 
 /// <summary>Part 006, MQTT, run through the host against an MQTTnet broker on 127.0.0.1.</summary>
-public sealed class MqttTests : IAsyncDisposable
+public sealed class MqttTests : HostTests
 {
-    private readonly TestHost _host = new();
     private readonly int _port = FreePort();
     private MqttServer? _broker;
     private readonly ConcurrentQueue<MqttApplicationMessage> _published = new();
@@ -219,9 +218,9 @@ public sealed class MqttTests : IAsyncDisposable
         Assert.Equal(3.5, _host.WaitForValue("mqtt", topic.Id).Value.DoubleValue);
     }
 
-    public async ValueTask DisposeAsync()
+    public override async Task DisposeAsync()
     {
-        await _host.DisposeAsync();
+        await base.DisposeAsync();
         _broker?.Dispose();
     }
 }

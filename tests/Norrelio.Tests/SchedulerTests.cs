@@ -7,9 +7,8 @@ using Norrelio.Plugin.Scheduler.Frontend.ViewModels;
 namespace Norrelio.Tests;
 
 /// <summary>Part 009, scheduler, run through the host; the evaluator's rules with fixed times.</summary>
-public sealed class SchedulerTests : IAsyncDisposable
+public sealed class SchedulerTests : HostTests
 {
-    private readonly TestHost _host = new();
 
     private static SourceDto Source(params SchedulerPointDto[] points) => new()
     {
@@ -97,5 +96,4 @@ public sealed class SchedulerTests : IAsyncDisposable
         Assert.Equal(TimeZoneInfo.Local, ScheduleEvaluator.ResolveTimeZone("No/Such_Zone"));
     }
 
-    public ValueTask DisposeAsync() => _host.DisposeAsync();
 }

@@ -9,11 +9,10 @@ using TalmeDor.Sources.Sia;
 namespace Norrelio.Tests;
 
 /// <summary>Parts 010 (SIA agent) and 011 (SIA receiver), talking DC-09 to each other through the host.</summary>
-public sealed class SiaTests : IAsyncDisposable
+public sealed class SiaTests : HostTests
 {
     private const string Key = "0123456789ABCDEF0123456789ABCDEF";
     private const string Event = "{\"Account\":\"1234\",\"EventCode\":\"BA\",\"Qualifier\":\"1\",\"Zone\":\"12\",\"Text\":\"door\"}";
-    private readonly TestHost _host = new();
     private readonly int _port = FreePort();
 
     private static int FreePort()
@@ -149,5 +148,4 @@ public sealed class SiaTests : IAsyncDisposable
         Assert.NotEqual(hex, SiaEncryptor.Encrypt("1BA12*door*", "other"));
     }
 
-    public ValueTask DisposeAsync() => _host.DisposeAsync();
 }

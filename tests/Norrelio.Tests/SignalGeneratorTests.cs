@@ -6,9 +6,8 @@ using Norrelio.Plugin.SignalGenerator.Contracts;
 namespace Norrelio.Tests;
 
 /// <summary>Part 012, signal generator, run through the host.</summary>
-public sealed class SignalGeneratorTests : IAsyncDisposable
+public sealed class SignalGeneratorTests : HostTests
 {
-    private readonly TestHost _host = new();
 
     private static SourceDto Source(bool autoStart, params SignalPointDto[] points) => new()
     {
@@ -95,5 +94,4 @@ public sealed class SignalGeneratorTests : IAsyncDisposable
         Assert.Equal("{\"tick\": 7, \"other\": 5}", json.JsonValue);
     }
 
-    public ValueTask DisposeAsync() => _host.DisposeAsync();
 }

@@ -8,9 +8,8 @@ using Norrelio.ViewModels;
 namespace Norrelio.Tests;
 
 /// <summary>Part 015, TCP client: each job through the plug-in definition, factory and adapter, against a local peer.</summary>
-public sealed class TcpClientTests : IAsyncDisposable
+public sealed class TcpClientTests : HostTests
 {
-    private readonly TestHost _host = new();
     private readonly TcpListener _peer = new(IPAddress.Loopback, 0);
 
     public TcpClientTests() => _peer.Start();
@@ -131,9 +130,9 @@ public sealed class TcpClientTests : IAsyncDisposable
         Assert.Equal(("127.0.0.1", "1500"), (source.HostOrUrl, source.Settings["ConnectTimeoutMs"]));
     }
 
-    public async ValueTask DisposeAsync()
+    public override async Task DisposeAsync()
     {
-        await _host.DisposeAsync();
+        await base.DisposeAsync();
         _peer.Stop();
     }
 }

@@ -10,9 +10,8 @@ using Norrelio.ViewModels;
 namespace Norrelio.Tests;
 
 /// <summary>Part 016, WebHook: the adapter's own listener, called with HttpClient on 127.0.0.1.</summary>
-public sealed class WebHookTests : IAsyncDisposable
+public sealed class WebHookTests : HostTests
 {
-    private readonly TestHost _host = new();
     private readonly int _port = FreePort();
     private readonly Guid _id = Guid.NewGuid();
     private static readonly HttpClient Http = new(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
@@ -112,5 +111,4 @@ public sealed class WebHookTests : IAsyncDisposable
         Assert.Equal(SourceValueType.Json, Assert.Single(saved).ValueType);
     }
 
-    public ValueTask DisposeAsync() => _host.DisposeAsync();
 }
