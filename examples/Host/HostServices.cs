@@ -45,7 +45,7 @@ public sealed class HostServices : IServiceProvider
         _services[typeof(ISourceManager)] = Sources;
         _services[typeof(IIpcClient)] = Ipc;
         Plugins = FindPluginDefinitions(typeof(IIpcClient).Assembly);
-        Factories = Plugins.Select(p => p.CreateAdapterFactory(this)).ToList();
+        Factories = Plugins.Select(p => p.CreateAdapterFactory(this)).Append(new StorageSourceAdapterFactory()).ToList();
     }
 
     public IAviLogger Logger { get; }

@@ -1,14 +1,10 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using ElviZo.Contracts.Sources;
 using ElviZo.Contracts.Sources.Mqtt;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Http;
 using MQTTnet;
 using MQTTnet.Protocol;
 using MQTTnet.Server;
@@ -154,52 +150,15 @@ public sealed class MqttTests : HostTests
     [Fact]
     public async Task Tls_with_a_client_certificate_connects_to_a_trusted_broker()
     {
-        // A throwaway CA, trusted for this user, whose certificate revocation list is served on
-        // 127.0.0.1 (the adapter checks the broker's chain, revocation included).
-        var crlServer = WebApplication.CreateSlimBuilder();
-        crlServer.WebHost.UseUrls("http://127.0.0.1:0");
-        await using var crlApp = crlServer.Build();
-        byte[] crl = [];
-        crlApp.MapGet("/ca.crl", () => Results.Bytes(crl));
-        await crlApp.StartAsync();
-
-        using var caKey = RSA.Create(2048);
-        var caRequest = new CertificateRequest("CN=Test CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-        caRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
-        caRequest.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(caRequest.PublicKey, false));
-        using var ca = caRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
-        crl = new CertificateRevocationListBuilder().Build(ca, 1, DateTimeOffset.UtcNow.AddDays(1), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        X509Certificate2 Issue(string subject, params X509Extension[] extensions)
-        {
-            using var key = RSA.Create(2048);
-            var request = new CertificateRequest(subject, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            request.CertificateExtensions.Add(CertificateRevocationListBuilder.BuildCrlDistributionPointExtension([$"{crlApp.Urls.Single()}/ca.crl"]));
-            foreach (var e in extensions) request.CertificateExtensions.Add(e);
-            using var cert = request.Create(ca, DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddHours(1), RandomNumberGenerator.GetBytes(8));
-            return X509CertificateLoader.LoadPkcs12(cert.CopyWithPrivateKey(key).Export(X509ContentType.Pfx), null);
-        }
-        var san = new SubjectAlternativeNameBuilder();
-        san.AddDnsName("localhost");
-        using var server = Issue("CN=localhost", san.Build());
-        using var client = Issue("CN=panel");
+        await using var ca = await TestCa.StartAsync();
+        using var server = ca.Issue("CN=localhost", "localhost");
+        using var client = ca.Issue("CN=panel");
         var pfx = Path.GetTempFileName();
         await File.WriteAllBytesAsync(pfx, client.Export(X509ContentType.Pfx, "pw"));
-
-        using var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
-        root.Open(OpenFlags.ReadWrite);
-        root.Add(X509CertificateLoader.LoadCertificate(ca.RawData));
-        try
-        {
-            await StartBroker(server);
-            await Upsert(new() { ["mqtt.useTls"] = "true", ["mqtt.authMode"] = "ClientCertificate", ["mqtt.clientCertPath"] = pfx, ["mqtt.clientCertPassword"] = "pw" }, "localhost");
-            _host.WaitForState("mqtt", SourceConnectionState.Connected);
-        }
-        finally
-        {
-            root.Remove(ca);
-            File.Delete(pfx);
-        }
+        await StartBroker(server);
+        await Upsert(new() { ["mqtt.useTls"] = "true", ["mqtt.authMode"] = "ClientCertificate", ["mqtt.clientCertPath"] = pfx, ["mqtt.clientCertPassword"] = "pw" }, "localhost");
+        _host.WaitForState("mqtt", SourceConnectionState.Connected);
+        File.Delete(pfx);
     }
 
     [Fact]

@@ -21,7 +21,7 @@ public class FtpTransport : IFtpTransport
         if (options.PassiveMode)
             _client.Config.DataConnectionType = FtpDataConnectionType.PASV;
         else
-            _client.Config.DataConnectionType = FtpDataConnectionType.AutoPassive;
+            _client.Config.DataConnectionType = FtpDataConnectionType.AutoActive;
 
         if (options.UseTls)
         {
