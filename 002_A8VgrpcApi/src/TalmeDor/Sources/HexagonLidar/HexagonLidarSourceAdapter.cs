@@ -70,6 +70,7 @@ namespace TalmeDor.Sources.HexagonLidar
                 }
                 catch { }
             }
+            await SetConnectionStateAsync(SourceConnectionState.Stopped, "Stopped.").ConfigureAwait(false);
         }
 
         protected override Task<SourceTestResult> OnTestConnectionAsync(CancellationToken ct)
@@ -143,6 +144,12 @@ namespace TalmeDor.Sources.HexagonLidar
                 }
                 catch (OperationCanceledException)
                 {
+                    break;
+                }
+                catch (RpcException) when (ct.IsCancellationRequested)
+                {
+                    // A call cancelled by stop arrives as an RpcException (Cancelled); it ends
+                    // the loop like any other cancellation.
                     break;
                 }
                 catch (RpcException rpcEx)
