@@ -39,8 +39,8 @@ namespace Norrelio.ViewModels
         /// <summary>
         /// Built from the enums so the pickers list every defined value in declaration order.
         /// </summary>
-        public List<SourceItemAccess> Accesses { get; } = Enum.GetValues(typeof(SourceItemAccess)).Cast<SourceItemAccess>().ToList();
-        public List<SourceValueType> ValueTypes { get; } = Enum.GetValues(typeof(SourceValueType)).Cast<SourceValueType>().ToList();
+        public List<SourceItemAccess> Accesses { get; } = Enum.GetValues(typeof(SourceItemAccess)).Cast<SourceItemAccess>().Distinct().ToList();
+        public List<SourceValueType> ValueTypes { get; } = Enum.GetValues(typeof(SourceValueType)).Cast<SourceValueType>().Distinct().ToList();
 
         public SnmpPointEditViewModel(SnmpPointDto? point = null)
         {

@@ -609,7 +609,7 @@ public sealed class SnmpWalkerSourceAdapter : SourceAdapterBase
         if (data is Gauge32 g32)
             return SourceValueData.FromDouble(g32.ToUInt32());
         if (data is Counter32 c32)
-            return SourceValueData.FromInt32((int)c32.ToUInt32());
+            return SourceValueData.FromDouble(c32.ToUInt32());
         if (data is Counter64 c64)
             return SourceValueData.FromDouble(c64.ToUInt64());
         if (data is OctetString os)
@@ -630,17 +630,17 @@ public sealed class SnmpWalkerSourceAdapter : SourceAdapterBase
             return SourceValueData.FromString(s);
         }
         if (data is TimeTicks t)
-            return SourceValueData.FromInt32((int)t.ToUInt32());
+            return SourceValueData.FromInt64(t.ToUInt32());
         return SourceValueData.FromString(data.ToString()!);
     }
 
     private SourceValueType MapSnmpTypeToSourceType(ISnmpData data)
     {
         if (data is Integer32) return SourceValueType.Int32;
-        // These types are reported as Double, matching how Gauge32 and Counter64 are read;
-        // Counter32 is still read as Int32.
+        // The unsigned counters are reported as Double, as they are read; TimeTicks as Int64, so
+        // values of 2^31 or more stay positive.
         if (data is Gauge32 || data is Counter32 || data is Counter64) return SourceValueType.Double;
-        if (data is TimeTicks) return SourceValueType.Int32;
+        if (data is TimeTicks) return SourceValueType.Int64;
         if (data is OctetString) return SourceValueType.String;
         return SourceValueType.String;
     }
