@@ -1,5 +1,5 @@
 // Stand-in for the Lextm.SharpSnmpLib library (not served): SNMP v1/v2c messages over UDP and the
-// manager calls the SNMP parts make (get, set, walk, traps). SNMP v3 types exist but refuse to run.
+// manager calls the SNMP parts make (get, set, walk, traps, and the v3 bulk walk).
 using System.Net;
 using System.Net.Sockets;
 using Lextm.SharpSnmpLib.Security;
@@ -49,31 +49,35 @@ public sealed class SnmpMessage : ISnmpMessage, ISnmpPdu
         ErrorStatus = new(errorStatus), ErrorIndex = new(errorIndex), Variables = variables,
     };
 
-    public byte[] ToBytes() => Ber.Sequence((byte)SnmpType.Sequence,
-        Ber.Encode(new Integer32((int)Version)),
-        Ber.Encode(Community),
-        TrapV1Header != null
-            ? Ber.Sequence((byte)TypeCode, TrapV1Header, Ber.VarBinds(Variables))
-            : Ber.Sequence((byte)TypeCode, Ber.Encode(new Integer32(RequestId)), Ber.Encode(ErrorStatus), Ber.Encode(ErrorIndex), Ber.VarBinds(Variables)));
+    public byte[] ToBytes() => Ber.Sequence((byte)SnmpType.Sequence, Ber.Encode(new Integer32((int)Version)), Ber.Encode(Community), PduBytes());
+
+    internal byte[] PduBytes() => TrapV1Header != null
+        ? Ber.Sequence((byte)TypeCode, TrapV1Header, Ber.VarBinds(Variables))
+        : Ber.Sequence((byte)TypeCode, Ber.Encode(new Integer32(RequestId)), Ber.Encode(ErrorStatus), Ber.Encode(ErrorIndex), Ber.VarBinds(Variables));
 
     public static SnmpMessage Parse(byte[] bytes)
     {
         var offset = 0;
         var message = Ber.Items(Ber.Read(bytes, ref offset).Content);
         var version = (VersionCode)Ber.SignedValue(message[0].Content);
-        if (version == VersionCode.V3) throw new NotSupportedException("SNMP v3 is not supported by this stand-in.");
-        var pdu = Ber.Items(message[2].Content);
+        if (version == VersionCode.V3) throw new NotSupportedException("An SNMP v3 message is read by SnmpV3Message.");
+        return ParsePdu(version, new OctetString(message[1].Content), message[2]);
+    }
+
+    internal static SnmpMessage ParsePdu(VersionCode version, OctetString community, (byte Tag, byte[] Content) tlv)
+    {
+        var pdu = Ber.Items(tlv.Content);
         var variables = Ber.Items(pdu[^1].Content)
             .Select(vb => Ber.Items(vb.Content))
             .Select(vb => new Variable((ObjectIdentifier)Ber.Decode(vb[0].Tag, vb[0].Content), Ber.Decode(vb[1].Tag, vb[1].Content)))
             .ToList();
-        if (message[2].Tag == (byte)SnmpType.TrapV1Pdu)
-            return new SnmpMessage { Version = version, Community = new OctetString(message[1].Content), TypeCode = SnmpType.TrapV1Pdu, Variables = variables, TrapV1Header = pdu.SkipLast(1).SelectMany(t => Ber.Encode(t.Tag, t.Content)).ToArray() };
+        if (tlv.Tag == (byte)SnmpType.TrapV1Pdu)
+            return new SnmpMessage { Version = version, Community = community, TypeCode = SnmpType.TrapV1Pdu, Variables = variables, TrapV1Header = pdu.SkipLast(1).SelectMany(t => Ber.Encode(t.Tag, t.Content)).ToArray() };
         return new SnmpMessage
         {
             Version = version,
-            Community = new OctetString(message[1].Content),
-            TypeCode = (SnmpType)message[2].Tag,
+            Community = community,
+            TypeCode = (SnmpType)tlv.Tag,
             RequestId = (int)Ber.SignedValue(pdu[0].Content),
             ErrorStatus = new((int)Ber.SignedValue(pdu[1].Content)),
             ErrorIndex = new((int)Ber.SignedValue(pdu[2].Content)),
@@ -115,9 +119,28 @@ public static class Messenger
         }
     }
 
-    public static int BulkWalk(VersionCode version, IPEndPoint endpoint, OctetString community, OctetString contextName, ObjectIdentifier table, IList<Variable> list,
-        int timeout, int maxRepetitions, WalkMode mode, IPrivacyProvider privacy, ISnmpMessage report) =>
-        throw new NotSupportedException("SNMP v3 is not supported by this stand-in.");
+    /// <summary>SNMP v3 GETBULK from <paramref name="table"/> until the end of the MIB (or of the subtree), adding each value to the list.</summary>
+    public static int BulkWalk(VersionCode version, IPEndPoint endpoint, OctetString userName, OctetString contextName, ObjectIdentifier table, IList<Variable> list,
+        int timeout, int maxRepetitions, WalkMode mode, IPrivacyProvider privacy, ISnmpMessage report)
+    {
+        var registry = new UserRegistry();
+        registry.Add(userName, privacy);
+        var count = 0;
+        for (var current = table; ;)
+        {
+            var request = new SnmpV3Message.Request(SnmpType.GetBulkRequestPdu, NextMessageId, NextRequestId, userName, contextName, [new Variable(current)], privacy, (SnmpV3Message)report, 0, maxRepetitions);
+            var reply = request.GetResponse(timeout, endpoint, registry);
+            if (reply.Pdu().TypeCode == SnmpType.ReportPdu) throw new ErrorException($"SNMP v3 report {reply.Pdu().Variables.FirstOrDefault()?.Id} from {endpoint}.");
+            foreach (var next in reply.Pdu().Variables)
+            {
+                if (next.Data.TypeCode == SnmpType.EndOfMibView || (mode == WalkMode.WithinSubtree && !next.Id.StartsWith(table))) return count;
+                list.Add(next);
+                count++;
+                current = next.Id;
+            }
+            if (reply.Pdu().Variables.Count == 0) return count;
+        }
+    }
 
     public static void SendTrapV1(EndPoint receiver, IPAddress agent, OctetString community, ObjectIdentifier enterprise, GenericCode generic, int specific, uint timestamp, IList<Variable> variables)
     {
@@ -171,20 +194,3 @@ public static class Messenger
     }
 }
 
-/// <summary>SNMP v3 engine discovery: a type only; this stand-in speaks v1 and v2c.</summary>
-public sealed class Discovery(int messageId, int requestId, int maxMessageSize)
-{
-    public ISnmpMessage GetResponse(int timeout, IPEndPoint receiver) => throw new NotSupportedException("SNMP v3 is not supported by this stand-in.");
-}
-
-/// <summary>An SNMP v3 GET: a type only; this stand-in speaks v1 and v2c.</summary>
-public sealed class GetRequestMessage(VersionCode version, int messageId, int requestId, OctetString userName, IList<Variable> variables, IPrivacyProvider privacy, int maxMessageSize, ISnmpMessage report)
-{
-    public ISnmpMessage GetResponse(int timeout, IPEndPoint receiver, UserRegistry registry) => throw new NotSupportedException("SNMP v3 is not supported by this stand-in.");
-}
-
-/// <summary>An SNMP v3 SET: a type only; this stand-in speaks v1 and v2c.</summary>
-public sealed class SetRequestMessage(VersionCode version, int messageId, int requestId, OctetString userName, IList<Variable> variables, IPrivacyProvider privacy, int maxMessageSize, ISnmpMessage report)
-{
-    public ISnmpMessage GetResponse(int timeout, IPEndPoint receiver, UserRegistry registry) => throw new NotSupportedException("SNMP v3 is not supported by this stand-in.");
-}

@@ -56,10 +56,10 @@ public sealed class Version2MembershipProvider(OctetString getCommunity, OctetSt
         version == VersionCode.V2 && (community.Equals(setCommunity) || (!isSet && community.Equals(getCommunity)));
 }
 
-/// <summary>SNMP v3 users: a type only; this stand-in refuses v3.</summary>
+/// <summary>SNMP v3: the listener's user-based security has already checked the user.</summary>
 public sealed class Version3MembershipProvider : IMembershipProvider
 {
-    public bool AuthenticateRequest(VersionCode version, OctetString community, bool isSet) => false;
+    public bool AuthenticateRequest(VersionCode version, OctetString community, bool isSet) => version == VersionCode.V3;
 }
 
 public sealed class ComposedMembershipProvider(IMembershipProvider[] providers) : IMembershipProvider
@@ -169,13 +169,49 @@ public sealed class MessageHandlerFactory(HandlerMapping[] mappings)
 public sealed class SnmpApplicationFactory(ObjectStore store, IMembershipProvider membership, MessageHandlerFactory factory)
 {
     /// <summary>The reply to a request, or null when it is dropped (undecodable, wrong community, no handler).</summary>
-    internal byte[]? Process(byte[] datagram)
+    internal byte[]? Process(byte[] datagram, Listener listener)
     {
         SnmpMessage request;
-        try { request = SnmpMessage.Parse(datagram); }
+        try
+        {
+            if (IsV3(datagram)) return ProcessV3(datagram, listener);
+            request = SnmpMessage.Parse(datagram);
+        }
         catch (Exception) { return null; }
         if (!membership.AuthenticateRequest(request.Version, request.Community, request.TypeCode == SnmpType.SetRequestPdu)) return null;
         return factory.Find(request)?.Handle(request, store).ToBytes();
+    }
+
+    private static bool IsV3(byte[] datagram)
+    {
+        var offset = 0;
+        var message = Ber.Read(datagram, ref offset).Content;
+        offset = 0;
+        return Ber.SignedValue(Ber.Read(message, ref offset).Content) == 3;
+    }
+
+    /// <summary>
+    /// An SNMP v3 request: user-based security first (a failure is answered with a report naming
+    /// it, as is discovery), then the handler; the answer has the request's security level.
+    /// </summary>
+    private byte[]? ProcessV3(byte[] datagram, Listener listener)
+    {
+        var request = SnmpV3Message.Parse(datagram, listener.Users, out var error);
+        if (error == SnmpV3Message.SecurityError.None && !request.EngineId.AsSpan().SequenceEqual(listener.EngineId)) error = SnmpV3Message.SecurityError.UnknownEngineId;
+        SnmpMessage pdu;
+        if (error != SnmpV3Message.SecurityError.None)
+            pdu = new SnmpMessage { Version = VersionCode.V3, TypeCode = SnmpType.ReportPdu, RequestId = request.Scoped.RequestId, Variables = [new Variable(SnmpV3Message.ReportOid(error), new Counter32(1))] };
+        else if (!membership.AuthenticateRequest(VersionCode.V3, request.UserName, request.Scoped.TypeCode == SnmpType.SetRequestPdu) || factory.Find(request.Scoped) is not { } handler)
+            return null;
+        else
+            pdu = handler.Handle(request.Scoped, store);
+        var reply = new SnmpV3Message
+        {
+            MessageId = request.MessageId, Flags = error == SnmpV3Message.SecurityError.None ? (byte)(request.Flags & 3) : (byte)0,
+            EngineId = listener.EngineId, EngineBoots = 1, EngineTime = listener.EngineTime,
+            UserName = request.UserName, ContextName = request.ContextName, Scoped = pdu,
+        };
+        return reply.ToBytes(listener.Users.Find(request.UserName));
     }
 }
 
@@ -190,8 +226,14 @@ public sealed class Listener : IDisposable
     private readonly List<IPEndPoint> _bindings = new();
     private readonly List<UdpClient> _sockets = new();
 
+    private readonly System.Diagnostics.Stopwatch _started = System.Diagnostics.Stopwatch.StartNew();
+
     public UserRegistry Users { get; set; } = new();
     public bool Active { get; private set; }
+
+    /// <summary>The SNMP v3 engine id of this agent (enterprise 8072 format, random text).</summary>
+    internal byte[] EngineId { get; } = [0x80, 0x00, 0x1F, 0x88, 0x04, .. System.Text.Encoding.ASCII.GetBytes("norrelio" + Random.Shared.Next(1000, 9999))];
+    internal int EngineTime => (int)_started.Elapsed.TotalSeconds;
     public event EventHandler<ExceptionRaisedEventArgs>? ExceptionRaised;
 
     public void AddBinding(IPEndPoint endpoint) => _bindings.Add(endpoint);
@@ -217,7 +259,7 @@ public sealed class Listener : IDisposable
             catch (SocketException) when (!Active) { return; }
             try
             {
-                if (application.Process(received.Buffer) is { } reply) await socket.SendAsync(reply, received.RemoteEndPoint);
+                if (application.Process(received.Buffer, this) is { } reply) await socket.SendAsync(reply, received.RemoteEndPoint);
             }
             catch (Exception ex)
             {

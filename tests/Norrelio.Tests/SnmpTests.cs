@@ -38,7 +38,7 @@ public sealed class SnmpTests : HostTests
         new() { Id = "level", Name = "Level", Oid = ".1.3.6.1.4.1.9999.1.3.0", ValueType = SourceValueType.Double, Persistent = false, ExternalAccess = SourceItemAccess.Read },
     ];
 
-    private Task<ISourceAdapter> Agent(string version, int trapPort = 0) => _host.UpsertAsync(new SourceDto
+    private Task<ISourceAdapter> Agent(string version, int trapPort = 0, params (string Key, string Value)[] v3) => _host.UpsertAsync(new SourceDto
     {
         Name = "agent", SourceType = "norrelio.plugin.snmpagent", Port = _port,
         Settings =
@@ -47,7 +47,7 @@ public sealed class SnmpTests : HostTests
             ["snmp.agent.pointsJson"] = JsonSerializer.Serialize(AgentPoints),
             ["snmp.agent.trapDestinationsJson"] = trapPort == 0 ? "[]" : JsonSerializer.Serialize(new[] { new SnmpTrapDestinationDto { IpAddress = "127.0.0.1", Port = trapPort, Community = "public" } }),
         },
-    });
+    }.With(v3.Select(p => ("snmp.agent.v3." + p.Key, p.Value))));
 
     [Fact]
     public async Task The_agent_serves_its_points_and_the_system_group_in_walk_order()
@@ -108,12 +108,66 @@ public sealed class SnmpTests : HostTests
         File.Delete(conf);
     }
 
-    private Task<ISourceAdapter> Walker(int port = 11161) => _host.UpsertAsync(new SourceDto
+    [Theory]
+    [InlineData("SHA1", "SHA", "AES128", "AES")]
+    [InlineData("SHA256", "SHA-256", "AES256", "AES-256")]
+    [InlineData("MD5", "MD5", "DES", "DES")]
+    public async Task A_v3_agent_answers_authenticated_encrypted_requests_and_refuses_a_wrong_password(string auth, string authArg, string priv, string privArg)
+    {
+        await Agent("V3", 0, ("username", "alice"), ("authProtocol", auth), ("authPassword", "authpass123"), ("privProtocol", priv), ("privPassword", "privpass123"));
+        var user = $"-v3 -l authPriv -u alice -a {authArg} -x {privArg} -X privpass123";
+        Assert.Contains(".1.3.6.1.4.1.9999.1.2.0 = INTEGER: 0", Run("snmpget", $"{user} -A authpass123 127.0.0.1:{_port} .1.3.6.1.4.1.9999.1.2.0").Output);
+        Assert.Contains("Authentication failure", Run("snmpget", $"{user} -A wrongpass123 127.0.0.1:{_port} .1.3.6.1.4.1.9999.1.2.0").Output);
+    }
+
+    [Fact]
+    public async Task A_v3_agent_answers_authNoPriv_walks_at_its_users_level()
+    {
+        await Agent("V3", 0, ("username", "bob"), ("authProtocol", "MD5"), ("authPassword", "authpass123"));
+        var walk = Run("snmpwalk", $"-v3 -l authNoPriv -u bob -a MD5 -A authpass123 127.0.0.1:{_port} .1.3.6.1.2.1.1").Output;
+        Assert.Contains(".1.3.6.1.2.1.1.3.0 = Timeticks:", walk);
+        Assert.Contains("Unsupported security level", Run("snmpget", $"-v3 -l noAuthNoPriv -u bob 127.0.0.1:{_port} .1.3.6.1.2.1.1.1.0").Output);
+    }
+
+    [Fact]
+    public async Task Editors_save_and_load_the_v3_settings()
+    {
+        var agentDefinition = _host.Host.Plugins.Single(p => p.SourceTypeId == "norrelio.plugin.snmpagent");
+        var vm = (SnmpSourceEditorViewModel)agentDefinition.CreateEditorViewModel(_host.Host, null)!;
+        (vm.Name, vm.Port, vm.Version, vm.Username, vm.AuthProtocol, vm.AuthPassword, vm.PrivProtocol, vm.PrivPassword) =
+            ("agent", _port, SnmpVersion.V3, "carol", SnmpAuthProtocol.SHA256, "authpass123", SnmpPrivProtocol.AES128, "privpass123");
+        await vm.SaveCommand.ExecuteAsync(null);
+        Assert.Contains("Timeticks:", Run("snmpget", $"-v3 -l authPriv -u carol -a SHA-256 -A authpass123 -x AES -X privpass123 127.0.0.1:{_port} .1.3.6.1.2.1.1.3.0").Output);
+        var loaded = (SnmpSourceEditorViewModel)agentDefinition.CreateEditorViewModel(_host.Host, _host.Host.Sources.GetDefinitions().Single())!;
+        Assert.Equal((SnmpVersion.V3, "carol", SnmpAuthProtocol.SHA256, SnmpPrivProtocol.AES128), (loaded.Version, loaded.Username, loaded.AuthProtocol, loaded.PrivProtocol));
+
+        var walkerDefinition = _host.Host.Plugins.Single(p => p.SourceTypeId == "norrelio.plugin.snmpwalker");
+        var walkerVm = (SnmpWalkerSourceEditorViewModel)walkerDefinition.CreateEditorViewModel(_host.Host, null)!;
+        (walkerVm.Name, walkerVm.Host, walkerVm.Port, walkerVm.Version, walkerVm.Username, walkerVm.AuthProtocol, walkerVm.AuthPassword) =
+            ("walker", "127.0.0.1", 11161, SnmpVersion.V3, "authuser", SnmpAuthProtocol.MD5, "authpass123");
+        walkerVm.Points.Add(new SnmpPointDto { Id = "name", Oid = ".1.3.6.1.2.1.1.5.0", ValueType = SourceValueType.String });
+        await walkerVm.SaveCommand.ExecuteAsync(null);
+        _host.WaitForValue("walker", "name");
+        var walkerSource = _host.Host.Sources.GetDefinitions().Single(d => d.SourceType == "norrelio.plugin.snmpwalker");
+        Assert.Equal("authuser", ((SnmpWalkerSourceEditorViewModel)walkerDefinition.CreateEditorViewModel(_host.Host, walkerSource)!).Username);
+    }
+
+    [Theory]
+    [InlineData("walkuser", "SHA1", "AES128")]
+    [InlineData("authuser", "MD5", "None")]
+    public async Task The_walker_polls_and_walks_snmpd_over_v3(string user, string auth, string priv)
+    {
+        var walker = await Walker(11161, ("username", user), ("authProtocol", auth), ("authPassword", "authpass123"), ("privProtocol", priv), ("privPassword", "privpass123"));
+        Assert.StartsWith("Linux", _host.WaitForValue("walker", "descr").Value.StringValue);
+        Assert.Contains((await walker.BrowseCatalogAsync(true))!.Items, i => i.DisplayName == "sysUpTime");
+    }
+
+    private Task<ISourceAdapter> Walker(int port = 11161, params (string Key, string Value)[] v3) => _host.UpsertAsync(new SourceDto
     {
         Name = "walker", SourceType = "norrelio.plugin.snmpwalker", HostOrUrl = "127.0.0.1", Port = port,
         Settings =
         {
-            ["snmp.walker.version"] = "V2c", ["snmp.walker.readCommunity"] = "public", ["snmp.walker.writeCommunity"] = "private",
+            ["snmp.walker.readCommunity"] = "public", ["snmp.walker.writeCommunity"] = "private",
             ["snmp.walker.pollInterval"] = "500", ["snmp.walker.timeout"] = "1000",
             ["snmp.walker.pointsJson"] = JsonSerializer.Serialize(new[]
             {
@@ -122,8 +176,9 @@ public sealed class SnmpTests : HostTests
                 new SnmpPointDto { Id = "counter", Oid = ".1.3.6.1.2.1.1.9.1.4.1", ValueType = SourceValueType.Double },
                 new SnmpPointDto { Id = "location", Oid = ".1.3.6.1.2.1.1.6.0", ValueType = SourceValueType.String },
             }),
+            ["snmp.walker.version"] = v3.Length > 0 ? "V3" : "V2c",
         },
-    });
+    }.With(v3.Select(p => ("snmp.walker.v3." + p.Key, p.Value))));
 
     [Fact]
     public async Task The_walker_polls_typed_values_and_large_counters_stay_positive()
@@ -161,5 +216,14 @@ public sealed class SnmpTests : HostTests
         walkerVm.Points.Add(new SnmpPointDto { Id = "name", Oid = ".1.3.6.1.2.1.1.5.0", ValueType = SourceValueType.String });
         await walkerVm.SaveCommand.ExecuteAsync(null);
         Assert.NotEmpty(_host.WaitForValue("walker", "name").Value.StringValue!);
+    }
+}
+
+internal static class SourceSettings
+{
+    public static SourceDto With(this SourceDto source, IEnumerable<(string Key, string Value)> settings)
+    {
+        foreach (var (key, value) in settings) source.Settings[key] = value;
+        return source;
     }
 }
