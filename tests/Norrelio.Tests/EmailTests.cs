@@ -30,10 +30,7 @@ public sealed class EmailTests : HostTests
 
     public EmailTests()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        _smtpPort = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        _smtpPort = TestHost.FreeTcpPort();
         var options = new SmtpServerOptionsBuilder().ServerName("localhost")
             .Endpoint(e => e.Endpoint(new IPEndPoint(IPAddress.Loopback, _smtpPort)).AllowUnsecureAuthentication().AuthenticationRequired())
             .Build();

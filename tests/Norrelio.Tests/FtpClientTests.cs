@@ -23,13 +23,7 @@ public sealed class FtpClientTests : HostTests
 
     private void StartFtp(params string[] tls)
     {
-        if (_port == 0)
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            _port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-        }
+        if (_port == 0) _port = TestHost.FreeTcpPort();
         Directory.CreateDirectory(Path.Combine(_root, "in"));
         File.WriteAllText(Path.Combine(_root, "in", "a.txt"), "hello");
         File.WriteAllText(Path.Combine(_root, "in", "b.csv"), "x");
@@ -39,7 +33,7 @@ public sealed class FtpClientTests : HostTests
         TestHost.WaitFor(() => { lock (_serverLog) return _serverLog.ToString().Contains(">>> starting FTP") ? "" : null; });
     }
 
-    private async Task<ISourceAdapter> Upsert(string protocol, int port, string user = "u", string folder = "/in", Dictionary<string, string>? extra = null)
+    private async Task<ISourceAdapter> Upsert(string protocol, int port, string user = "u", string folder = "/in", Dictionary<string, string>? extra = null, int pollSeconds = 1)
     {
         await _host.UpsertAsync(new SourceDto { Name = "store", SourceType = "norrelio.system.storage", Settings = { ["storage.tags"] = "lastTransfer;other" } });
         var source = new SourceDto
@@ -49,7 +43,7 @@ public sealed class FtpClientTests : HostTests
             {
                 ["Host"] = protocol == "FTPS" ? "localhost" : "127.0.0.1", ["Port"] = $"{port}", ["Protocol"] = protocol == "SFTP" ? "SFTP" : "FTP",
                 ["UseTls"] = $"{protocol == "FTPS"}", ["Username"] = user, ["Password"] = "secret", ["ConnectTimeoutMs"] = "3000",
-                ["FoldersJson"] = JsonSerializer.Serialize(new[] { new { Id = "inbox", Path = folder, Filter = "*.txt", Label = "Inbox", PollIntervalSeconds = 1 } }),
+                ["FoldersJson"] = JsonSerializer.Serialize(new[] { new { Id = "inbox", Path = folder, Filter = "*.txt", Label = "Inbox", PollIntervalSeconds = pollSeconds } }),
             },
         };
         foreach (var (k, v) in extra ?? []) source.Settings[k] = v;
@@ -108,7 +102,8 @@ public sealed class FtpClientTests : HostTests
     public async Task Uploads_and_downloads_store_their_result_in_a_storage_tag()
     {
         StartFtp();
-        var adapter = await Upsert("FTP", _port);
+        // No timed polling here: a poll and a transfer share the one FTP connection.
+        var adapter = await Upsert("FTP", _port, pollSeconds: 0);
         var local = Path.Combine(_root, "up.txt");
         File.WriteAllText(local, "local");
         Assert.True((await adapter.WriteAsync(new SourceWriteRequest { ItemId = "ftp:upload", Value = SourceValueData.FromJson(JsonSerializer.Serialize(new { path = local, folder = "inbox", resultTag = "lastTransfer" })) })).Success);

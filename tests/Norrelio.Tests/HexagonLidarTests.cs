@@ -11,16 +11,8 @@ namespace Norrelio.Tests;
 /// <summary>Part 002, Hexagon lidar over gRPC, run through the host against the lidar stand-in on 127.0.0.1.</summary>
 public sealed class HexagonLidarTests : HostTests
 {
-    private readonly int _port;
+    private readonly int _port = TestHost.FreeTcpPort();
     private LidarStandIn? _lidar;
-
-    public HexagonLidarTests()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        _port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-    }
 
     private Task<ISourceAdapter> Upsert(string password = "secret") => _host.UpsertAsync(new SourceDto
     {

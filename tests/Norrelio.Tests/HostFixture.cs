@@ -43,6 +43,16 @@ public sealed class TestHost : IAsyncDisposable
     public void WaitForState(string source, SourceConnectionState state, int count = 1) =>
         WaitFor(() => States.Count(s => s.Source == source && s.State == state) >= count ? "" : null);
 
+    /// <summary>A TCP port of 127.0.0.1 that nothing listens on now.</summary>
+    public static int FreeTcpPort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
     public static T WaitFor<T>(Func<T?> probe, int timeoutMs = 10000)
     {
         var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);

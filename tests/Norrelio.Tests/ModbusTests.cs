@@ -17,10 +17,7 @@ public sealed class ModbusTests : HostTests
 
     public ModbusTests()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        _port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        _port = TestHost.FreeTcpPort();
         _device = StartDevice();
     }
 

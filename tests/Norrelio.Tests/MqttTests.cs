@@ -16,18 +16,10 @@ namespace Norrelio.Tests;
 /// <summary>Part 006, MQTT, run through the host against an MQTTnet broker on 127.0.0.1.</summary>
 public sealed class MqttTests : HostTests
 {
-    private readonly int _port = FreePort();
+    private readonly int _port = TestHost.FreeTcpPort();
     private MqttServer? _broker;
     private readonly ConcurrentQueue<MqttApplicationMessage> _published = new();
 
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
 
     private async Task StartBroker(X509Certificate2? serverCert = null, string? password = null)
     {

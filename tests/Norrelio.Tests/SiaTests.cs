@@ -13,16 +13,8 @@ public sealed class SiaTests : HostTests
 {
     private const string Key = "0123456789ABCDEF0123456789ABCDEF";
     private const string Event = "{\"Account\":\"1234\",\"EventCode\":\"BA\",\"Qualifier\":\"1\",\"Zone\":\"12\",\"Text\":\"door\"}";
-    private readonly int _port = FreePort();
+    private readonly int _port = TestHost.FreeTcpPort();
 
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
 
     private Task<ISourceAdapter> Receiver(string protocol, string? key = null) => _host.UpsertAsync(new SourceDto
     {

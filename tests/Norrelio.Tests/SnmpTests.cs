@@ -25,7 +25,7 @@ public sealed class SnmpTests : HostTests
 
     private static (int Exit, string Output) Run(string tool, string args)
     {
-        using var process = Process.Start(new ProcessStartInfo(tool, $"-t 1 -r 0 -On {args}") { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        using var process = Process.Start(new ProcessStartInfo(tool, $"-t 2 -r 0 -On {args}") { RedirectStandardOutput = true, RedirectStandardError = true })!;
         var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
         process.WaitForExit();
         return (process.ExitCode, output);

@@ -12,18 +12,10 @@ namespace Norrelio.Tests;
 /// <summary>Part 016, WebHook: the adapter's own listener, called with HttpClient on 127.0.0.1.</summary>
 public sealed class WebHookTests : HostTests
 {
-    private readonly int _port = FreePort();
+    private readonly int _port = TestHost.FreeTcpPort();
     private readonly Guid _id = Guid.NewGuid();
     private static readonly HttpClient Http = new(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
 
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
 
     private static readonly List<WebHookPointDto> Points =
     [
