@@ -92,6 +92,7 @@ public class OnvifSourceAdapter : SourceAdapterBase
         {
             runCts = _runCts;
             pollTask = _pollTask;
+            _runCts = null;
         }
 
         if (runCts != null)
@@ -425,7 +426,8 @@ public class OnvifSourceAdapter : SourceAdapterBase
     private SourceWriteResult MapResult(SourceCommandResult r) => new()
     {
         Success = r.Success,
-        Error = r.Error
+        Error = r.Error,
+        ReadBackValue = r.ResultValue is { } value ? new SourceItemValue { Value = value, Timestamp = DateTimeOffset.UtcNow } : null
     };
 
     protected override async Task<SourceWriteResult> OnWriteAsync(SourceWriteRequest request, CancellationToken ct)
