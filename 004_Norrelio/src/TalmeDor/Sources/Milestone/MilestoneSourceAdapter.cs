@@ -215,7 +215,7 @@ public sealed class MilestoneSourceAdapter : SourceAdapterBase
 
                         try
                         {
-                            var ws = new MilestoneWebSocketClient(_options.BaseUrl, Api.AccessToken!, _log);
+                            var ws = new MilestoneWebSocketClient(MilestoneConnectionOptions.GatewayUri(_options.BaseUrl, _options.UseSsl).ToString(), Api.AccessToken!, _log);
                             ws.OnEventReceived += HandleMilestoneEvent;
                             await ws.ConnectAsync(ct);
                             // _ws is assigned only after ConnectAsync succeeds. After a failed
