@@ -265,7 +265,7 @@ namespace Norrelio.Plugin.ImageProcessors.Backend
                 Value = request.Parameters != null ? new SourceValueData
                 {
                     ValueType = SourceValueType.Json,
-                    StringValue = JsonSerializer.Serialize(request.Parameters)
+                    StringValue = JsonSerializer.Serialize(request.Parameters.ToDictionary(p => p.Key, p => p.Value?.ToObject()))
                 } : null
             };
 
@@ -477,6 +477,13 @@ namespace Norrelio.Plugin.ImageProcessors.Backend
                         if (deserialized.ImageBytes != null && deserialized.ImageBytes.Length > 0) options.ImageBytes = deserialized.ImageBytes;
                         if (!string.IsNullOrWhiteSpace(deserialized.Base64Image)) options.Base64Image = deserialized.Base64Image;
                         if (!string.IsNullOrWhiteSpace(deserialized.OutputFilePath)) options.OutputFilePath = deserialized.OutputFilePath;
+                        // The other options the payload names override the source's defaults for this call.
+                        foreach (var property in root.EnumerateObject())
+                        {
+                            var option = typeof(ImageProcessOptions).GetProperty(property.Name, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.IgnoreCase);
+                            if (option != null && option.Name is not (nameof(ImageProcessOptions.FilePath) or nameof(ImageProcessOptions.ImageBytes) or nameof(ImageProcessOptions.Base64Image) or nameof(ImageProcessOptions.OutputFilePath)))
+                                option.SetValue(options, option.GetValue(deserialized));
+                        }
                     }
 
                     // If OutputFilePath not explicitly configured, map it to FilePath so saves back in place
