@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using System.Windows.Controls;
 
 namespace Norrelio.Plugin.FtpClient;
@@ -12,25 +11,9 @@ public partial class FtpClientSourceEditorView : UserControl
 
     private void DataGrid_Sorting(object sender, DataGridSortingEventArgs e)
     {
-        // Marks the event handled so the grid's built-in sort does not also run.
-        e.Handled = true;
-
-        var column = e.Column;
-        // Anything other than ascending, including unsorted, becomes ascending; ascending toggles
-        // to descending.
-        var direction = column.SortDirection == ListSortDirection.Ascending
-            ? ListSortDirection.Descending
-            : ListSortDirection.Ascending;
-
-        column.SortDirection = direction;
-
-        var dataGrid = (DataGrid)sender;
-        // Clears the other columns' arrows so only the clicked column shows a sort direction.
-        foreach (var col in dataGrid.Columns)
-            if (col != column) col.SortDirection = null;
-
+        var direction = Norrelio.Views.DataGridSort.Toggle((DataGrid)sender, e);
         if (DataContext is FtpClientSourceEditorViewModel vm)
-            vm.SortFolders(column.SortMemberPath, direction);
+            vm.SortFolders(e.Column.SortMemberPath, direction);
     }
 
     // Password boxes cannot be bound, so what is typed is handed to the view model here.

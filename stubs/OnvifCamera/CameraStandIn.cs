@@ -68,8 +68,8 @@ public sealed class CameraStandIn : IAsyncDisposable
                 "GetSnapshotUri" => (string?)body.Element(Media + "ProfileToken") == "profile_1"
                     ? Reply(Media, op, new XElement(Media + "MediaUri", new XElement(Media + "Uri", $"http://127.0.0.1:{Port}/snapshot.jpg")))
                     : null,
-                "AbsoluteMove" => Move(op, Vector(body.Element(Ptz + "Position"), (0, 0, 0))),
-                "RelativeMove" => Move(op, Vector(body.Element(Ptz + "Translation"), (0, 0, 0)) is var t ? (Position.Pan + t.Pan, Position.Tilt + t.Tilt, Position.Zoom + t.Zoom) : default),
+                "AbsoluteMove" => Move(op, Vector(body.Element(Ptz + "Position"))),
+                "RelativeMove" => Move(op, Vector(body.Element(Ptz + "Translation")) is var t ? (Position.Pan + t.Pan, Position.Tilt + t.Tilt, Position.Zoom + t.Zoom) : default),
                 "GotoPreset" => Presets.TryGetValue((string?)body.Element(Ptz + "PresetToken") ?? "", out var preset) ? Move(op, preset) : null,
                 _ => null,
             };
@@ -83,12 +83,12 @@ public sealed class CameraStandIn : IAsyncDisposable
         return Reply(Ptz, op);
     }
 
-    private static (float Pan, float Tilt, float Zoom) Vector(XElement? vector, (float, float, float) fallback)
+    /// <summary>A PTZ vector's pan, tilt and zoom; a missing vector or part is 0.</summary>
+    private static (float Pan, float Tilt, float Zoom) Vector(XElement? vector)
     {
-        if (vector == null) return fallback;
         float Attr(XElement? e, string name) => float.Parse((string?)e?.Attribute(name) ?? "0", CultureInfo.InvariantCulture);
-        var panTilt = vector.Elements().FirstOrDefault(e => e.Name.LocalName == "PanTilt");
-        var zoom = vector.Elements().FirstOrDefault(e => e.Name.LocalName == "Zoom");
+        var panTilt = (vector?.Elements() ?? []).FirstOrDefault(e => e.Name.LocalName == "PanTilt");
+        var zoom = (vector?.Elements() ?? []).FirstOrDefault(e => e.Name.LocalName == "Zoom");
         return (Attr(panTilt, "x"), Attr(panTilt, "y"), Attr(zoom, "x"));
     }
 

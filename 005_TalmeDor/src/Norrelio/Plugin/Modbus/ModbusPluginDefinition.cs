@@ -16,7 +16,7 @@ namespace Norrelio.Plugin.Modbus;
 public class ModbusPluginDefinition : ISourcePluginDefinition
 {
     public string SourceTypeId => "norrelio.plugin.modbusclient";
-    public byte[] SourceImage => GetEmbeddedIconBytes();
+    public byte[] SourceImage => PluginIcon.Read(GetType().Assembly, "Norrelio.Plugin.Modbus.icon.png");
 
     public ISourceAdapterFactory CreateAdapterFactory(IServiceProvider services)
     {
@@ -33,14 +33,4 @@ public class ModbusPluginDefinition : ISourcePluginDefinition
     public Type EditorViewType => typeof(ModbusSourceEditorView);
 
     public PluginRuleIntegration? RuleIntegration => null;
-
-    private byte[] GetEmbeddedIconBytes()
-    {
-        using var stream = GetType().Assembly.GetManifestResourceStream("Norrelio.Plugin.Modbus.icon.png");
-        // A missing icon resource yields an empty array rather than null.
-        if (stream == null) return Array.Empty<byte>();
-        var data = new byte[stream.Length];
-        stream.ReadExactly(data);
-        return data;
-    }
 }

@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using System.Windows.Controls;
 using Norrelio.ViewModels;
 
@@ -13,24 +12,8 @@ public partial class ModbusSourceEditorView : UserControl
 
     private void DataGrid_Sorting(object sender, DataGridSortingEventArgs e)
     {
-        // Marks the event handled so the grid's built-in sort does not also run.
-        e.Handled = true;
-
-        var column = e.Column;
-        // Anything other than ascending, including unsorted, becomes ascending; ascending toggles
-        // to descending.
-        var direction = column.SortDirection == ListSortDirection.Ascending
-            ? ListSortDirection.Descending
-            : ListSortDirection.Ascending;
-
-        column.SortDirection = direction;
-
-        var dataGrid = (DataGrid)sender;
-        // Clears the other columns' arrows so only the clicked column shows a sort direction.
-        foreach (var col in dataGrid.Columns)
-            if (col != column) col.SortDirection = null;
-
+        var direction = DataGridSort.Toggle((DataGrid)sender, e);
         if (DataContext is Norrelio.ViewModels.ModbusSourceEditorViewModel vm)
-            vm.SortPoints(column.SortMemberPath, direction);
+            vm.SortPoints(e.Column.SortMemberPath, direction);
     }
 }

@@ -18,7 +18,6 @@ public sealed class OpcUaSourceAdapter : SourceAdapterBase
 
     private readonly IAviLogger _log;
     private readonly OpcUaSourceOptions _options;
-    private readonly SemaphoreSlim _sessionLock = new(1, 1);
     private UaSession? _session;
     private CancellationTokenSource? _runCts;
     private Task? _runTask;
@@ -219,16 +218,8 @@ public sealed class OpcUaSourceAdapter : SourceAdapterBase
     {
         if (string.IsNullOrWhiteSpace(options.EndpointUrl)) throw new InvalidOperationException("No endpoint URL is set.");
         var useName = string.Equals(options.AuthMode, "Username", StringComparison.OrdinalIgnoreCase);
-        await _sessionLock.WaitAsync(ct).ConfigureAwait(false);
-        try
-        {
-            return await UaSession.OpenAsync(options.EndpointUrl, options.SecurityMode,
-                useName ? options.Username : null, useName ? options.Password : null, options.ConnectTimeoutMs, ct).ConfigureAwait(false);
-        }
-        finally
-        {
-            _sessionLock.Release();
-        }
+        return await UaSession.OpenAsync(options.EndpointUrl, options.SecurityMode,
+            useName ? options.Username : null, useName ? options.Password : null, options.ConnectTimeoutMs, ct).ConfigureAwait(false);
     }
 
     private static async Task<string> ReadServerStateAsync(UaSession session, CancellationToken ct)
@@ -314,10 +305,9 @@ public sealed class OpcUaSourceAdapter : SourceAdapterBase
         _ => SourceValueType.String,
     };
 
-    protected override async Task OnDisposeAsync()
+    protected override Task OnDisposeAsync()
     {
         DropSession();
-        _sessionLock.Dispose();
-        await Task.CompletedTask.ConfigureAwait(false);
+        return Task.CompletedTask;
     }
 }

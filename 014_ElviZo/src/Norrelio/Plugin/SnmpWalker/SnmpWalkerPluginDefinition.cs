@@ -16,7 +16,7 @@ namespace Norrelio.Plugin.SnmpWalker;
 public class SnmpWalkerPluginDefinition : ISourcePluginDefinition
 {
     public string SourceTypeId => "norrelio.plugin.snmpwalker";
-    public byte[] SourceImage => GetEmbeddedIconBytes();
+    public byte[] SourceImage => PluginIcon.Read(GetType().Assembly, "Norrelio.Plugin.SnmpWalker.icon.png");
 
     public ISourceAdapterFactory CreateAdapterFactory(IServiceProvider services) =>
         new SnmpWalkerSourceAdapterFactory((IAviLogger?)services.GetService(typeof(IAviLogger)) ?? NullAviLogger.Instance);
@@ -27,14 +27,4 @@ public class SnmpWalkerPluginDefinition : ISourcePluginDefinition
     public Type EditorViewType => typeof(SnmpWalkerSourceEditorView);
 
     public PluginRuleIntegration? RuleIntegration => null;
-
-    private byte[] GetEmbeddedIconBytes()
-    {
-        using var stream = GetType().Assembly.GetManifestResourceStream("Norrelio.Plugin.SnmpWalker.icon.png");
-        // A missing icon resource yields an empty array rather than null.
-        if (stream == null) return Array.Empty<byte>();
-        var data = new byte[stream.Length];
-        stream.ReadExactly(data);
-        return data;
-    }
 }

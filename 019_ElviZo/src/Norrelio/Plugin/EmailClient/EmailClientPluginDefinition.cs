@@ -16,7 +16,7 @@ namespace Norrelio.Plugin.EmailClient;
 public class EmailClientPluginDefinition : ISourcePluginDefinition
 {
     public string SourceTypeId => "norrelio.plugin.emailclient";
-    public byte[] SourceImage => GetEmbeddedIconBytes();
+    public byte[] SourceImage => PluginIcon.Read(GetType().Assembly, "Norrelio.Plugin.EmailClient.icon.png");
 
     public ISourceAdapterFactory CreateAdapterFactory(IServiceProvider services)
     {
@@ -33,14 +33,4 @@ public class EmailClientPluginDefinition : ISourcePluginDefinition
     public Type EditorViewType => typeof(EmailClientSourceEditorView);
 
     public PluginRuleIntegration? RuleIntegration => null;
-
-    private byte[] GetEmbeddedIconBytes()
-    {
-        using var stream = GetType().Assembly.GetManifestResourceStream("Norrelio.Plugin.EmailClient.icon.png");
-        // A missing icon resource yields an empty array rather than null.
-        if (stream == null) return Array.Empty<byte>();
-        var data = new byte[stream.Length];
-        stream.ReadExactly(data);
-        return data;
-    }
 }

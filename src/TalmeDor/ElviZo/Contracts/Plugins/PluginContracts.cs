@@ -47,3 +47,16 @@ public enum RuleFieldEditorKind
     DropdownWithEditor,
     NumericWithLookup,
 }
+
+public static class PluginIcon
+{
+    /// <summary>The embedded icon resource; a missing resource yields an empty array rather than null.</summary>
+    public static byte[] Read(System.Reflection.Assembly assembly, string resourceName)
+    {
+        using var stream = assembly.GetManifestResourceStream(resourceName);
+        if (stream == null) return Array.Empty<byte>();
+        var data = new byte[stream.Length];
+        stream.ReadExactly(data);
+        return data;
+    }
+}
