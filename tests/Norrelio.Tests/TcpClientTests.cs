@@ -90,7 +90,8 @@ public sealed class TcpClientTests : HostTests
     [Fact]
     public async Task Send_data_errors_name_the_cause()
     {
-        var adapter = await _host.UpsertAsync(Source(PeerPort));
+        // Nothing listens on the port, so the client stays unconnected.
+        var adapter = await _host.UpsertAsync(Source(TestHost.FreeTcpPort()));
         var notConnected = await adapter.ExecuteAsync(new SourceCommandRequest { ItemId = "tcp:send_data", Parameters = { ["message"] = SourceValueData.FromString("x") } });
         Assert.Equal("Client is not connected.", notConnected.Error);
         Assert.Equal("Unknown writable item.", (await adapter.WriteAsync(new SourceWriteRequest { ItemId = "tcp:last_received", Value = SourceValueData.FromString("x") })).Error);
