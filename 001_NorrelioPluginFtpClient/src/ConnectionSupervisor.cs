@@ -27,7 +27,7 @@ internal sealed class ConnectionSupervisor : IAsyncDisposable
     private readonly SemaphoreSlim      _connectLock = new(1, 1);
     private readonly SemaphoreSlim      _healthySignal = new(0, 1);
 
-    // Heartbeat every 5s when healthy — detects connection loss quickly
+    // Heartbeat every 5s when healthy unless ReconnectIntervalMs sets another — detects connection loss quickly
     private const int HeartbeatIntervalMs  = 5_000;
     // Back off to 30s after consecutive failures
     private const int BackoffIntervalMs    = 30_000;
@@ -119,7 +119,7 @@ internal sealed class ConnectionSupervisor : IAsyncDisposable
                 // connect succeeds and resets the counter.
                 int delayMs = _consecutiveFailures >= MaxConsecutiveFailures
                     ? BackoffIntervalMs
-                    : HeartbeatIntervalMs;
+                    : _options.ReconnectIntervalMs > 0 ? _options.ReconnectIntervalMs : HeartbeatIntervalMs;
 
                 await Task.Delay(delayMs, ct).ConfigureAwait(false);
 

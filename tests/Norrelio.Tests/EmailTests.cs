@@ -143,6 +143,7 @@ public sealed class EmailTests : HostTests
             Parameters = { ["To"] = SourceValueData.FromString("BOSS@test.local"), ["Subject"] = SourceValueData.FromString("Report"), ["Body"] = SourceValueData.FromString("All fine") },
         });
         Assert.Equal("Email deduplicated (already queued).", again.Message);
+        Assert.Equal("Email deduplicated (already queued).", (await adapter.WriteAsync(new SourceWriteRequest { ItemId = "mail:send", Value = write })).Error);
         Assert.False((await adapter.WriteAsync(new SourceWriteRequest { ItemId = "mail:send", Value = SourceValueData.FromJson("{\"Subject\":\"x\"}") })).Success);
 
         TestHost.WaitFor(() => _smtpReceived.Count == 2 ? "" : null);

@@ -33,7 +33,7 @@ public sealed class FtpClientTests : HostTests
         TestHost.WaitFor(() => { lock (_serverLog) return _serverLog.ToString().Contains(">>> starting FTP") ? "" : null; });
     }
 
-    private async Task<ISourceAdapter> Upsert(string protocol, int port, string user = "u", string folder = "/in", Dictionary<string, string>? extra = null, int pollSeconds = 1)
+    private async Task<ISourceAdapter> Upsert(string protocol, int port, string user = "u", string folder = "/in", Dictionary<string, string>? extra = null, int pollSeconds = 1, SourceConnectionState state = SourceConnectionState.Connected)
     {
         await _host.UpsertAsync(new SourceDto { Name = "store", SourceType = "norrelio.system.storage", Settings = { ["storage.tags"] = "lastTransfer;other" } });
         var source = new SourceDto
@@ -48,12 +48,14 @@ public sealed class FtpClientTests : HostTests
         };
         foreach (var (k, v) in extra ?? []) source.Settings[k] = v;
         var adapter = await _host.UpsertAsync(source);
-        _host.WaitForState("ftp", SourceConnectionState.Connected);
+        _host.WaitForState("ftp", state);
         return adapter;
     }
 
-    private void AssertListed(params string[] names) =>
-        TestHost.WaitFor(() => _host.Values.Where(v => v.Value.ItemId == "inbox").Select(v => JsonDocument.Parse(v.Value.Value.JsonValue!).RootElement)
+    private void AssertListed(params string[] names) => AssertListedIn("inbox", names);
+
+    private void AssertListedIn(string folder, params string[] names) =>
+        TestHost.WaitFor(() => _host.Values.Where(v => v.Value.ItemId == folder).Select(v => JsonDocument.Parse(v.Value.Value.JsonValue!).RootElement)
             .LastOrDefault(files => files.EnumerateArray().Select(f => f.GetProperty("Name").GetString()).Order().SequenceEqual(names)).ValueKind == JsonValueKind.Array ? "" : null);
 
     [Fact]
@@ -102,17 +104,30 @@ public sealed class FtpClientTests : HostTests
     public async Task Uploads_and_downloads_store_their_result_in_a_storage_tag()
     {
         StartFtp();
-        // No timed polling here: a poll and a transfer share the one FTP connection.
-        var adapter = await Upsert("FTP", _port, pollSeconds: 0);
-        var local = Path.Combine(_root, "up.txt");
-        File.WriteAllText(local, "local");
-        Assert.True((await adapter.WriteAsync(new SourceWriteRequest { ItemId = "ftp:upload", Value = SourceValueData.FromJson(JsonSerializer.Serialize(new { path = local, folder = "inbox", resultTag = "lastTransfer" })) })).Success);
-        var stored = JsonDocument.Parse(_host.WaitForValue("store", "lastTransfer").Value.JsonValue!).RootElement;
-        Assert.Equal(("UPLOAD", true, "/in/up.txt"), (stored.GetProperty("Operation").GetString(), stored.GetProperty("Success").GetBoolean(), stored.GetProperty("RemotePath").GetString()));
-        Assert.Equal("local", File.ReadAllText(Path.Combine(_root, "in", "up.txt")));
-        AssertListed("a.txt", "up.txt");
+        Directory.CreateDirectory(Path.Combine(_root, "out"));
+        File.WriteAllText(Path.Combine(_root, "out", "o.txt"), "o");
+        // Two folders polled every second while the uploads run: all share the one FTP connection.
+        var folders = JsonSerializer.Serialize(new[] { new { Id = "inbox", Path = "/in", Filter = "*.txt", PollIntervalSeconds = 1 }, new { Id = "outbox", Path = "/out", Filter = "*.txt", PollIntervalSeconds = 1 } });
+        var adapter = await Upsert("FTP", _port, extra: new() { ["FoldersJson"] = folders, ["MaxRetries"] = "1" });
+        AssertListedIn("outbox", "o.txt");
+        for (var i = 0; i < 4; i++)
+        {
+            var local = Path.Combine(_root, $"up{i}.txt");
+            File.WriteAllText(local, "local");
+            Assert.True((await adapter.WriteAsync(new SourceWriteRequest { ItemId = "ftp:upload", Value = SourceValueData.FromJson(JsonSerializer.Serialize(new { path = local, folder = "inbox", resultTag = "lastTransfer" })) })).Success);
+            var stored = JsonDocument.Parse(_host.WaitForValue("store", "lastTransfer", v => v.Value.JsonValue!.Contains($"up{i}.txt")).Value.JsonValue!).RootElement;
+            Assert.Equal(("UPLOAD", true, $"/in/up{i}.txt"), (stored.GetProperty("Operation").GetString(), stored.GetProperty("Success").GetBoolean(), stored.GetProperty("RemotePath").GetString()));
+        }
+        Assert.Equal("local", File.ReadAllText(Path.Combine(_root, "in", "up3.txt")));
+        AssertListed("a.txt", "up0.txt", "up1.txt", "up2.txt", "up3.txt");
+        Assert.All(_host.Values.Where(v => v.Value.ItemId == "outbox"), v => Assert.Contains("o.txt", v.Value.Value.JsonValue));
+        lock (_serverLog) Assert.Equal(4, System.Text.RegularExpressions.Regex.Count(_serverLog.ToString(), "<- STOR "));
+
+        await adapter.WriteAsync(new SourceWriteRequest { ItemId = "ftp:upload", Value = SourceValueData.FromJson(JsonSerializer.Serialize(new { path = Path.Combine(_root, "missing.txt"), folder = "inbox", resultTag = "lastTransfer" })) });
+        Assert.Contains("\"Success\":false", _host.WaitForValue("store", "lastTransfer", v => v.Value.JsonValue!.Contains("missing.txt")).Value.JsonValue);
 
         var download = Path.Combine(_root, "down.txt");
+        File.WriteAllText(download, "old copy, longer than the remote file");
         Assert.True((await adapter.WriteAsync(new SourceWriteRequest { ItemId = "ftp:download", Value = SourceValueData.FromJson(JsonSerializer.Serialize(new { remotePath = "/in/a.txt", localPath = download, resultTag = "other" })) })).Success);
         _host.WaitForValue("store", "other");
         Assert.Equal("hello", File.ReadAllText(download));
@@ -131,6 +146,8 @@ public sealed class FtpClientTests : HostTests
         var none = await _host.SendAsync<ElviZo.Contracts.Ipc.TestSourceConnectionResponse>(ElviZo.Contracts.Ipc.IpcCommand.TestSourceConnection,
             new ElviZo.Contracts.Ipc.TestSourceConnectionRequest { Source = new SourceDto { SourceType = "norrelio.plugin.ftpclient", Settings = { ["Host"] = "127.0.0.1" } } });
         Assert.Equal("No remote folders configured.", none.Error);
+
+        await Upsert("FTP", _port, extra: new() { ["Password"] = "wrong", ["ReconnectIntervalMs"] = "100" }, state: SourceConnectionState.Error);
     }
 
     public override async Task DisposeAsync()

@@ -31,7 +31,7 @@ public sealed class HttpClientTests : HostTests
     private static readonly List<HttpPointDto> Points =
     [
         new() { Id = "count-1", Name = "Count", RelativePath = "/count", PollIntervalMs = 500, ValueType = SourceValueType.Int32 },
-        new() { Id = "item", Name = "Item", RelativePath = "/item", Pollable = false },
+        new() { Id = "item-1", Name = "Item", RelativePath = "/item", Pollable = false },
         new() { Id = "echo", Name = "Echo", RelativePath = "/echo", Method = "POST", Pollable = false },
         new() { Id = "headers", Name = "Headers", RelativePath = "/headers", PollIntervalMs = 500 },
     ];
@@ -53,7 +53,7 @@ public sealed class HttpClientTests : HostTests
     public async Task A_write_sends_a_path_suffix_or_a_body_and_reads_back_the_response()
     {
         var adapter = await Upsert();
-        var get = await adapter.WriteAsync(new SourceWriteRequest { ItemId = "item", Value = SourceValueData.FromString("7?x=1") });
+        var get = await adapter.WriteAsync(new SourceWriteRequest { ItemId = "item_1", Value = SourceValueData.FromString("7?x=1") });
         Assert.Equal("item 7?x=1", get.ReadBackValue!.Value.StringValue);
         var post = await adapter.WriteAsync(new SourceWriteRequest { ItemId = "echo", Value = SourceValueData.FromString("{\"a\":1}") });
         Assert.Equal("posted {\"a\":1}", post.ReadBackValue!.Value.StringValue);
@@ -68,6 +68,8 @@ public sealed class HttpClientTests : HostTests
         Assert.Contains(catalog!.Items, i => i.Id == "cmd:count-1");
         var cmd = await adapter.ExecuteAsync(new SourceCommandRequest { ItemId = "cmd:count-1", Parameters = { ["Message"] = SourceValueData.FromString("") } });
         Assert.True(cmd.Success, cmd.Error);
+        await adapter.ExecuteAsync(new SourceCommandRequest { ItemId = "cmd:item_1", Parameters = { ["Message"] = SourceValueData.FromString("5") } });
+        Assert.Equal("item 5", (await adapter.ReadAsync(new SourceReadRequest { ItemId = "item-1" })).ItemValue!.Value.StringValue);
         var request = await adapter.ExecuteAsync(new SourceCommandRequest
         {
             ItemId = "http:request",

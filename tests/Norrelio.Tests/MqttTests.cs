@@ -132,8 +132,10 @@ public sealed class MqttTests : HostTests
     public async Task Username_and_password_are_checked_by_the_broker()
     {
         await StartBroker(password: "secret");
-        var settings = new Dictionary<string, string> { ["mqtt.authMode"] = "UsernamePassword", ["mqtt.username"] = "u", ["mqtt.password"] = "wrong" };
+        var settings = new Dictionary<string, string> { ["mqtt.authMode"] = "UsernamePassword", ["mqtt.username"] = "u", ["mqtt.password"] = "wrong", ["mqtt.topicsJson"] = "[]" };
         Assert.False((await (await Upsert(settings)).TestConnectionAsync()).Success);
+        _host.WaitForState("mqtt", SourceConnectionState.Error);
+        Assert.DoesNotContain(_host.States, s => s.State == SourceConnectionState.Connected);
         settings["mqtt.password"] = "secret";
         await Upsert(settings);
         _host.WaitForState("mqtt", SourceConnectionState.Connected);

@@ -64,6 +64,20 @@ public sealed class SchedulerTests : HostTests
 
         Assert.True(saved);
         Assert.NotNull(_host.WaitForValue("sched", "edited").Value.StringValue);
+
+        var once = new SchedulerPointDto { ScheduleType = ScheduleType.OneTime, TargetDateTime = new DateTimeOffset(new DateTime(2026, 1, 1, 10, 15, 30)) };
+        Assert.Equal(once.TargetDateTime, new SchedulerPointEditViewModel(once).GetDto().TargetDateTime);
+    }
+
+    [Fact]
+    public async Task The_tick_follows_the_evaluation_interval()
+    {
+        var source = Source(new SchedulerPointDto { Id = "tick", ScheduleType = ScheduleType.Interval, IntervalSeconds = 1 });
+        source.Settings["EvaluationIntervalSeconds"] = "2";
+        await _host.UpsertAsync(source);
+        await Task.Delay(1400);
+        Assert.DoesNotContain(_host.Values, v => v.Value.ItemId == "tick");
+        _host.WaitForValue("sched", "tick");
     }
 
     [Fact]
@@ -91,7 +105,7 @@ public sealed class SchedulerTests : HostTests
 
         var interval = new SchedulerPointDto { ScheduleType = ScheduleType.Interval, IntervalSeconds = 10 };
         Assert.False(ScheduleEvaluator.ShouldFire(interval, eight, eight.AddSeconds(-9), berlin));
-        Assert.True(ScheduleEvaluator.ShouldFire(interval, eight, eight.AddSeconds(-10), berlin));
+        Assert.True(ScheduleEvaluator.ShouldFire(interval, eight, eight.AddSeconds(-9.98), berlin)); // a tick 20 ms early
         Assert.False(ScheduleEvaluator.ShouldFire(new SchedulerPointDto { ScheduleType = ScheduleType.Interval, Enabled = false }, eight, null, berlin));
         Assert.Equal(TimeZoneInfo.Local, ScheduleEvaluator.ResolveTimeZone("No/Such_Zone"));
     }

@@ -55,12 +55,14 @@ public sealed class SiaTests : HostTests
         Assert.Equal(1, _host.WaitForValue("panel", "QueueCount", v => v.Value.Int32Value == 1).Value.Int32Value);
         AssertEventReceived();
         _host.WaitForValue("panel", "QueueCount", v => v.Value.Int32Value == 0);
+        Assert.True((await agent.TestConnectionAsync()).Success);
     }
 
     [Fact]
     public async Task The_agent_retries_until_acked_and_drops_a_message_past_its_timeout()
     {
         var lost = await Agent("TCP", timeoutMs: 1000);
+        Assert.False((await lost.TestConnectionAsync()).Success);
         await lost.WriteAsync(Message("{\"Account\":\"9\",\"EventCode\":\"FA\",\"Zone\":\"1\"}"));
         await Task.Delay(2500);
         Assert.Equal(0, (await lost.RefreshValuesAsync(["QueueCount"]))!.Values.Single().Value.Int32Value);
@@ -76,10 +78,12 @@ public sealed class SiaTests : HostTests
     [Fact]
     public async Task The_queue_limit_and_duplicate_check_refuse_the_excess()
     {
-        var agent = await Agent("TCP", queueLimit: 1);
+        var agent = await Agent("TCP", queueLimit: 2);
         Assert.True((await agent.WriteAsync(Message())).Success);
         Assert.False((await agent.WriteAsync(Message())).Success);
+        Assert.True((await agent.WriteAsync(Message(Event.Replace("\"Qualifier\":\"1\"", "\"Qualifier\":\"3\"")))).Success);
         Assert.False((await agent.WriteAsync(Message(Event.Replace("door", "window")))).Success);
+        Assert.False((await agent.WriteAsync(new SourceWriteRequest { ItemId = "Foo", Value = SourceValueData.FromInt32(1) })).Success);
         Assert.Equal("JSON payload expected for SiaMessage.", (await agent.WriteAsync(new SourceWriteRequest { ItemId = "SiaMessage", Value = SourceValueData.FromString("x") })).Error);
     }
 
@@ -94,8 +98,14 @@ public sealed class SiaTests : HostTests
     [Fact]
     public async Task The_receiver_acks_a_good_frame_and_ignores_a_bad_crc()
     {
-        await Receiver("TCP");
+        var blocker = new TcpListener(IPAddress.Any, _port);
+        blocker.Start();
+        var receiver = await Receiver("TCP");
+        Assert.False((await receiver.TestConnectionAsync()).Success);
+        blocker.Stop();
+        await _host.UpsertAsync(receiver.Definition);
         _host.WaitForState("arc", SourceConnectionState.Connected);
+        Assert.True((await _host.Host.Sources.Find("arc")!.TestConnectionAsync()).Success);
         async Task<string> Send(string frame)
         {
             using var client = new TcpClient();

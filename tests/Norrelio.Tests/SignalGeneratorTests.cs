@@ -57,7 +57,9 @@ public sealed class SignalGeneratorTests : HostTests
         await adapter.WriteAsync(new SourceWriteRequest { ItemId = "Control/Enabled", Value = SourceValueData.FromBool(true) });
         _host.WaitForValue("sig", "SineWave");
 
-        await adapter.WriteAsync(new SourceWriteRequest { ItemId = "Control/TimeScale", Value = SourceValueData.FromDouble(0) });
+        Assert.False((await adapter.WriteAsync(new SourceWriteRequest { ItemId = "Control/TimeScale", Value = SourceValueData.FromDouble(0) })).Success);
+        Assert.False((await adapter.WriteAsync(new SourceWriteRequest { ItemId = "Control/Enabled", Value = SourceValueData.FromString("x") })).Success);
+        Assert.False((await adapter.WriteAsync(new SourceWriteRequest { ItemId = "nosuch", Value = SourceValueData.FromDouble(5) })).Success);
         Assert.Equal(1.0, (await adapter.ReadAsync(new SourceReadRequest { ItemId = "Control/TimeScale" })).ItemValue!.Value.DoubleValue);
         await adapter.WriteAsync(new SourceWriteRequest { ItemId = "Control/TimeScale", Value = SourceValueData.FromDouble(2.5) });
         Assert.Equal(2.5, (await adapter.ReadAsync(new SourceReadRequest { ItemId = "Control/TimeScale" })).ItemValue!.Value.DoubleValue);
@@ -87,6 +89,14 @@ public sealed class SignalGeneratorTests : HostTests
         var square = Point(GeneratorType.SquareWave, SourceValueType.Bool);
         Assert.Equal(true, engine.EvaluatePoint(square, 0.1, 1).BoolValue);
         Assert.Equal(false, engine.EvaluatePoint(square, 1.5, 1).BoolValue);
+
+        var sequence = Point(GeneratorType.SequencePlayer, SourceValueType.Double);
+        sequence.Parameters["RawSequenceData"] = "10,20,30";
+        sequence.Parameters["Interpolation"] = "Linear";
+        sequence.Parameters["PlayMode"] = "OneShot";
+        Assert.Equal(30.0, engine.EvaluatePoint(sequence, 2.5, 1).DoubleValue!.Value, 6);
+        sequence.Parameters["PlayMode"] = "PingPong";
+        Assert.Equal(15.0, engine.EvaluatePoint(sequence, 3.5, 1).DoubleValue!.Value, 6);
 
         var template = Point(GeneratorType.JsonTemplate, SourceValueType.Json);
         template.Parameters["TemplateText"] = "{\"tick\": {Tick}, \"other\": {x}}";

@@ -70,6 +70,11 @@ public sealed class WebHookTests : HostTests
         Assert.Equal(HttpStatusCode.Unauthorized, await Send(HttpMethod.Post, "sensors/temp", "{}", "K1", "https"));
         Assert.Equal(HttpStatusCode.OK, await Send(HttpMethod.Post, "sensors/temp", "{\"ok\":1}", "k1", "https"));
         File.Delete(pfx);
+
+        var missing = WebHookSourceSettingsCodec.Encode(_id, "hook", true, _port, "", Points, "k1", true, null!, pfx, "pw");
+        var response = await _host.Host.Ipc.SendAsync(new ElviZo.Contracts.Ipc.IpcRequestEnvelope { Command = ElviZo.Contracts.Ipc.IpcCommand.UpsertSource, Payload = new ElviZo.Contracts.Ipc.UpsertSourceRequest { Source = missing } });
+        Assert.Contains("does not exist", response.ErrorMessage);
+        _host.WaitForState("hook", SourceConnectionState.Error);
     }
 
     [Fact]

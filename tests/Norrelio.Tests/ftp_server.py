@@ -14,4 +14,5 @@ if len(sys.argv) > 4:
     handler = TLS_FTPHandler
     handler.certfile, handler.keyfile = sys.argv[3], sys.argv[4]
 handler.authorizer = authorizer
+handler.auth_failed_timeout = 0.1  # answer a wrong password at once
 FTPServer(("127.0.0.1", int(sys.argv[1])), handler).serve_forever()

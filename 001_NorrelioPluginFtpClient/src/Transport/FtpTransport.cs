@@ -7,10 +7,19 @@ namespace Norrelio.Plugin.FtpClient.Transport;
 public class FtpTransport : IFtpTransport
 {
     private AsyncFtpClient? _client;
+    // One control connection: polls, transfers and connects take turns on it.
+    private readonly SemaphoreSlim _lock = new(1, 1);
 
     public bool IsConnected => _client?.IsConnected ?? false;
 
     public async Task ConnectAsync(FtpClientOptions options, CancellationToken ct)
+    {
+        await _lock.WaitAsync(ct).ConfigureAwait(false);
+        try { await ConnectCoreAsync(options, ct).ConfigureAwait(false); }
+        finally { _lock.Release(); }
+    }
+
+    private async Task ConnectCoreAsync(FtpClientOptions options, CancellationToken ct)
     {
         await DisconnectAsync(ct).ConfigureAwait(false);
 
@@ -29,7 +38,14 @@ public class FtpTransport : IFtpTransport
             _client.ValidateCertificate += (control, e) => { e.Accept = e.PolicyErrors == SslPolicyErrors.None; };
         }
 
-        await _client.Connect(ct).ConfigureAwait(false);
+        try { await _client.Connect(ct).ConfigureAwait(false); }
+        catch
+        {
+            // A refused login leaves the control connection open: end it, so the attempt counts
+            // as failed and the transport reads as down.
+            await DisconnectAsync(ct).ConfigureAwait(false);
+            throw;
+        }
     }
 
     public async Task DisconnectAsync(CancellationToken ct)
@@ -45,10 +61,15 @@ public class FtpTransport : IFtpTransport
 
     public async Task<List<RemoteFileInfo>> ListAsync(string remotePath, string filter, CancellationToken ct)
     {
-        if (_client == null || !_client.IsConnected)
-            throw new InvalidOperationException("FTP client is not connected.");
-
-        var listing = await _client.GetListing(remotePath, FtpListOption.Modify | FtpListOption.Size, ct).ConfigureAwait(false);
+        FtpListItem[] listing;
+        await _lock.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            if (_client == null || !_client.IsConnected)
+                throw new InvalidOperationException("FTP client is not connected.");
+            listing = await _client.GetListing(remotePath, FtpListOption.Modify | FtpListOption.Size, ct).ConfigureAwait(false);
+        }
+        finally { _lock.Release(); }
         var results = new List<RemoteFileInfo>();
         foreach (var item in listing)
         {
@@ -76,24 +97,38 @@ public class FtpTransport : IFtpTransport
 
     public async Task UploadAsync(string localPath, string remotePath, CancellationToken ct)
     {
-        if (_client == null || !_client.IsConnected)
-            throw new InvalidOperationException("FTP client is not connected.");
+        await _lock.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            if (_client == null || !_client.IsConnected)
+                throw new InvalidOperationException("FTP client is not connected.");
 
-        await _client.UploadFile(localPath, remotePath, FtpRemoteExists.Overwrite, verifyOptions: FtpVerify.None, createRemoteDir: true, token: ct)
-            .ConfigureAwait(false);
+            var status = await _client.UploadFile(localPath, remotePath, FtpRemoteExists.Overwrite, verifyOptions: FtpVerify.None, createRemoteDir: true, token: ct)
+                .ConfigureAwait(false);
+            if (status == FtpStatus.Failed)
+                throw new IOException($"Upload of '{localPath}' to '{remotePath}' failed.");
+        }
+        finally { _lock.Release(); }
     }
 
     public async Task DownloadAsync(string remotePath, string localPath, CancellationToken ct)
     {
-        if (_client == null || !_client.IsConnected)
-            throw new InvalidOperationException("FTP client is not connected.");
+        await _lock.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            if (_client == null || !_client.IsConnected)
+                throw new InvalidOperationException("FTP client is not connected.");
 
-        var dir = Path.GetDirectoryName(localPath);
-        if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
-            Directory.CreateDirectory(dir);
+            var dir = Path.GetDirectoryName(localPath);
+            if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
+                Directory.CreateDirectory(dir);
 
-        await _client.DownloadFile(localPath, remotePath, FtpLocalExists.Resume, verifyOptions: FtpVerify.None, token: ct)
-            .ConfigureAwait(false);
+            var status = await _client.DownloadFile(localPath, remotePath, FtpLocalExists.Overwrite, verifyOptions: FtpVerify.None, token: ct)
+                .ConfigureAwait(false);
+            if (status == FtpStatus.Failed)
+                throw new IOException($"Download of '{remotePath}' to '{localPath}' failed.");
+        }
+        finally { _lock.Release(); }
     }
 
     public async ValueTask DisposeAsync()

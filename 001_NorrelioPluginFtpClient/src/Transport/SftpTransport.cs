@@ -7,6 +7,8 @@ namespace Norrelio.Plugin.FtpClient.Transport;
 public class SftpTransport : IFtpTransport
 {
     private SftpClient? _client;
+    // One session: polls, transfers and connects take turns on it.
+    private readonly object _gate = new();
 
     public bool IsConnected => _client?.IsConnected ?? false;
 
@@ -37,8 +39,11 @@ public class SftpTransport : IFtpTransport
         }
         connectionInfo.Timeout = TimeSpan.FromMilliseconds(options.ConnectTimeoutMs > 0 ? options.ConnectTimeoutMs : 10_000);
 
-        _client = new SftpClient(connectionInfo);
-        _client.Connect();
+        lock (_gate)
+        {
+            _client = new SftpClient(connectionInfo);
+            _client.Connect();
+        }
         return Task.CompletedTask;
     }
 
@@ -53,7 +58,8 @@ public class SftpTransport : IFtpTransport
         if (_client == null || !_client.IsConnected)
             throw new InvalidOperationException("SFTP client is not connected.");
 
-        var items = _client.ListDirectory(remotePath);
+        IEnumerable<ISftpFile> items;
+        lock (_gate) items = _client.ListDirectory(remotePath).ToList();
         var results = new List<RemoteFileInfo>();
         foreach (var item in items)
         {
@@ -87,7 +93,7 @@ public class SftpTransport : IFtpTransport
             throw new InvalidOperationException("SFTP client is not connected.");
 
         using var stream = File.OpenRead(localPath);
-        _client.UploadFile(stream, remotePath, true);
+        lock (_gate) _client.UploadFile(stream, remotePath, true);
         return Task.CompletedTask;
     }
 
@@ -101,7 +107,7 @@ public class SftpTransport : IFtpTransport
             Directory.CreateDirectory(dir);
 
         using var stream = File.Create(localPath);
-        _client.DownloadFile(remotePath, stream);
+        lock (_gate) _client.DownloadFile(remotePath, stream);
         return Task.CompletedTask;
     }
 

@@ -123,9 +123,9 @@ public static class ScheduleEvaluator
                 // Zero or negative intervals disable the point.
                 if (point.IntervalSeconds <= 0) return false;
                 // The first tick after start fires at once, then every IntervalSeconds, timed from
-                // the tick time, so spacing rounds up to whole one-second ticks.
+                // the tick time; half a second allows for the tick's jitter.
                 if (!lastFired.HasValue) return true;
-                return (now - lastFired.Value).TotalSeconds >= point.IntervalSeconds;
+                return (now - lastFired.Value).TotalSeconds >= point.IntervalSeconds - 0.5;
 
             default:
                 return false;

@@ -8,7 +8,7 @@ using Norrelio.Plugin.Scheduler.Contracts;
 namespace Norrelio.Plugin.Scheduler.Backend;
 
 /// <summary>
-/// Source adapter that checks all points once per second and publishes a value each time one fires.
+/// Source adapter that checks all points once per tick and publishes a value each time one fires.
 /// </summary>
 public class SchedulerSourceAdapter : SourceAdapterBase, IDisposable
 {
@@ -67,8 +67,8 @@ public class SchedulerSourceAdapter : SourceAdapterBase, IDisposable
         _lastFiredTimes.Clear();
         _cts = new CancellationTokenSource();
 
-        // The tick is fixed at one second; EvaluationIntervalSeconds is read but not used here.
-        int intervalMs = 1000;
+        // The tick is EvaluationIntervalSeconds, at least one second.
+        int intervalMs = Math.Max(1, _settings.EvaluationIntervalSeconds) * 1000;
         _timer = new PeriodicTimer(TimeSpan.FromMilliseconds(intervalMs));
         await SetConnectionStateAsync(SourceConnectionState.Connected, $"Scheduler Active. {_settings.Points.Count} triggers.");
         // The loop runs unawaited; start returns once the state is set to Connected.

@@ -175,6 +175,7 @@ public class SignalGeneratorSourceAdapter : SourceAdapterBase
     {
         var itemId = request.ItemId;
         var val = request.Value;
+        string? error = null;
 
         if (itemId.Equals("Control/Enabled", StringComparison.OrdinalIgnoreCase))
         {
@@ -183,15 +184,17 @@ public class SignalGeneratorSourceAdapter : SourceAdapterBase
                 _isEnabled = val.BoolValue.Value;
                 PublishControlValue("Control/Enabled", SourceValueData.FromBool(_isEnabled));
             }
+            else error = "Control/Enabled takes a bool.";
         }
         else if (itemId.Equals("Control/TimeScale", StringComparison.OrdinalIgnoreCase))
         {
-            // Zero and negative scales are ignored, matching the rule applied at construction.
+            // Zero and negative scales are refused, matching the rule applied at construction.
             if (val.DoubleValue.HasValue && val.DoubleValue.Value > 0)
             {
                 _timeScale = val.DoubleValue.Value;
                 PublishControlValue("Control/TimeScale", SourceValueData.FromDouble(_timeScale));
             }
+            else error = "Control/TimeScale takes a number greater than 0.";
         }
         else if (itemId.Equals("Control/Reset", StringComparison.OrdinalIgnoreCase))
         {
@@ -200,8 +203,10 @@ public class SignalGeneratorSourceAdapter : SourceAdapterBase
             _virtualTimeSeconds = 0;
             _tickCount = 0;
         }
+        else error = $"Item '{itemId}' is not writable.";
 
-        // Every write reports success and echoes the requested value, even one that was ignored.
+        if (error != null) return Task.FromResult(new SourceWriteResult { Success = false, Error = error });
+        // An applied write reports success and echoes the requested value.
         return Task.FromResult(new SourceWriteResult
         {
             Success = true,

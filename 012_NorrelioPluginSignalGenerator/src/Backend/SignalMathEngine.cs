@@ -447,32 +447,35 @@ namespace Norrelio.Plugin.SignalGenerator.Backend
             long tickMs = (long)(t * 1000.0);
             long stepNum = tickMs / sampleIntervalMs;
 
-            long currentIdx;
-            if (playMode.Equals("PingPong", StringComparison.OrdinalIgnoreCase))
+            long IndexAt(long step)
             {
-                // With a single sample the cycle would be 0, so it is forced to 1 to keep the
-                // modulo valid.
-                long cycle = (rawPoints.Length - 1) * 2;
-                if (cycle <= 0) cycle = 1;
-                long val = stepNum % cycle;
-                currentIdx = val < rawPoints.Length ? val : cycle - val;
+                if (playMode.Equals("PingPong", StringComparison.OrdinalIgnoreCase))
+                {
+                    // With a single sample the cycle would be 0, so it is forced to 1 to keep the
+                    // modulo valid.
+                    long cycle = (rawPoints.Length - 1) * 2;
+                    if (cycle <= 0) cycle = 1;
+                    long val = step % cycle;
+                    return val < rawPoints.Length ? val : cycle - val;
+                }
+                else if (playMode.Equals("OneShot", StringComparison.OrdinalIgnoreCase))
+                {
+                    return Math.Min(step, rawPoints.Length - 1);
+                }
+                else // Loop
+                {
+                    return step % rawPoints.Length;
+                }
             }
-            else if (playMode.Equals("OneShot", StringComparison.OrdinalIgnoreCase))
-            {
-                currentIdx = Math.Min(stepNum, rawPoints.Length - 1);
-            }
-            else // Loop
-            {
-                currentIdx = stepNum % rawPoints.Length;
-            }
+            long currentIdx = IndexAt(stepNum);
 
             var rawStr = rawPoints[currentIdx];
 
             if (interpolation.Equals("Linear", StringComparison.OrdinalIgnoreCase) && double.TryParse(rawStr, NumberStyles.Any, CultureInfo.InvariantCulture, out double cur1))
             {
-                // The next index wraps to the first sample. In OneShot and PingPong, the last
-                // interval still blends toward sample 0.
-                long nextIdx = (currentIdx + 1) % rawPoints.Length;
+                // The next sample follows the same play mode: Loop wraps to the first sample,
+                // OneShot holds the last, PingPong turns back.
+                long nextIdx = IndexAt(stepNum + 1);
                 if (double.TryParse(rawPoints[nextIdx], NumberStyles.Any, CultureInfo.InvariantCulture, out double next1))
                 {
                     // For example, with a 1000 ms interval and t = 1.25 s, the fraction is 0.25.

@@ -95,10 +95,9 @@ namespace Norrelio.Plugin.Scheduler.Frontend.ViewModels
                     _targetDate = dto.TargetDateTime.Value.LocalDateTime.Date;
                     _targetTimeStr = dto.TargetDateTime.Value.LocalDateTime.ToString("HH:mm:ss");
                 }
-                // Applied after the TargetDateTime branch, so a stored TargetTime overrides the
-                // time of day taken from the date; "hh" here is the TimeSpan hours field, not a
-                // 12-hour clock.
-                if (dto.TargetTime.HasValue)
+                // A one-time point takes its time of day from TargetDateTime; "hh" here is the
+                // TimeSpan hours field, not a 12-hour clock.
+                if (dto.TargetTime.HasValue && !(dto.ScheduleType == ScheduleType.OneTime && dto.TargetDateTime.HasValue))
                 {
                     _targetTimeStr = dto.TargetTime.Value.ToString("hh\\:mm\\:ss");
                 }

@@ -572,10 +572,9 @@ public abstract class HttpSourceAdapterBase : SourceAdapterBase
 
                     _lastResponseCode = (int)response.StatusCode;
                     _lastResponsePayload = responseBody;
-                    // Stored under the id taken from the command, which is the sanitized form, not
-                    // point.Id.
-                    _pointStatusCodes[pointId] = _lastResponseCode;
-                    _pointLastValues[pointId] = responseBody;
+                    // Stored under the point's own id, as OnWriteAsync does.
+                    _pointStatusCodes[point.Id] = _lastResponseCode;
+                    _pointLastValues[point.Id] = responseBody;
 
                     var sanitizedPointId = SanitizeId(pointId);
 

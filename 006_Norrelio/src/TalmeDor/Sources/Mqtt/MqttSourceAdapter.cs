@@ -577,7 +577,10 @@ public sealed class MqttSourceAdapter : SourceAdapterBase
 
             try
             {
-                await client.ConnectAsync(connOptions, connectCts.Token).ConfigureAwait(false);
+                // The client returns the broker's refusal (bad credentials, say) as a result code.
+                var connected = await client.ConnectAsync(connOptions, connectCts.Token).ConfigureAwait(false);
+                if (connected.ResultCode != MqttClientConnectResultCode.Success)
+                    throw new InvalidOperationException($"The broker refused the connection: {connected.ResultCode}.");
             }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested)
             {

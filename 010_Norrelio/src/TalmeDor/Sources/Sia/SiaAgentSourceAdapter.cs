@@ -44,8 +44,8 @@ public sealed class SiaAgentSourceAdapter : SourceAdapterBase
     private readonly ConcurrentQueue<SiaAgentMessage> _queue = new();
     private readonly SemaphoreSlim _queueSignal = new(0);
     /// <summary>
-    /// This counter is shared by the supervisor loop only. BuildSiaPayload is the only place it is
-    /// incremented, so it needs no locking.
+    /// This counter is shared by the supervisor loop and the link test. BuildSiaPayload is the only
+    /// place it is incremented; it is not locked.
     /// </summary>
     private ushort _nextSeq = 1;
 
@@ -225,11 +225,22 @@ public sealed class SiaAgentSourceAdapter : SourceAdapterBase
         };
     }
 
-    protected override Task<SourceTestResult> OnTestConnectionAsync(CancellationToken ct)
+    protected override async Task<SourceTestResult> OnTestConnectionAsync(CancellationToken ct)
     {
-        // The test always succeeds without contacting the destination, so it says nothing about
-        // whether the receiving centre is reachable.
-        return Task.FromResult(new SourceTestResult { Success = true });
+        // A DC-09 link test (NULL message) through the send path: ok once the receiving centre
+        // ACKs it.
+        try
+        {
+            byte[] packet = WrapInDc09(BuildSiaPayload(new SiaAgentMessage { Account = "0000", Timestamp = DateTimeOffset.UtcNow }, "NULL"));
+            bool acked = _options.Protocol == SiaProtocol.TCP ? await SendTcpAsync(packet, ct) : await SendUdpAsync(packet, ct);
+            return acked
+                ? new SourceTestResult { Success = true, Detail = $"Link test ACKed by {_options.Host}:{_options.Port} ({_options.Protocol})." }
+                : new SourceTestResult { Success = false, Error = "The receiver did not ACK the link test." };
+        }
+        catch (Exception ex)
+        {
+            return new SourceTestResult { Success = false, Error = ex.Message };
+        }
     }
 
     protected override async Task<SourceWriteResult> OnWriteAsync(SourceWriteRequest request, CancellationToken ct)
@@ -277,18 +288,14 @@ public sealed class SiaAgentSourceAdapter : SourceAdapterBase
             }
         }
 
-        // Writes to any item other than SiaMessage are acknowledged as successful and have no
-        // effect.
-        return new SourceWriteResult { Success = true };
+        return new SourceWriteResult { Success = false, Error = $"Item '{request.ItemId}' is not writable." };
     }
 
     private bool EnqueueMessage(SiaAgentMessage msg)
     {
-        // Duplicates are detected by account, event code, zone and text. Qualifier and timestamp
-        // are ignored, so an otherwise identical message with a different qualifier is still
-        // rejected while an earlier copy is queued. The check scans the whole queue, so its cost
-        // grows with the queue length.
-        if (_queue.Any(m => m.Account == msg.Account && m.EventCode == msg.EventCode && m.Zone == msg.Zone && m.Text == msg.Text))
+        // Duplicates are detected by account, event code, qualifier, zone and text; the timestamp
+        // is ignored. The check scans the whole queue, so its cost grows with the queue length.
+        if (_queue.Any(m => m.Account == msg.Account && m.EventCode == msg.EventCode && m.Qualifier == msg.Qualifier && m.Zone == msg.Zone && m.Text == msg.Text))
         {
             _log.Info("Duplicate message ignored: " + msg.EventCode + " for Acc " + msg.Account);
             return false;
@@ -419,7 +426,7 @@ public sealed class SiaAgentSourceAdapter : SourceAdapterBase
         }
     }
 
-    private string BuildSiaPayload(SiaAgentMessage msg)
+    private string BuildSiaPayload(SiaAgentMessage msg, string id = "SIA-DCS")
     {
         // Format: "SIA-DCS" + Seq + #Account[ContentOrEncryptedHex] + _TimeDateStamp
         string seq = (_nextSeq++ % 10000).ToString("D4");
@@ -429,7 +436,8 @@ public sealed class SiaAgentSourceAdapter : SourceAdapterBase
         string ts = msg.Timestamp.ToString("_HH:mm:ss,MM-dd-yyyy");
         // Qualifier and zone are written with no padding, so qualifier 1, code BA and zone 5 give
         // "1BA5". Receivers that expect fixed widths must get them from the values passed in.
-        string rawContent = $"{msg.Qualifier}{msg.EventCode}{msg.Zone}";
+        // A link test (NULL) carries no content.
+        string rawContent = id == "NULL" ? "" : $"{msg.Qualifier}{msg.EventCode}{msg.Zone}";
         // The asterisks around the text are only added when there is non-blank text, so a message
         // with no text carries just qualifier, code and zone.
         if (!string.IsNullOrWhiteSpace(msg.Text))
@@ -440,11 +448,11 @@ public sealed class SiaAgentSourceAdapter : SourceAdapterBase
             // When encryption is enabled, only the bracketed content is replaced with the
             // encrypted hex. Sequence, account and timestamp stay in clear text.
             string hex = SiaEncryptor.Encrypt(rawContent, _options.EncryptionKey);
-            return $"\"SIA-DCS\"{seq}#{msg.Account}[{hex}]{ts}";
+            return $"\"{id}\"{seq}#{msg.Account}[{hex}]{ts}";
         }
         else
         {
-            return $"\"SIA-DCS\"{seq}#{msg.Account}[{rawContent}]{ts}";
+            return $"\"{id}\"{seq}#{msg.Account}[{rawContent}]{ts}";
         }
     }
 

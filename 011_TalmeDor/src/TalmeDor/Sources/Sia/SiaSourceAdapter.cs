@@ -94,7 +94,27 @@ public sealed class SiaSourceAdapter : SourceAdapterBase
 
     protected override Task<SourceTestResult> OnTestConnectionAsync(CancellationToken ct)
     {
-        return Task.FromResult(new SourceTestResult { Success = true });
+        // A running listener answers for itself; otherwise the port is bound for a moment.
+        if (ConnectionState == SourceConnectionState.Connected)
+            return Task.FromResult(new SourceTestResult { Success = true, Detail = $"Receiver listening on {_options.Protocol} port {_options.Port}." });
+        try
+        {
+            if (_options.Protocol == SiaProtocol.TCP)
+            {
+                var listener = new TcpListener(IPAddress.Any, _options.Port);
+                listener.Start();
+                listener.Stop();
+            }
+            else
+            {
+                using var udpClient = new UdpClient(_options.Port);
+            }
+            return Task.FromResult(new SourceTestResult { Success = true, Detail = $"{_options.Protocol} port {_options.Port} can be listened on." });
+        }
+        catch (SocketException ex)
+        {
+            return Task.FromResult(new SourceTestResult { Success = false, Error = ex.Message });
+        }
     }
 
     private async Task RunSupervisorAsync(CancellationToken ct)

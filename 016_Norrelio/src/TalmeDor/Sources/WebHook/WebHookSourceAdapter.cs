@@ -99,9 +99,9 @@ namespace TalmeDor.Sources.WebHook
         // ─────────────────────────────────────────────────────────────────────
         private void Kestrel_Options(Microsoft.AspNetCore.Server.Kestrel.Core.KestrelServerOptions options)
         {
-            // HTTPS needs all three: the flag, a certificate path and an existing file. Otherwise
-            // it silently falls back to plain HTTP on the same port.
-            if (_enableSsl && !string.IsNullOrWhiteSpace(_certPath) && System.IO.File.Exists(_certPath))
+            // HTTPS needs the flag and an existing certificate file (OnStartAsync refuses to start
+            // without one); without the flag it listens on plain HTTP.
+            if (_enableSsl)
             {
                 _log.Info($"[{SourceName}] Configuring HTTPS with certificate: {_certPath}");
                 options.ListenAnyIP(_port, listenOptions =>
@@ -120,6 +120,8 @@ namespace TalmeDor.Sources.WebHook
         protected override async Task OnStartAsync(CancellationToken ct)
         {
             _log.Info($"[{SourceName}] Starting WebHook listener on port {_port}");
+            if (_enableSsl && (string.IsNullOrWhiteSpace(_certPath) || !System.IO.File.Exists(_certPath)))
+                throw new System.IO.FileNotFoundException($"HTTPS is enabled but the certificate '{_certPath}' does not exist.");
 
             // The linked source lets either the caller's token or a later stop cancel host
             // startup.

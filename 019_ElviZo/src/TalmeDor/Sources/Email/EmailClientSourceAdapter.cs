@@ -220,7 +220,8 @@ public sealed class EmailClientSourceAdapter : SourceAdapterBase
             return new SourceWriteResult { Success = false, Error = "Recipient 'To' is required." };
         }
 
-        QueueEmail(to, subject, body, out var statusMessage);
+        if (!QueueEmail(to, subject, body, out var statusMessage))
+            return new SourceWriteResult { Success = false, Error = statusMessage };
 
         return new SourceWriteResult
         {
