@@ -67,6 +67,7 @@ namespace Windows.Devices.Bluetooth
             peripheral.RangeChanged += OnRangeChanged;
         }
 
+        public string Name => _peripheral.Name;
         public BluetoothConnectionStatus ConnectionStatus => _peripheral.InRange ? BluetoothConnectionStatus.Connected : BluetoothConnectionStatus.Disconnected;
         public event TypedEventHandler<BluetoothLEDevice, object>? ConnectionStatusChanged;
 

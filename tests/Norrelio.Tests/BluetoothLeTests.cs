@@ -48,6 +48,11 @@ public sealed class BluetoothLeTests : HostTests
         var gatt = await _host.SendAsync<BrowseSourceCatalogResponse>(IpcCommand.BrowseSourceCatalog, new BrowseSourceCatalogRequest { Source = source, ForceRefresh = true });
         Assert.Equal([Reading.ToString("D"), Control.ToString("D")], gatt.Catalog!.Items.Select(i => i.Id));
         Assert.Equal("True", gatt.Catalog.Items[0].Metadata["CanNotify"]);
+
+        var test = await _host.SendAsync<TestSourceConnectionResponse>(IpcCommand.TestSourceConnection, new TestSourceConnectionRequest { Source = source });
+        Assert.Contains("Test Sensor", test.Detail);
+        source.Settings["DeviceAddress"] = "00:00:00:00:00:01";
+        Assert.False((await _host.SendAsync<TestSourceConnectionResponse>(IpcCommand.TestSourceConnection, new TestSourceConnectionRequest { Source = source })).Success);
     }
 
     [Fact]
@@ -74,6 +79,8 @@ public sealed class BluetoothLeTests : HostTests
         _host.WaitForState("ble", SourceConnectionState.Connected);
         Assert.True((await adapter.WriteAsync(new SourceWriteRequest { ItemId = "control", Value = SourceValueData.FromInt32(258) })).Success);
         Assert.Equal(new byte[] { 2, 1 }, _control.Value);
+        Assert.True((await adapter.WriteAsync(new SourceWriteRequest { ItemId = "control", Value = SourceValueData.FromString("1234") })).Success);
+        Assert.Equal(BitConverter.GetBytes((ushort)1234), _control.Value);
         Assert.False((await adapter.WriteAsync(new SourceWriteRequest { ItemId = "nope", Value = SourceValueData.FromInt32(1) })).Success);
     }
 

@@ -24,7 +24,8 @@ public sealed class HexagonLidarTests : HostTests
     public async Task Logs_in_and_publishes_zone_alarms_and_detected_objects()
     {
         _lidar = await LidarStandIn.StartAsync(_port);
-        await Upsert();
+        var adapter = await Upsert();
+        Assert.True((await adapter.TestConnectionAsync()).Success);
         _host.WaitForState("lidar", SourceConnectionState.Connected);
         Assert.Equal("{\"id\":\"0\",\"zone_id\":\"zone-1\",\"action\":\"Add\"}", _host.WaitForValue("lidar", "ZoneAlarm_0").Value.JsonValue);
         var obj = JsonDocument.Parse(_host.WaitForValue("lidar", "DetectedObject_obj-0").Value.JsonValue!).RootElement;
@@ -37,10 +38,14 @@ public sealed class HexagonLidarTests : HostTests
     public async Task A_wrong_password_is_refused()
     {
         _lidar = await LidarStandIn.StartAsync(_port);
-        await Upsert("wrong");
+        var adapter = await Upsert("wrong");
         _host.WaitForState("lidar", SourceConnectionState.Error, 2);
         Assert.DoesNotContain(_host.States, s => s.State == SourceConnectionState.Connected);
         Assert.Empty(_host.Values);
+        Assert.StartsWith("Unauthenticated", (await adapter.TestConnectionAsync()).Error);
+        await _lidar.DisposeAsync();
+        _lidar = null;
+        Assert.StartsWith("Unavailable", (await adapter.TestConnectionAsync()).Error);
     }
 
     [Fact]

@@ -852,11 +852,11 @@ public sealed class BleSourceAdapter : SourceAdapterBase
                            (cleaned.Length % 2 == 0) &&
                            cleaned.All(c => Uri.IsHexDigit(c));
 
-        // Hex decoding applies when DataType is Hex or Byte[]. It also applies to any Text value
-        // made of an even number of hex digits, whatever the DataType. With Hex or Byte[], an
-        // empty string gives zero bytes, and a non-hex character falls through to the numeric
-        // mapping.
-        if (isHexFormat || (isHexString && (valData.ValueType == SourceValueType.Text || string.IsNullOrWhiteSpace(dataType))))
+        // Hex decoding applies when DataType is Hex or Byte[]; with no DataType it is guessed for
+        // a value made of an even number of hex digits. Any other DataType converts the text by
+        // its type. With Hex or Byte[], an empty string gives zero bytes, and a non-hex character
+        // falls through to the numeric mapping.
+        if (isHexFormat || (isHexString && string.IsNullOrWhiteSpace(dataType)))
         {
             try
             {
@@ -941,17 +941,20 @@ public sealed class BleSourceAdapter : SourceAdapterBase
 
     #region Connection Harness & Value Mapping
 
-    protected override Task<SourceTestResult> OnTestConnectionAsync(CancellationToken ct)
+    protected override async Task<SourceTestResult> OnTestConnectionAsync(CancellationToken ct)
     {
-        // This reports the supervisor's current state and does not open a connection.
+        // A connected source reports the supervisor's state; otherwise the device is looked up by
+        // its address, as the connection does.
         if (string.IsNullOrWhiteSpace(DeviceAddressStr))
-            return Task.FromResult(new SourceTestResult { Success = false, Error = "No BLE Device Address configured" });
+            return new SourceTestResult { Success = false, Error = "No BLE Device Address configured" };
+        if (_isConnectedAndSubscribed)
+            return new SourceTestResult { Success = true, Detail = "Connected and subscribed" };
 
-        return Task.FromResult(new SourceTestResult
-        {
-            Success = _isConnectedAndSubscribed,
-            Detail = _isConnectedAndSubscribed ? "Connected and subscribed" : "Not connected"
-        });
+        var address = ParseBluetoothAddress(DeviceAddressStr);
+        using var device = address == 0 ? null : await BluetoothLEDevice.FromBluetoothAddressAsync(address).AsTask(ct).ConfigureAwait(false);
+        return device == null
+            ? new SourceTestResult { Success = false, Error = $"BLE device '{DeviceAddressStr}' not found." }
+            : new SourceTestResult { Success = true, Detail = $"Found BLE device '{device.Name}' ({DeviceAddressStr})." };
     }
 
     private static SourceValueType MapPointDataTypeToSourceValueType(string? dataType)

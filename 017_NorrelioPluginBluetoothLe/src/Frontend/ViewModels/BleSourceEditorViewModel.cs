@@ -402,11 +402,12 @@ namespace Norrelio.Plugin.BluetoothLe.Frontend.ViewModels
                     ClientId = "Norrelio.GUI"
                 });
 
-                // Other result codes raise no event and show no message, so the editor stays open.
+                // Other result codes show the error, and the editor stays open.
                 if (resp.Code == IpcResultCode.Success)
                 {
                     Saved?.Invoke();
                 }
+                else await DialogService.ShowAlertAsync("Save Failed", resp.ErrorMessage ?? "Unknown error.");
             }
             finally
             {

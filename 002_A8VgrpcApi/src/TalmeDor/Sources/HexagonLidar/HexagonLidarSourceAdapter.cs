@@ -73,9 +73,34 @@ namespace TalmeDor.Sources.HexagonLidar
             await SetConnectionStateAsync(SourceConnectionState.Stopped, "Stopped.").ConfigureAwait(false);
         }
 
-        protected override Task<SourceTestResult> OnTestConnectionAsync(CancellationToken ct)
+        protected override async Task<SourceTestResult> OnTestConnectionAsync(CancellationToken ct)
         {
-            return Task.FromResult(new SourceTestResult { Success = true, Detail = "Test connection successful (Mock)" });
+            // Logs in with the source's own client and credentials, with a short deadline.
+            try
+            {
+                using var channel = GrpcChannel.ForAddress($"http://{_host}:{_port}", new GrpcChannelOptions { HttpHandler = new HttpClientHandler() });
+                await LoginAsync(channel, DateTime.UtcNow.AddSeconds(5), ct).ConfigureAwait(false);
+                return new SourceTestResult { Success = true, Detail = $"Logged in to {_host}:{_port}." };
+            }
+            catch (RpcException ex)
+            {
+                return new SourceTestResult { Success = false, Error = $"{ex.StatusCode}: {ex.Status.Detail}" };
+            }
+        }
+
+        private Task<LoginResponse> LoginAsync(GrpcChannel channel, DateTime? deadline, CancellationToken ct)
+        {
+            var authClient = new AuthenticationService.AuthenticationServiceClient(channel);
+            var loginData = new LoginData
+            {
+                Credentials = new LoginCredentials
+                {
+                    Username = _username,
+                    Password = _password
+                },
+                ClientType = ClientType.Full
+            };
+            return authClient.LoginAsync(loginData, deadline: deadline, cancellationToken: ct).ResponseAsync;
         }
 
         private async Task SupervisorLoopAsync(CancellationToken ct)
@@ -98,20 +123,8 @@ namespace TalmeDor.Sources.HexagonLidar
 
                     // Connect to service
                     using var channel = GrpcChannel.ForAddress($"http://{_host}:{_port}", channelOptions);
-                    var authClient = new AuthenticationService.AuthenticationServiceClient(channel);
-                    
                     // Login
-                    var loginData = new LoginData
-                    {
-                        Credentials = new LoginCredentials
-                        {
-                            Username = _username,
-                            Password = _password
-                        },
-                        ClientType = ClientType.Full
-                    };
-
-                    var tokenResponse = await authClient.LoginAsync(loginData, cancellationToken: ct).ConfigureAwait(false);
+                    var tokenResponse = await LoginAsync(channel, null, ct).ConfigureAwait(false);
                     
                     var metadata = new Metadata
                     {
