@@ -1,7 +1,8 @@
 // Stand-in for the Milestone XProtect API gateway (the video management server is not rebuilt):
 // plain HTTP on 127.0.0.1 with token login (password grant), the REST lists the Milestone part
 // reads, event and alarm triggers (kept for checks; a triggered event is also pushed), and the
-// event WebSocket (startSession, addSubscription, getState; pushes events to subscribers).
+// event WebSocket (startSession, addSubscription, getState with the last event pushed per type
+// and source; pushes events to subscribers).
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Text;
@@ -16,6 +17,8 @@ public sealed class GatewayStandIn : IAsyncDisposable
     private readonly string _username, _password;
     private readonly ConcurrentDictionary<string, DateTime> _tokens = new();
     private readonly ConcurrentDictionary<WebSocket, SemaphoreSlim> _subscribers = new();
+    /// <summary>The last event pushed per event type and source: what getState answers.</summary>
+    private readonly ConcurrentDictionary<string, JsonObject> _states = new();
 
     private GatewayStandIn(WebApplication app, int port, string username, string password) => (_app, Port, _username, _password) = (app, port, username, password);
 
@@ -82,13 +85,13 @@ public sealed class GatewayStandIn : IAsyncDisposable
         return Results.Accepted();
     }
 
-    /// <summary>Sends an event to every subscribed WebSocket.</summary>
-    public async Task PushEventAsync(string type, string source, string message)
+    /// <summary>Sends an event, with the data given, to every subscribed WebSocket.</summary>
+    public async Task PushEventAsync(string type, string source, string message, Dictionary<string, string>? data = null)
     {
-        var payload = JsonSerializer.SerializeToUtf8Bytes(new
-        {
-            events = new[] { new { id = Guid.NewGuid().ToString(), type, source, time = DateTime.UtcNow.ToString("O"), message, data = new { zone = "north" } } },
-        });
+        var evt = new JsonObject { ["id"] = Guid.NewGuid().ToString(), ["type"] = type, ["source"] = source, ["time"] = DateTime.UtcNow.ToString("O"), ["message"] = message };
+        if (data != null) evt["data"] = JsonSerializer.SerializeToNode(data);
+        _states[$"{type}|{source}"] = evt;
+        var payload = Encoding.UTF8.GetBytes(new JsonObject { ["events"] = new JsonArray(evt.DeepClone()) }.ToJsonString());
         foreach (var (socket, gate) in _subscribers)
         {
             await gate.WaitAsync();
@@ -119,7 +122,7 @@ public sealed class GatewayStandIn : IAsyncDisposable
                     case "addSubscription": _subscribers[socket] = gate; reply["status"] = 201; break;
                     case "getState":
                         Interlocked.Increment(ref GetStateRequests);
-                        reply["states"] = new JsonArray(new JsonObject { ["type"] = MotionEvent.ToString(), ["source"] = $"cameras/{Camera}", ["time"] = DateTime.UtcNow.ToString("O") });
+                        reply["states"] = new JsonArray(_states.Values.Select(e => e.DeepClone()).ToArray());
                         break;
                     default: reply["status"] = 400; break;
                 }

@@ -57,20 +57,32 @@ public sealed class MilestoneTests : HostTests
         var catalog = (await adapter.BrowseCatalogAsync(false))!;
         Assert.Contains(catalog.Items, i => i.Id == "MotionStarted");
         Assert.Contains(catalog.Items, i => i.Id == "LoiteringDetected");
+
+        // A gateway that is down shows Error until it is back, never a Connected from the old token.
+        await _gateway.DisposeAsync();
+        _host.WaitForState("vms", SourceConnectionState.Error);
+        _host.States.Clear();
+        await Task.Delay(1500);
+        Assert.DoesNotContain(_host.States, s => s.State == SourceConnectionState.Connected);
+        _gateway = await GatewayStandIn.StartAsync(_port);
+        _host.WaitForState("vms", SourceConnectionState.Connected);
     }
 
     [Fact]
     public async Task Live_events_and_the_get_state_poll_are_published_per_event_type()
     {
+        // Pushed before the source subscribes: only the getState poll brings it.
+        await _gateway.PushEventAsync(GatewayStandIn.MotionEvent.ToString(), $"cameras/{GatewayStandIn.Camera}", "earlier", new() { ["zone"] = "north" });
         await _host.UpsertAsync(Source(settings: ("milestone.getStatePollIntervalSec", "1")));
         _host.WaitForValue("vms", "milestone:eventTypes");
         TestHost.WaitFor(() => _gateway.GetStateRequests > 0 ? "" : null);
-        Assert.Equal("true", _host.WaitForValue("vms", "notif:EVENT:MotionStarted:state").Value.StringValue);
+        _host.WaitForValue("vms", "notif:EVENT:MotionStarted:message", v => v.Value.StringValue == "earlier");
+        Assert.Equal("north", _host.WaitForValue("vms", "notif:EVENT:MotionStarted:zone").Value.StringValue);
 
         await _gateway.PushEventAsync(GatewayStandIn.MotionEvent.ToString(), $"cameras/{GatewayStandIn.Camera}", "motion at the gate");
         _host.WaitForValue("vms", "notif:EVENT:MotionStarted:message", v => v.Value.StringValue == "motion at the gate");
         Assert.Equal("Gate Camera", _host.WaitForValue("vms", "notif:EVENT:MotionStarted:sourceName").Value.StringValue);
-        Assert.Equal("north", _host.WaitForValue("vms", "notif:EVENT:MotionStarted:zone").Value.StringValue);
+        Assert.DoesNotContain(_host.Values, v => v.Value.ItemId.EndsWith(":state"));
     }
 
     [Fact]
@@ -81,6 +93,9 @@ public sealed class MilestoneTests : HostTests
         Assert.True((await Write(adapter, "milestone:event:trigger", new { Type = GatewayStandIn.MotionEvent, Source = GatewayStandIn.Camera })).Success);
         Assert.True(_gateway.TriggeredEvents.TryDequeue(out var evt));
         Assert.Equal(($"cameras/{GatewayStandIn.Camera}", "none"), ((string?)evt!["source"], (string?)evt["datatype"]));
+        Assert.True((await Write(adapter, "milestone:event:trigger", new { EventGuid = GatewayStandIn.MotionEvent, EventSourceGuid = GatewayStandIn.Camera })).Success);
+        Assert.True(_gateway.TriggeredEvents.TryDequeue(out evt));
+        Assert.Equal((GatewayStandIn.MotionEvent.ToString(), $"cameras/{GatewayStandIn.Camera}"), ((string?)evt!["type"], (string?)evt["source"]));
 
         Assert.True((await Write(adapter, "milestone:action", new { Name = "Door forced", Message = "Back door", Source = "cameras/abc", Priority = "High" })).Success);
         Assert.True((await Write(adapter, "milestone:action", new { EntityId = "def", Notes = "from a rule" })).Success);

@@ -29,30 +29,33 @@ public sealed class OpcUaTests : HostTests
     }
 
     [Fact]
-    public async Task Browsing_an_unsaved_source_lists_the_filtered_nodes_and_the_picker_keeps_unseen_preselected_ones()
+    public async Task Browsing_an_unsaved_source_lists_the_filtered_nodes_and_the_picker_returns_the_ticked_ones()
     {
         var source = Source(("opcua.namespaceIndexes", "2"), ("opcua.authMode", "Username"), ("opcua.username", "operator"), ("opcua.password", "secret"));
         var browse = await _host.SendAsync<BrowseSourceCatalogResponse>(IpcCommand.BrowseSourceCatalog, new BrowseSourceCatalogRequest { Source = source, ForceRefresh = true });
         Assert.Equal(["ns=2;s=Plant.Temperature", "ns=2;s=Plant.Running", "ns=2;s=Plant.Count", "ns=2;s=Plant.Name", "ns=2;s=Plant.Serial"], browse.Catalog!.Items.Select(i => i.Id));
         Assert.Equal((SourceValueType.Double, SourceItemAccess.ReadWrite, "/Objects/Plant/Temperature"), (browse.Catalog.Items[0].ValueType, browse.Catalog.Items[0].Access, browse.Catalog.Items[0].Path));
         Assert.Equal(SourceItemAccess.Read, browse.Catalog.Items[4].Access);
+        var otherNamespaces = await _host.SendAsync<BrowseSourceCatalogResponse>(IpcCommand.BrowseSourceCatalog,
+            new BrowseSourceCatalogRequest { Source = Source(("opcua.namespaceIndexes", "0,3")), ForceRefresh = true });
+        Assert.Equal(["i=2259", "ns=3;i=1001", "ns=3;i=1002"], otherNamespaces.Catalog!.Items.Select(i => i.Id).Order());
 
         var picker = new OpcUaNodeSelectionViewModel(_host.Host.Ipc, source, ["ns=2;s=Plant.Count", "ns=9;s=Gone"]);
         await picker.LoadDataAsync();
         picker.Items.Single(i => i.NodeId == "ns=2;s=Plant.Serial").IsSelected = true;
-        Assert.Equal(["ns=2;s=Plant.Count", "ns=2;s=Plant.Serial", "ns=9;s=Gone"], picker.SelectedItems.Select(i => i.NodeId).Order());
+        Assert.Equal(["ns=2;s=Plant.Count", "ns=2;s=Plant.Serial"], picker.SelectedItems.Select(i => i.NodeId).Order());
 
         _server.Stop();
         var failed = new OpcUaNodeSelectionViewModel(_host.Host.Ipc, source, ["ns=2;s=Plant.Count"]);
         await failed.LoadDataAsync();
-        Assert.NotEmpty(failed.ErrorMessage);
-        Assert.Equal(["ns=2;s=Plant.Count"], failed.SelectedItems.Select(i => i.NodeId));
+        Assert.Contains("refused", failed.ErrorMessage);
     }
 
     [Fact]
     public async Task Selected_nodes_are_polled_read_and_written_in_their_data_type()
     {
-        var adapter = await _host.UpsertAsync(Source(("opcua.pollIntervalMs", "100"), ("opcua.nodesJson", "[\"ns=2;s=Plant.Temperature\", \"ns=3;i=1001\", \"ns=2;s=Plant.Running\"]")));
+        // A wrong root node fails the auto-browse only: polling goes on.
+        var adapter = await _host.UpsertAsync(Source(("opcua.pollIntervalMs", "100"), ("opcua.rootNodeId", "ns=9;s=Typo"), ("opcua.nodesJson", "[\"ns=2;s=Plant.Temperature\", \"ns=3;i=1001\", \"ns=2;s=Plant.Running\"]")));
         Assert.Equal(21.5, _host.WaitForValue("opcua", "ns=2;s=Plant.Temperature").Value.DoubleValue);
         Assert.Equal(120, _host.WaitForValue("opcua", "ns=3;i=1001").Value.Int32Value);
 
@@ -65,6 +68,9 @@ public sealed class OpcUaTests : HostTests
         var readOnly = await adapter.WriteAsync(new SourceWriteRequest { ItemId = "ns=2;s=Plant.Serial", Value = SourceValueData.FromString("X") });
         Assert.Contains("read-only", readOnly.Error);
         Assert.False((await adapter.WriteAsync(new SourceWriteRequest { ItemId = "ns=3;i=1001", Value = SourceValueData.FromInt32(70000) })).Success);
+        Assert.False((await adapter.WriteAsync(new SourceWriteRequest { ItemId = "ns=3;i=1001", Value = SourceValueData.FromString("abc") })).Success);
+        Assert.Equal("42", (await adapter.WriteAsync(new SourceWriteRequest { ItemId = "ns=2;s=Plant.Name", Value = SourceValueData.FromInt32(42) })).ReadBackValue!.Value.StringValue);
+        Assert.DoesNotContain(_host.States, s => s.State == SourceConnectionState.Disconnected);
     }
 
     [Fact]
@@ -112,20 +118,5 @@ public sealed class OpcUaTests : HostTests
         Assert.Equal([2, 3], json.NamespaceIndexesFilter.Order().Select(n => (int)n));
         Assert.Equal(["ns=2;s=A", "i=2259"], OpcUaSourceOptions.From(new SourceDto { Settings = { ["opcua.nodesJson"] = "[\"ns=2;s=A\",\"i=2259\"]" } }).SelectedNodeIds);
         Assert.Equal(["i=2258", "i=2259"], OpcUaSourceOptions.From(new SourceDto { Settings = { ["nodesJson"] = "i=2258, i=2259" } }).SelectedNodeIds);
-    }
-
-    [Fact]
-    public void The_namespace_filter_and_write_conversion_follow_the_node()
-    {
-        Assert.True(OpcUaSourceAdapter.IsInNamespaceFilter("i=2259", []));
-        Assert.True(OpcUaSourceAdapter.IsInNamespaceFilter("i=2259", [0]));
-        Assert.False(OpcUaSourceAdapter.IsInNamespaceFilter("ns=2;s=A", [0, 3]));
-        Assert.True(OpcUaSourceAdapter.IsInNamespaceFilter("ns=12;i=5", [12]));
-
-        Assert.Equal((ushort)7, OpcUaSourceAdapter.ConvertForWrite(SourceValueData.FromDouble(7), "UInt16"));
-        Assert.Equal(true, OpcUaSourceAdapter.ConvertForWrite(SourceValueData.FromString("1"), "Boolean"));
-        Assert.Equal(2.5f, OpcUaSourceAdapter.ConvertForWrite(SourceValueData.FromString("2.5"), "Float"));
-        Assert.Equal("42", OpcUaSourceAdapter.ConvertForWrite(SourceValueData.FromInt32(42), "String"));
-        Assert.Throws<OverflowException>(() => OpcUaSourceAdapter.ConvertForWrite(SourceValueData.FromInt32(-1), "UInt16"));
     }
 }

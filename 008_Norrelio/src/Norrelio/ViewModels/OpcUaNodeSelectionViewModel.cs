@@ -35,14 +35,8 @@ namespace Norrelio.ViewModels
             _preselectedIds = new HashSet<string>(preselectedIds ?? new List<string>(), StringComparer.OrdinalIgnoreCase);
         }
 
-        /// <summary>
-        /// The ticked nodes, plus the preselected ones the browse did not return, so a failed or
-        /// partial browse never drops nodes already chosen.
-        /// </summary>
-        public IEnumerable<OpcUaNodeSelectionItemViewModel> SelectedItems =>
-            Items.Where(i => i.IsSelected).Concat(_preselectedIds
-                .Where(id => !Items.Any(i => string.Equals(i.NodeId, id, StringComparison.OrdinalIgnoreCase)))
-                .Select(id => new OpcUaNodeSelectionItemViewModel(new SourceItemDescriptor { Id = id, DisplayName = id }, true)));
+        /// <summary>The ticked nodes.</summary>
+        public IEnumerable<OpcUaNodeSelectionItemViewModel> SelectedItems => Items.Where(i => i.IsSelected);
 
         /// <summary>Tests the connection, then browses; any failure ends in ErrorMessage.</summary>
         public async Task LoadDataAsync()
@@ -67,7 +61,7 @@ namespace Norrelio.ViewModels
                 var testResp = IpcPayload.As<TestSourceConnectionResponse>(test.Payload);
                 if (test.Code != IpcResultCode.Success || testResp?.Success != true)
                 {
-                    ErrorMessage = test.ErrorMessage ?? testResp?.Detail ?? "Connection test failed.";
+                    ErrorMessage = test.ErrorMessage ?? testResp?.Error ?? testResp?.Detail ?? "Connection test failed.";
                     return;
                 }
 

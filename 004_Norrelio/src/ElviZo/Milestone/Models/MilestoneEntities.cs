@@ -85,6 +85,8 @@ namespace ElviZo.Milestone.Models
         public string Message { get; set; } = "";
         /// <summary>A camera id, bare or as "cameras/{id}".</summary>
         public string Source { get; set; } = "";
+        /// <summary>The rule integration's other name for Source.</summary>
+        public string EventSourceGuid { get => Source; set => Source = value; }
         public DateTime Time { get; set; } = DateTime.UtcNow;
         public string Priority { get; set; } = "";
         public string Category { get; set; } = "";
@@ -96,8 +98,12 @@ namespace ElviZo.Milestone.Models
     {
         /// <summary>The event type id.</summary>
         public string Type { get; set; } = "";
+        /// <summary>The rule integration's other name for Type.</summary>
+        public string EventGuid { get => Type; set => Type = value; }
         /// <summary>A camera id, bare or as "cameras/{id}".</summary>
         public string Source { get; set; } = "";
+        /// <summary>The rule integration's other name for Source.</summary>
+        public string EventSourceGuid { get => Source; set => Source = value; }
         public string Datatype { get; set; } = "";
         public string Tag { get; set; } = "";
     }

@@ -91,7 +91,7 @@ public sealed class MilestoneWebEndpointServiceManager : IMilestoneWebEndpointSe
             }), ct).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
-                _log.Warn($"Milestone login refused: {(int)response.StatusCode}.");
+                _log.Warn("Milestone", $"Login refused: {(int)response.StatusCode}.");
                 AccessToken = null;
                 return false;
             }
@@ -151,17 +151,20 @@ public sealed class MilestoneWebEndpointServiceManager : IMilestoneWebEndpointSe
     private async Task<bool> PostAsync(string resource, object payload, CancellationToken ct)
     {
         using var response = await SendAsync(() => new HttpRequestMessage(HttpMethod.Post, $"api/rest/v1/{resource}") { Content = JsonContent.Create(payload) }, ct).ConfigureAwait(false);
-        if (!response.IsSuccessStatusCode) _log.Warn($"Milestone {resource} trigger refused: {(int)response.StatusCode}.");
+        if (!response.IsSuccessStatusCode) _log.Warn("Milestone", $"The {resource} trigger was refused: {(int)response.StatusCode}.");
         return response.IsSuccessStatusCode;
     }
 
-    /// <summary>Sends with the bearer token; a 401 drops the token so the next pass logs in again.</summary>
+    /// <summary>Sends with the bearer token; a 401 or a transport error drops the token so the next
+    /// pass logs in again.</summary>
     private async Task<HttpResponseMessage> SendAsync(Func<HttpRequestMessage> build, CancellationToken ct)
     {
         if (!await AuthenticateAsync(ct).ConfigureAwait(false)) throw new InvalidOperationException("Not authenticated with the Milestone API gateway.");
         using var request = build();
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AccessToken);
-        var response = await _http.SendAsync(request, ct).ConfigureAwait(false);
+        HttpResponseMessage response;
+        try { response = await _http.SendAsync(request, ct).ConfigureAwait(false); }
+        catch { AccessToken = null; throw; }
         if (response.StatusCode == HttpStatusCode.Unauthorized) AccessToken = null;
         return response;
     }

@@ -129,7 +129,6 @@ public sealed class MilestoneWebSocketClient : IDisposable
                     foreach (var p in data.EnumerateObject())
                         evt.Metadata[p.Name] = p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString() ?? "" : p.Value.GetRawText();
                 }
-                if (name == "states") (evt.Metadata ??= new Dictionary<string, string>())["state"] = "true";
                 list.Add(evt);
             }
         }

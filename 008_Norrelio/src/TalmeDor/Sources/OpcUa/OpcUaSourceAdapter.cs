@@ -32,7 +32,7 @@ public sealed class OpcUaSourceAdapter : SourceAdapterBase
             CanNotifyValueChanges = true,
         })
     {
-        _log = log ?? NullAviLogger.Instance;
+        _log = log?.ForRegion("OPCUA") ?? NullAviLogger.Instance;
         _options = OpcUaSourceOptions.From(definition);
     }
 
@@ -71,9 +71,13 @@ public sealed class OpcUaSourceAdapter : SourceAdapterBase
                     _session = session;
                     nextHealthCheck = DateTime.UtcNow.AddMilliseconds(_options.HealthCheckIntervalMs);
                     await SetConnectionStateAsync(SourceConnectionState.Connected, $"Connected to {_options.EndpointUrl}.").ConfigureAwait(false);
-                    _log.Info($"OPC UA source '{SourceName}' connected to {_options.EndpointUrl}.");
+                    _log.Info($"[{SourceName}] Connected to {_options.EndpointUrl}.");
+                    // A failed auto-browse is logged; the session and polling go on.
                     if (_options.AutoBrowse)
-                        await PublishCatalogSnapshotAsync(await BrowseAsync(session, _options, ct).ConfigureAwait(false)).ConfigureAwait(false);
+                    {
+                        try { await PublishCatalogSnapshotAsync(await BrowseAsync(session, _options, ct).ConfigureAwait(false)).ConfigureAwait(false); }
+                        catch (UaException ex) { _log.Warn($"[{SourceName}] Browsing from {_options.RootNodeId} failed: {ex.Message}"); }
+                    }
                 }
 
                 if (DateTime.UtcNow >= nextHealthCheck)
@@ -97,7 +101,7 @@ public sealed class OpcUaSourceAdapter : SourceAdapterBase
             catch (Exception ex)
             {
                 DropSession();
-                _log.Warn($"OPC UA source '{SourceName}': {ex.Message}");
+                _log.Warn($"[{SourceName}] {ex.Message}");
                 await SetConnectionStateAsync(SourceConnectionState.Disconnected, error: ex.Message).ConfigureAwait(false);
                 try { await Task.Delay(_options.ReconnectIntervalMs, ct).ConfigureAwait(false); }
                 catch (OperationCanceledException) { return; }
@@ -132,8 +136,9 @@ public sealed class OpcUaSourceAdapter : SourceAdapterBase
         }
     }
 
-    /// <summary>Always browses the server with this definition's settings (also for an unsaved
-    /// source and with auto-browse off), never the running session's cached catalog.</summary>
+    /// <summary>Answers from the cached catalog (the running source's auto-browse) unless a refresh
+    /// is forced or none is cached; otherwise browses the server with this definition's settings
+    /// (also for an unsaved source and with auto-browse off).</summary>
     protected override async Task<SourceCatalogSnapshot?> OnBrowseCatalogAsync(bool forceRefresh, CancellationToken ct)
     {
         if (!forceRefresh && await GetCachedCatalogAsync(ct).ConfigureAwait(false) is { } cached) return cached;
@@ -179,7 +184,7 @@ public sealed class OpcUaSourceAdapter : SourceAdapterBase
     }
 
     /// <summary>Converts a written value to the node's OPC UA data type.</summary>
-    public static object ConvertForWrite(SourceValueData value, string dataType)
+    private static object ConvertForWrite(SourceValueData value, string dataType)
     {
         var raw = value.ToObject() ?? throw new FormatException("A value is required.");
         var inv = CultureInfo.InvariantCulture;
@@ -283,7 +288,7 @@ public sealed class OpcUaSourceAdapter : SourceAdapterBase
     }
 
     /// <summary>An empty filter takes every namespace; a NodeId without "ns=" is in namespace 0.</summary>
-    public static bool IsInNamespaceFilter(string nodeId, HashSet<ushort> filter)
+    private static bool IsInNamespaceFilter(string nodeId, HashSet<ushort> filter)
     {
         if (filter.Count == 0) return true;
         ushort ns = 0;
