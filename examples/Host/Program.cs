@@ -20,8 +20,14 @@ Print($"plug-ins: {string.Join(", ", host.Plugins.Select(p => p.SourceTypeId))}"
 
 async Task Upsert(string file)
 {
-    foreach (var source in JsonUtil.FromJson<List<SourceDto>>(File.ReadAllText(file)) ?? [])
+    var text = File.ReadAllText(file);
+    var idGiven = JsonDocument.Parse(text).RootElement.EnumerateArray().Select(e => e.EnumerateObject().Any(p => string.Equals(p.Name, "Id", StringComparison.OrdinalIgnoreCase))).ToList();
+    var sources = JsonUtil.FromJson<List<SourceDto>>(text) ?? [];
+    for (var i = 0; i < sources.Count; i++)
     {
+        var source = sources[i];
+        // A source without an Id replaces the running source of its name.
+        if (!idGiven[i] && host.Sources.Find(source.Name) is { } running) source.Id = running.SourceId;
         var response = await host.Ipc.SendAsync(new IpcRequestEnvelope
         {
             Command = IpcCommand.UpsertSource,
@@ -84,7 +90,7 @@ async Task Run(string[] words)
             {
                 // name=value words; a word without '=' belongs to the value before it (Sql=SELECT * FROM t).
                 string? last = null;
-                foreach (var word in words.Skip(3))
+                foreach (var word in rest.Split(' ', StringSplitOptions.RemoveEmptyEntries))
                 {
                     var eq = word.IndexOf('=');
                     if (eq > 0) request.Parameters[last = word[..eq]] = ValueText.Parse(word[(eq + 1)..], TypeOf(last));
@@ -103,7 +109,8 @@ async Task Run(string[] words)
 if (args.Length > 0) await Upsert(args[0]);
 while (Console.ReadLine() is { } line)
 {
-    var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+    // At most four words: the fourth is the rest of the line, spaces kept (the value).
+    var words = line.Split(' ', 4, StringSplitOptions.RemoveEmptyEntries);
     if (words.Length == 0) continue;
     if (words[0] == "quit") break;
     try { await Run(words); }

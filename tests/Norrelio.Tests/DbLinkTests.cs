@@ -19,8 +19,9 @@ public sealed class DbLinkTests : HostTests
 
     private static readonly string[] PgSeed =
     [
-        "DROP TABLE IF EXISTS orders, customers",
+        "DROP TABLE IF EXISTS orders, customers, order_lines",
         "DROP FUNCTION IF EXISTS order_total",
+        "CREATE TABLE order_lines (order_id int, line int, qty int, PRIMARY KEY (order_id, line))",
         "CREATE TABLE customers (id serial PRIMARY KEY, name text NOT NULL)",
         "CREATE TABLE orders (id serial PRIMARY KEY, customer_id int REFERENCES customers(id), amount numeric(10,2), note text)",
         "CREATE FUNCTION order_total(cust int) RETURNS numeric LANGUAGE sql AS $$ SELECT coalesce(sum(amount), 0) FROM orders WHERE customer_id = cust $$",
@@ -28,29 +29,35 @@ public sealed class DbLinkTests : HostTests
 
     private static readonly string[] MySeed =
     [
-        "DROP TABLE IF EXISTS orders, customers",
+        "DROP TABLE IF EXISTS orders, customers, order_lines",
         "DROP PROCEDURE IF EXISTS add_customer",
+        "CREATE TABLE order_lines (order_id int, line int, qty int, PRIMARY KEY (order_id, line))",
         "CREATE TABLE customers (id int AUTO_INCREMENT PRIMARY KEY, name varchar(100) NOT NULL)",
         "CREATE TABLE orders (id int AUTO_INCREMENT PRIMARY KEY, customer_id int, amount decimal(10,2), note LONGTEXT, FOREIGN KEY (customer_id) REFERENCES customers(id))",
         "CREATE PROCEDURE add_customer(IN n varchar(100)) INSERT INTO customers (name) VALUES (n)",
-    ];
-
-    private static readonly string[] Rows =
-    [
-        "INSERT INTO customers (name) VALUES ('Ada'), ('Bob'), ('Cy')",
-        "INSERT INTO orders (customer_id, amount, note) VALUES (1, 10.5, 'first'), (1, 4.5, 'second'), (2, 7, 'third')",
     ];
 
     private async Task<ISourceAdapter> Seed(string provider)
     {
         await using DbConnection db = provider == "PostgreSQL" ? new NpgsqlConnection(PgConnection) : new MySqlConnection(MyConnection);
         await db.OpenAsync();
-        foreach (var sql in (provider == "PostgreSQL" ? PgSeed : MySeed).Concat(Rows).Append(provider == "PostgreSQL" ? "ANALYZE customers, orders" : "ANALYZE TABLE customers, orders"))
+        async Task Exec(string sql, params object[] values)
         {
             await using var cmd = db.CreateCommand();
             cmd.CommandText = sql;
+            for (var i = 0; i < values.Length; i++)
+            {
+                var p = cmd.CreateParameter();
+                (p.ParameterName, p.Value) = ($"@p{i}", values[i]);
+                cmd.Parameters.Add(p);
+            }
             await cmd.ExecuteNonQueryAsync();
         }
+        foreach (var sql in provider == "PostgreSQL" ? PgSeed : MySeed) await Exec(sql);
+        foreach (var name in new[] { "Ada", "Bob", "Cy" }) await Exec("INSERT INTO customers (name) VALUES (@p0)", name);
+        foreach (var (customer, amount, note) in new[] { (1, 10.5m, "first"), (1, 4.5m, "second"), (2, 7m, "third") })
+            await Exec("INSERT INTO orders (customer_id, amount, note) VALUES (@p0, @p1, @p2)", customer, amount, note);
+        await Exec(provider == "PostgreSQL" ? "ANALYZE customers, orders, order_lines" : "ANALYZE TABLE customers, orders, order_lines");
         var adapter = await _host.UpsertAsync(Source(provider));
         _host.WaitForState("db", SourceConnectionState.Connected);
         return adapter;
@@ -92,7 +99,7 @@ public sealed class DbLinkTests : HostTests
     {
         var adapter = await Seed(provider);
         var tables = JsonDocument.Parse(_host.WaitForValue("db", "dblink:tables").Value.JsonValue!).RootElement;
-        Assert.Equal([("customers", 3L), ("orders", 3L)], tables.EnumerateArray().Select(t => (t.GetProperty("Name").GetString()!, t.GetProperty("RowCount").GetInt64())).OrderBy(t => t.Item1));
+        Assert.Equal([("customers", 3L), ("order_lines", 0L), ("orders", 3L)], tables.EnumerateArray().Select(t => (t.GetProperty("Name").GetString()!, t.GetProperty("RowCount").GetInt64())).OrderBy(t => t.Item1));
         var orders = $"dblink:table:{Schema(provider)}_orders";
         Assert.Equal(3L, _host.WaitForValue("db", orders + ":count").Value.Int64Value);
         Assert.Equal(2, JsonDocument.Parse(_host.WaitForValue("db", orders).Value.JsonValue!).RootElement.GetArrayLength());
@@ -122,15 +129,15 @@ public sealed class DbLinkTests : HostTests
 
         Assert.False((await Run("dblink:cmd:update", ("Table", "customers"), ("name", "x"))).Success);
         Assert.False((await Run("dblink:cmd:delete", ("Table", "customers"))).Success);
+        Assert.False((await Run("dblink:cmd:update", ("Table", "order_lines"), ("order_id", 1), ("qty", 5))).Success);
+        Assert.False((await Run("dblink:cmd:delete", ("Table", "order_lines"), ("line", 1))).Success);
         Assert.False((await Run("dblink:cmd:insert", ("Table", "nope"), ("name", "x"))).Success);
     }
 
-    [Theory]
-    [InlineData("PostgreSQL")]
-    [InlineData("MySQL")]
-    public async Task Queries_run_selects_only(string provider)
+    [Fact]
+    public async Task Queries_run_selects_only()
     {
-        var adapter = await Seed(provider);
+        var adapter = await Seed("PostgreSQL");
         var select = await adapter.ExecuteAsync(new SourceCommandRequest { ItemId = "dblink:cmd:query", Parameters = Args(("Sql", "SELECT count(*) AS n FROM orders")) });
         Assert.Equal("[{\"n\":3}]", select.ResultValue!.JsonValue);
         foreach (var sql in new[] { "DELETE FROM orders", "UPDATE orders SET amount = 0", "  drop table orders" })

@@ -158,6 +158,7 @@ public sealed class EmailTests : HostTests
     {
         await Inbox("Saved");
         var vm = (EmailClientSourceEditorViewModel)_host.Host.Plugins.Single(p => p.SourceTypeId == "norrelio.plugin.emailclient").CreateEditorViewModel(_host.Host, null)!;
+        Assert.Equal(("New Email Source", "imap.gmail.com"), (vm.Name, vm.Host));
         (vm.Name, vm.Host, vm.Port, vm.Encryption, vm.Username, vm.Password, vm.SkipCertificateValidation, vm.PollInterval) =
             ("mail", "127.0.0.1", 10993, "SslTls", User, "secret", true, 300);
         await vm.SaveCommand.ExecuteAsync(null);

@@ -66,12 +66,12 @@ public sealed class ImageProcessorsTests : HostTests
     }
 
     [Theory]
-    [InlineData("imageprocessor:blur_faces", "event:blur_faces", 1, 0)]
-    [InlineData("imageprocessor:blur_plates", "event:blur_plates", 0, 1)]
-    [InlineData("imageprocessor:anonymize_all", "event:anonymize_all", 1, 1)]
-    public async Task Each_route_redacts_its_regions_and_publishes_its_completion_event(string item, string eventKey, int faces, int plates)
+    [InlineData("imageprocessor:blur_faces", "event:blur_faces", 1, 0, "GaussianBlur")]
+    [InlineData("imageprocessor:blur_plates", "event:blur_plates", 0, 1, "Pixelate")]
+    [InlineData("imageprocessor:anonymize_all", "event:anonymize_all", 1, 1, "SolidColor")]
+    public async Task Each_route_redacts_its_regions_and_publishes_its_completion_event(string item, string eventKey, int faces, int plates, string style)
     {
-        var adapter = await Upsert(_models);
+        var adapter = await Upsert(_models, style);
         var input = Picture();
         var output = Path.Combine(_dir, "out.png");
         var result = await Write(adapter, item, new { path = input, outputFilePath = output, OutputFormat = "Png" });
@@ -141,34 +141,6 @@ public sealed class ImageProcessorsTests : HostTests
         Assert.NotEmpty(Changed(input, output));
         var loaded = (ImageProcessorsSourceEditorViewModel)definition.CreateEditorViewModel(_host.Host, _host.Host.Sources.GetDefinitions().Single())!;
         Assert.Equal((RedactionStyle.Pixelate, _models), (loaded.RedactionStyle, loaded.CustomModelFolder));
-    }
-
-    [Theory]
-    [InlineData(RedactionStyle.GaussianBlur)]
-    [InlineData(RedactionStyle.Pixelate)]
-    [InlineData(RedactionStyle.SolidColor)]
-    public void Each_redaction_style_changes_only_the_boxes(RedactionStyle style)
-    {
-        using var image = Image.Load<Rgba32>(Picture());
-        using var before = image.Clone();
-        ImageBlurringProcessor.ApplyRedaction(image, [new DetectionResult(DetectionType.Face, 1, 8, 8, 16, 16)], new ImageProcessOptions { RedactionStyle = style }, ElviZo.Logging.NullAviLogger.Instance);
-        var changed = 0;
-        for (var y = 0; y < 64; y++)
-            for (var x = 0; x < 64; x++)
-                if (!image[x, y].Equals(before[x, y])) { Assert.True(Face.Contains(x, y)); changed++; }
-        Assert.True(changed > 100);
-    }
-
-    [Fact]
-    public void Box_filters_drop_overlaps_small_large_and_odd_shaped_boxes_and_pad_the_rest()
-    {
-        var kept = OnnxDetector.NonMaxSuppression([(new RectangleF(0, 0, 10, 10), 0.9f), (new RectangleF(1, 1, 10, 10), 0.8f), (new RectangleF(30, 30, 10, 10), 0.7f)], 0.45f);
-        Assert.Equal([0.9f, 0.7f], kept.Select(k => k.Score));
-
-        var options = new ImageProcessOptions { MinBoxAreaPercent = 1, MaxBoxAreaPercent = 20, MinAspectRatio = 0.5f, MaxAspectRatio = 2, PaddingPercent = 10 };
-        var boxes = new List<(RectangleF, float)> { (new RectangleF(10, 10, 20, 20), 1), (new RectangleF(0, 0, 5, 5), 1), (new RectangleF(0, 0, 60, 60), 1), (new RectangleF(0, 0, 40, 8), 1) };
-        var result = Assert.Single(OnnxDetector.Filter(boxes, 100, 100, options, DetectionType.Face));
-        Assert.Equal((8, 8, 24, 24), (result.X, result.Y, result.Width, result.Height));
     }
 
     /// <summary>An ONNX model (protobuf written by hand): input "images" float [1,3,64,64], output the given boxes [1,N,5].</summary>

@@ -108,6 +108,7 @@ public sealed class ModbusTests : HostTests
     public async Task Editor_save_upserts_the_source_with_its_points()
     {
         var vm = (ModbusSourceEditorViewModel)_host.Host.Plugins.Single(p => p.SourceTypeId == "norrelio.plugin.modbusclient").CreateEditorViewModel(_host.Host, null)!;
+        Assert.Equal("New Modbus Source", vm.Name);
         var point = new ModbusPointEditViewModel(null) { Area = ModbusPointArea.InputRegisters, Address = 1 };
         vm.Points.Add(point.GetPoint());
         (vm.Name, vm.Port, vm.PollInterval) = ("plc", _port, 250);

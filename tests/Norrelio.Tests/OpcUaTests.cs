@@ -43,6 +43,7 @@ public sealed class OpcUaTests : HostTests
         var picker = new OpcUaNodeSelectionViewModel(_host.Host.Ipc, source, ["ns=2;s=Plant.Count", "ns=9;s=Gone"]);
         await picker.LoadDataAsync();
         picker.Items.Single(i => i.NodeId == "ns=2;s=Plant.Serial").IsSelected = true;
+        Assert.Equal("Read", picker.Items.Single(i => i.NodeId == "ns=2;s=Plant.Serial").Access);
         Assert.Equal(["ns=2;s=Plant.Count", "ns=2;s=Plant.Serial"], picker.SelectedItems.Select(i => i.NodeId).Order());
 
         _server.Stop();

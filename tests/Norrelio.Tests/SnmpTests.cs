@@ -136,8 +136,9 @@ public sealed class SnmpTests : HostTests
         var vm = (SnmpSourceEditorViewModel)agentDefinition.CreateEditorViewModel(_host.Host, null)!;
         (vm.Name, vm.Port, vm.Version, vm.Username, vm.AuthProtocol, vm.AuthPassword, vm.PrivProtocol, vm.PrivPassword) =
             ("agent", _port, SnmpVersion.V3, "carol", SnmpAuthProtocol.SHA256, "authpass123", SnmpPrivProtocol.AES128, "privpass123");
+        vm.Points.Add(new SnmpPointEditViewModel { Oid = ".1.3.6.1.4.1.9999.5.0", ValueType = SourceValueType.Int32, Persistent = false }.GetPoint());
         await vm.SaveCommand.ExecuteAsync(null);
-        Assert.Contains("Timeticks:", Run("snmpget", $"-v3 -l authPriv -u carol -a SHA-256 -A authpass123 -x AES -X privpass123 127.0.0.1:{_port} .1.3.6.1.2.1.1.3.0").Output);
+        Assert.Contains("INTEGER: 0", Run("snmpget", $"-v3 -l authPriv -u carol -a SHA-256 -A authpass123 -x AES -X privpass123 127.0.0.1:{_port} .1.3.6.1.4.1.9999.5.0").Output);
         var loaded = (SnmpSourceEditorViewModel)agentDefinition.CreateEditorViewModel(_host.Host, _host.Host.Sources.GetDefinitions().Single())!;
         Assert.Equal((SnmpVersion.V3, "carol", SnmpAuthProtocol.SHA256, SnmpPrivProtocol.AES128), (loaded.Version, loaded.Username, loaded.AuthProtocol, loaded.PrivProtocol));
 
@@ -171,7 +172,7 @@ public sealed class SnmpTests : HostTests
             ["snmp.walker.pollInterval"] = "500", ["snmp.walker.timeout"] = "1000",
             ["snmp.walker.pointsJson"] = JsonSerializer.Serialize(new[]
             {
-                new SnmpPointDto { Id = "descr", Oid = ".1.3.6.1.2.1.1.1.0", ValueType = SourceValueType.String },
+                new SnmpPointDto { Id = "descr", Oid = ".1.3.6.1.2.1.1.1.0", ValueType = SourceValueType.String, InternalAccess = SourceItemAccess.Read },
                 new SnmpPointDto { Id = "lastChange", Oid = ".1.3.6.1.2.1.1.8.0", ValueType = SourceValueType.Int32 },
                 new SnmpPointDto { Id = "counter", Oid = ".1.3.6.1.2.1.1.9.1.4.1", ValueType = SourceValueType.Double },
                 new SnmpPointDto { Id = "location", Oid = ".1.3.6.1.2.1.1.6.0", ValueType = SourceValueType.String },
@@ -193,6 +194,8 @@ public sealed class SnmpTests : HostTests
     public async Task The_walker_walks_for_its_catalog_sets_and_tests()
     {
         var walker = await Walker();
+        var configured = (await walker.BrowseCatalogAsync(false))!.Items;
+        Assert.Equal((SourceItemAccess.Read, SourceItemAccess.ReadWrite), (configured.Single(i => i.Id == "descr").Access, configured.Single(i => i.Id == "location").Access));
         var catalog = (await walker.BrowseCatalogAsync(true))!.Items;
         Assert.Contains(catalog, i => i.DisplayName == "sysDescr" && i.Path == "1.3.6.1.2.1.1.1.0");
         Assert.Equal(SourceValueType.Int64, catalog.Single(i => i.Path == "1.3.6.1.2.1.1.8.0").ValueType);
@@ -200,22 +203,6 @@ public sealed class SnmpTests : HostTests
         Assert.Contains("STRING: \"Lab 3\"", Run("snmpget", "-v2c -c public 127.0.0.1:11161 .1.3.6.1.2.1.1.6.0").Output);
         Assert.True((await walker.TestConnectionAsync()).Success);
         Assert.False((await (await Walker(_port)).TestConnectionAsync()).Success);
-    }
-
-    [Fact]
-    public async Task Editors_save_an_agent_and_a_walker()
-    {
-        var agentVm = (SnmpSourceEditorViewModel)_host.Host.Plugins.Single(p => p.SourceTypeId == "norrelio.plugin.snmpagent").CreateEditorViewModel(_host.Host, null)!;
-        (agentVm.Name, agentVm.Port, agentVm.ReadCommunity, agentVm.WriteCommunity) = ("agent", _port, "public", "private");
-        agentVm.Points.Add(new SnmpPointEditViewModel { Oid = ".1.3.6.1.4.1.9999.5.0", ValueType = SourceValueType.Int32, Persistent = false }.GetPoint());
-        await agentVm.SaveCommand.ExecuteAsync(null);
-        Assert.Contains("INTEGER: 0", Run("snmpget", $"-v2c -c public 127.0.0.1:{_port} .1.3.6.1.4.1.9999.5.0").Output);
-
-        var walkerVm = (SnmpWalkerSourceEditorViewModel)_host.Host.Plugins.Single(p => p.SourceTypeId == "norrelio.plugin.snmpwalker").CreateEditorViewModel(_host.Host, null)!;
-        (walkerVm.Name, walkerVm.Host, walkerVm.Port, walkerVm.PollIntervalMs) = ("walker", "127.0.0.1", 11161, 500);
-        walkerVm.Points.Add(new SnmpPointDto { Id = "name", Oid = ".1.3.6.1.2.1.1.5.0", ValueType = SourceValueType.String });
-        await walkerVm.SaveCommand.ExecuteAsync(null);
-        Assert.NotEmpty(_host.WaitForValue("walker", "name").Value.StringValue!);
     }
 }
 

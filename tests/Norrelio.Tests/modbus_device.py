@@ -12,4 +12,4 @@ store = ModbusSlaveContext(
     ir=ModbusSequentialDataBlock(0, [7, 8, 9] + [0] * 97),
     zero_mode=True,
 )
-StartTcpServer(context=ModbusServerContext(slaves=store, single=True), address=("127.0.0.1", int(sys.argv[1])))
+StartTcpServer(context=ModbusServerContext(slaves=store, single=True), address=("127.0.0.1", int(sys.argv[1])), allow_reuse_address=True)

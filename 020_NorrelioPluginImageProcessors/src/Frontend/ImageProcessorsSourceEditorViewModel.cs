@@ -7,7 +7,9 @@ using CommunityToolkit.Mvvm.Input;
 using ElviZo.Contracts.Ipc;
 using ElviZo.Contracts.Sources;
 using Norrelio.Plugin.ImageProcessors.Backend.Models;
+using Norrelio.Services;
 using Norrelio.Services.Ipc;
+using Norrelio.ViewModels;
 
 namespace Norrelio.Plugin.ImageProcessors.Frontend
 {
@@ -15,7 +17,7 @@ namespace Norrelio.Plugin.ImageProcessors.Frontend
     /// Edits the redaction defaults the adapter reads from the source's settings (same keys) and
     /// saves the source through the service.
     /// </summary>
-    public partial class ImageProcessorsSourceEditorViewModel : ObservableObject
+    public partial class ImageProcessorsSourceEditorViewModel : ObservableObject, ISourceEditorViewModel
     {
         private readonly IIpcClient? _ipcClient;
         private readonly SourceDto _source;
@@ -40,10 +42,11 @@ namespace Norrelio.Plugin.ImageProcessors.Frontend
         [ObservableProperty] private bool _swapBgr;
         [ObservableProperty] private bool _enableLetterboxing;
         [ObservableProperty] private string _customModelFolder;
-        [ObservableProperty] private string _errorMessage = "";
+        [ObservableProperty] private bool _isSaving;
 
         public IEnumerable<RedactionStyle> RedactionStyles => Enum.GetValues<RedactionStyle>();
 
+        public string SourceType => _sourceTypeId;
         public event Action? Saved;
         public event Action? Cancelled;
 
@@ -81,42 +84,55 @@ namespace Norrelio.Plugin.ImageProcessors.Frontend
         [RelayCommand]
         private async Task Save()
         {
-            var inv = CultureInfo.InvariantCulture;
-            _source.SourceType = _sourceTypeId;
-            _source.Name = Name;
-            _source.Enabled = Enabled;
-            _source.Notes = Notes;
-            _source.Settings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+            if (_ipcClient == null) return;
+
+            IsSaving = true;
+            try
             {
-                ["RedactionStyle"] = RedactionStyle.ToString(),
-                ["BlurRadius"] = BlurRadius.ToString(inv),
-                ["PixelSize"] = PixelSize.ToString(inv),
-                ["ConfidenceThreshold"] = ConfidenceThreshold.ToString(inv),
-                ["IoUThreshold"] = IoUThreshold.ToString(inv),
-                ["MultiScaleInference"] = MultiScaleInference.ToString(),
-                ["PaddingPercent"] = PaddingPercent.ToString(inv),
-                ["MinBoxAreaPercent"] = MinBoxAreaPercent.ToString(inv),
-                ["MaxBoxAreaPercent"] = MaxBoxAreaPercent.ToString(inv),
-                ["MinAspectRatio"] = MinAspectRatio.ToString(inv),
-                ["MaxAspectRatio"] = MaxAspectRatio.ToString(inv),
-                ["UseZeroToOneNormalization"] = UseZeroToOneNormalization.ToString(),
-                ["SwapBgr"] = SwapBgr.ToString(),
-                ["EnableLetterboxing"] = EnableLetterboxing.ToString(),
-                ["CustomModelFolder"] = CustomModelFolder ?? "",
-            };
-            if (_ipcClient == null)
-            {
-                ErrorMessage = "IPC connection is not available.";
-                return;
+                var inv = CultureInfo.InvariantCulture;
+                var dto = new SourceDto
+                {
+                    Id = _source.Id,
+                    SourceType = _sourceTypeId,
+                    Name = Name,
+                    Enabled = Enabled,
+                    Notes = Notes,
+                    Settings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+                    {
+                        ["RedactionStyle"] = RedactionStyle.ToString(),
+                        ["BlurRadius"] = BlurRadius.ToString(inv),
+                        ["PixelSize"] = PixelSize.ToString(inv),
+                        ["ConfidenceThreshold"] = ConfidenceThreshold.ToString(inv),
+                        ["IoUThreshold"] = IoUThreshold.ToString(inv),
+                        ["MultiScaleInference"] = MultiScaleInference.ToString(),
+                        ["PaddingPercent"] = PaddingPercent.ToString(inv),
+                        ["MinBoxAreaPercent"] = MinBoxAreaPercent.ToString(inv),
+                        ["MaxBoxAreaPercent"] = MaxBoxAreaPercent.ToString(inv),
+                        ["MinAspectRatio"] = MinAspectRatio.ToString(inv),
+                        ["MaxAspectRatio"] = MaxAspectRatio.ToString(inv),
+                        ["UseZeroToOneNormalization"] = UseZeroToOneNormalization.ToString(),
+                        ["SwapBgr"] = SwapBgr.ToString(),
+                        ["EnableLetterboxing"] = EnableLetterboxing.ToString(),
+                        ["CustomModelFolder"] = CustomModelFolder ?? "",
+                    },
+                };
+                var response = await _ipcClient.SendAsync(new IpcRequestEnvelope
+                {
+                    Command = IpcCommand.UpsertSource,
+                    Payload = new UpsertSourceRequest { Source = dto },
+                    ClientId = "Norrelio.GUI"
+                });
+                if (response.Code == IpcResultCode.Success) Saved?.Invoke();
+                else await DialogService.ShowAlertAsync("Save Failed", response.ErrorMessage ?? "Unknown error.");
             }
-            var response = await _ipcClient.SendAsync(new IpcRequestEnvelope
+            catch (Exception ex)
             {
-                Command = IpcCommand.UpsertSource,
-                Payload = new UpsertSourceRequest { Source = _source },
-                ClientId = "Norrelio.GUI"
-            });
-            if (response.Code == IpcResultCode.Success) Saved?.Invoke();
-            else ErrorMessage = response.ErrorMessage ?? "Save failed.";
+                await DialogService.ShowAlertAsync("Error", ex.Message);
+            }
+            finally
+            {
+                IsSaving = false;
+            }
         }
 
         [RelayCommand]

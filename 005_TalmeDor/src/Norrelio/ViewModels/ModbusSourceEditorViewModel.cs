@@ -229,8 +229,8 @@ public partial class ModbusSourceEditorViewModel : ObservableObject, ISourceEdit
                 return;
             }
 
-            // Point IDs are compared by exact, case-sensitive string equality.
-            if (Points.Any(p => p.Id == vm.Id))
+            // Point IDs are compared ignoring case, as the adapter keys its points.
+            if (Points.Any(p => string.Equals(p.Id, vm.Id, StringComparison.OrdinalIgnoreCase)))
             {
                 await DialogService.ShowAlertAsync("Validation Error", $"A point with ID '{vm.Id}' already exists.");
                 return;
@@ -280,7 +280,7 @@ public partial class ModbusSourceEditorViewModel : ObservableObject, ISourceEdit
 
             // When the ID is unchanged, the point being edited is left out of the duplicate check.
             // Otherwise it would always collide with itself.
-            if (vm.Id != point.Id && Points.Any(p => p.Id == vm.Id))
+            if (!string.Equals(vm.Id, point.Id, StringComparison.OrdinalIgnoreCase) && Points.Any(p => string.Equals(p.Id, vm.Id, StringComparison.OrdinalIgnoreCase)))
             {
                 await DialogService.ShowAlertAsync("Validation Error", $"A point with ID '{vm.Id}' already exists.");
                 return;

@@ -194,9 +194,8 @@ namespace Norrelio.ViewModels
                     return;
                 }
 
-                // IDs are compared with ordinal, case-sensitive string equality, so IDs differing
-                // only by case both pass.
-                if (Points.Any(p => p.Id == vm.Id))
+                // IDs are compared ignoring case, as the adapter keys its points.
+                if (Points.Any(p => string.Equals(p.Id, vm.Id, StringComparison.OrdinalIgnoreCase)))
                 {
                     await DialogService.ShowAlertAsync("Validation Error", $"A point with ID '{vm.Id}' already exists.");
                     return;
@@ -247,7 +246,7 @@ namespace Norrelio.ViewModels
 
                 // Keeping the same ID is allowed; only a change to an ID already held by another
                 // point is rejected.
-                if (vm.Id != point.Id && Points.Any(p => p.Id == vm.Id))
+                if (!string.Equals(vm.Id, point.Id, StringComparison.OrdinalIgnoreCase) && Points.Any(p => string.Equals(p.Id, vm.Id, StringComparison.OrdinalIgnoreCase)))
                 {
                     await DialogService.ShowAlertAsync("Validation Error", $"A point with ID '{vm.Id}' already exists.");
                     return;

@@ -112,10 +112,11 @@ public partial class SnmpWalkerSourceEditorViewModel : ObservableObject, ISource
             DialogWidth = 700,
         };
         if (await DialogService.ShowCustomDialogAsync(dialog) != Wpf.Ui.Controls.ContentDialogResult.Primary) return;
-        var kept = Points.ToDictionary(p => p.Oid);
+        // OIDs are matched without the leading dot: the walk returns "1.3.6…" for a stored ".1.3.6…".
+        var kept = Points.DistinctBy(p => p.Oid.TrimStart('.')).ToDictionary(p => p.Oid.TrimStart('.'));
         Points.Clear();
         foreach (var item in selection.SelectedItems)
-            Points.Add(kept.GetValueOrDefault(item.Oid ?? "") ?? new SnmpPointDto { Name = item.DisplayName, Oid = item.Oid ?? "", ValueType = item.Descriptor.ValueType });
+            Points.Add(kept.GetValueOrDefault((item.Oid ?? "").TrimStart('.')) ?? new SnmpPointDto { Name = item.DisplayName, Oid = item.Oid ?? "", ValueType = item.Descriptor.ValueType });
     }
 
     [RelayCommand]

@@ -107,13 +107,12 @@ public sealed class DbWriteExecutor
             .Select(c => c.Name)
             .ToList();
 
-        // Only primary key columns actually supplied go into WHERE. If a composite key is only
-        // partly given, every row matching that part is updated.
+        // The row is found by its whole primary key: every key column must be given.
         var pkValues = columnValues
             .Where(kvp => pkColumns.Contains(kvp.Key, StringComparer.OrdinalIgnoreCase))
             .ToList();
 
-        if (pkValues.Count == 0)
+        if (pkValues.Count == 0 || pkValues.Count < pkColumns.Count)
         {
             return new SourceCommandResult
             {
@@ -195,13 +194,13 @@ public sealed class DbWriteExecutor
             .Select(c => c.Name)
             .ToList();
 
-        // DELETE only needs key values. Any other supplied columns are extracted but ignored, and
-        // a partial composite key can delete several rows.
+        // DELETE only needs key values, every key column of them. Any other supplied columns are
+        // extracted but ignored.
         var pkValues = columnValues
             .Where(kvp => pkColumns.Contains(kvp.Key, StringComparer.OrdinalIgnoreCase))
             .ToList();
 
-        if (pkValues.Count == 0)
+        if (pkValues.Count == 0 || pkValues.Count < pkColumns.Count)
         {
             return new SourceCommandResult
             {

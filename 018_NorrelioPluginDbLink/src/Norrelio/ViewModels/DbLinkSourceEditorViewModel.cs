@@ -156,6 +156,10 @@ namespace Norrelio.ViewModels
                 if (builder.TryGetValue("Host", out object? h) || builder.TryGetValue("Server", out h) || builder.TryGetValue("Data Source", out h))
                 {
                     Host = h?.ToString() ?? "";
+                    // MSSQL "host,port" and Oracle EZ Connect "host[:port]/service" are split back.
+                    var ez = System.Text.RegularExpressions.Regex.Match(Host, @"^([^:/]+)(?::(\d+))?/(.+)$");
+                    if (provider == "MSSQL" && Host.Split(',') is [var server, var serverPort]) (Host, Port) = (server, serverPort);
+                    else if (provider == "Oracle" && ez.Success) (Host, Port, Database) = (ez.Groups[1].Value, ez.Groups[2].Value, ez.Groups[3].Value);
                     builder.Remove("Host");
                     builder.Remove("Server");
                     builder.Remove("Data Source");
@@ -167,8 +171,7 @@ namespace Norrelio.ViewModels
                     builder.Remove("Port");
                 }
                 
-                // Oracle strings never carry Database or Initial Catalog, so for Oracle this field
-                // stays empty.
+                // Oracle strings carry the service name in Data Source (split above), not here.
                 if (builder.TryGetValue("Database", out object? d) || builder.TryGetValue("Initial Catalog", out d))
                 {
                     Database = d?.ToString() ?? "";
@@ -221,17 +224,19 @@ namespace Norrelio.ViewModels
             // rather than written empty.
             if (DbProvider == "Oracle")
             {
-                // Port and Database are not written for Oracle even if filled in.
-                if (!string.IsNullOrWhiteSpace(Host)) builder["Data Source"] = Host;
+                // With a port or service name the host is written in EZ Connect form
+                // (host[:port][/service]); a bare host is a TNS alias.
+                if (!string.IsNullOrWhiteSpace(Host))
+                    builder["Data Source"] = Host.Trim()
+                        + (string.IsNullOrWhiteSpace(Port) ? "" : ":" + Port.Trim())
+                        + (string.IsNullOrWhiteSpace(Database) ? "" : "/" + Database.Trim());
                 if (!string.IsNullOrWhiteSpace(Username)) builder["User Id"] = Username;
                 if (!string.IsNullOrWhiteSpace(Password)) builder["Password"] = Password;
-                // Oracle service name or SID is handled inside the TNS Alias normally, so we don't always have an explicit database field
             }
             else if (DbProvider == "MSSQL")
             {
-                // Port is not written for MSSQL, so a port must be part of Host or
-                // AdditionalParams.
-                if (!string.IsNullOrWhiteSpace(Host)) builder["Server"] = Host;
+                // SqlClient takes the port after the server name: "host,1433".
+                if (!string.IsNullOrWhiteSpace(Host)) builder["Server"] = Host.Trim() + (string.IsNullOrWhiteSpace(Port) ? "" : "," + Port.Trim());
                 if (!string.IsNullOrWhiteSpace(Database)) builder["Database"] = Database;
                 if (!string.IsNullOrWhiteSpace(Username)) builder["User Id"] = Username;
                 if (!string.IsNullOrWhiteSpace(Password)) builder["Password"] = Password;

@@ -21,7 +21,8 @@ namespace Norrelio.Plugin.ImageProcessors.Backend.Engine
                 switch (options.RedactionStyle)
                 {
                     case RedactionStyle.Pixelate:
-                        image.Mutate(c => c.Pixelate(Math.Max(2, options.PixelSize), box));
+                        // A cell is at most as large as the region's shorter side.
+                        image.Mutate(c => c.Pixelate(Math.Min(Math.Max(2, options.PixelSize), Math.Min(box.Width, box.Height)), box));
                         break;
                     case RedactionStyle.SolidColor:
                         image.ProcessPixelRows(rows =>

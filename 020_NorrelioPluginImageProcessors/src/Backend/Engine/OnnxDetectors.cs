@@ -128,7 +128,7 @@ namespace Norrelio.Plugin.ImageProcessors.Backend.Engine
         }
 
         /// <summary>Keeps the best-scoring box of each group that overlaps more than the IoU threshold.</summary>
-        public static List<(RectangleF Box, float Score)> NonMaxSuppression(List<(RectangleF Box, float Score)> boxes, float iouThreshold)
+        private static List<(RectangleF Box, float Score)> NonMaxSuppression(List<(RectangleF Box, float Score)> boxes, float iouThreshold)
         {
             var kept = new List<(RectangleF Box, float Score)>();
             foreach (var candidate in boxes.OrderByDescending(b => b.Score))
@@ -147,7 +147,7 @@ namespace Norrelio.Plugin.ImageProcessors.Backend.Engine
         }
 
         /// <summary>Pads each box, clamps it to the image and drops boxes outside the area and aspect limits.</summary>
-        public static List<DetectionResult> Filter(List<(RectangleF Box, float Score)> boxes, int imageWidth, int imageHeight, ImageProcessOptions options, DetectionType type)
+        private static List<DetectionResult> Filter(List<(RectangleF Box, float Score)> boxes, int imageWidth, int imageHeight, ImageProcessOptions options, DetectionType type)
         {
             var results = new List<DetectionResult>();
             var imageArea = (float)imageWidth * imageHeight;

@@ -27,7 +27,7 @@ public class ModbusPluginDefinition : ISourcePluginDefinition
     public object CreateEditorViewModel(IServiceProvider services, SourceDto? source)
     {
         var ipcClient = (IIpcClient?)services.GetService(typeof(IIpcClient));
-        return new ModbusSourceEditorViewModel(ipcClient!, source ?? new SourceDto { SourceType = SourceTypeId });
+        return new ModbusSourceEditorViewModel(ipcClient!, source);
     }
 
     public Type EditorViewType => typeof(ModbusSourceEditorView);

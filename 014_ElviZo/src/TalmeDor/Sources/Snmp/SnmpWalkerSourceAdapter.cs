@@ -272,7 +272,7 @@ public sealed class SnmpWalkerSourceAdapter : SourceAdapterBase
     protected override async Task<SourceCatalogSnapshot?> OnBrowseCatalogAsync(bool forceRefresh, CancellationToken ct)
     {
         // Without a forced refresh, no network traffic happens; the configured points are reported
-        // as read-only.
+        // with their own (internal) access.
         if (!forceRefresh)
         {
             // Return already configured points
@@ -282,7 +282,7 @@ public sealed class SnmpWalkerSourceAdapter : SourceAdapterBase
                 DisplayName = p.Name,
                 Path = p.Oid,
                 Kind = SourceItemKind.Tag,
-                Access = SourceItemAccess.ReadOnly,
+                Access = p.InternalAccess,
                 ValueType = p.ValueType,
                 IsBrowsable = true,
                 IsCached = true,

@@ -27,7 +27,7 @@ public class EmailClientPluginDefinition : ISourcePluginDefinition
     public object CreateEditorViewModel(IServiceProvider services, SourceDto? source)
     {
         var ipcClient = (IIpcClient?)services.GetService(typeof(IIpcClient));
-        return new EmailClientSourceEditorViewModel(ipcClient, source ?? new SourceDto { SourceType = SourceTypeId });
+        return new EmailClientSourceEditorViewModel(ipcClient, source);
     }
 
     public Type EditorViewType => typeof(EmailClientSourceEditorView);

@@ -40,7 +40,8 @@ public enum SourceValueType
     Collection = 7,
 }
 
-[Flags]
+// Not [Flags], so each value prints under its first name (Read, not Readable); HasFlag and |
+// still work.
 public enum SourceItemAccess
 {
     None = 0,
