@@ -38,6 +38,13 @@ async Task Upsert(string file)
     }
 }
 
+// The item's catalog entry, for typing a value; a catalog that cannot be had types nothing.
+async Task<SourceItemDescriptor?> Describe(TalmeDor.Sources.Abstractions.ISourceAdapter adapter, string item)
+{
+    try { return (await adapter.BrowseCatalogAsync(false))?.Items.FirstOrDefault(d => string.Equals(d.Id, item, StringComparison.OrdinalIgnoreCase)); }
+    catch (Exception) { return null; }
+}
+
 async Task Run(string[] words)
 {
     var adapter = words.Length > 1 ? host.Sources.Find(words[1]) : null;
@@ -71,14 +78,14 @@ async Task Run(string[] words)
             Print($"refresh: {snapshot?.Values.Count ?? 0} values");
             break;
         case "write":
-            var type = (await adapter!.BrowseCatalogAsync(false))?.Items.FirstOrDefault(d => string.Equals(d.Id, item, StringComparison.OrdinalIgnoreCase))?.ValueType;
+            var type = (await Describe(adapter!, item))?.ValueType;
             var write = await adapter.WriteAsync(new SourceWriteRequest { ItemId = item, Value = ValueText.Parse(string.Join(' ', words.Skip(3)), type) });
             Print(write.Success ? $"write: ok {ValueText.Format(write.ReadBackValue?.Value)}" : $"write: failed {write.Error}");
             break;
         case "exec":
             var request = new SourceCommandRequest { ItemId = item };
             var rest = string.Join(' ', words.Skip(3));
-            var declared = (await adapter!.BrowseCatalogAsync(false))?.Items.FirstOrDefault(d => string.Equals(d.Id, item, StringComparison.OrdinalIgnoreCase))?.Parameters ?? [];
+            var declared = (await Describe(adapter!, item))?.Parameters ?? [];
             SourceValueType? TypeOf(string name) => declared.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase))?.ValueType;
             if (rest.StartsWith('{'))
             {

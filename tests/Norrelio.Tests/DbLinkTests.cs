@@ -93,6 +93,16 @@ public sealed class DbLinkTests : HostTests
     }
 
     [Theory]
+    [InlineData("MSSQL", "Server=127.0.0.1,1;Database=x;User Id=sa;Password=p;Connect Timeout=2", "SQL Server")]
+    [InlineData("Oracle", "Data Source=127.0.0.1:1/ORCL;User Id=s;Password=p;Connection Timeout=2", "ORA-")]
+    public async Task Mssql_and_oracle_load_their_provider(string provider, string connection, string providerError)
+    {
+        var source = Source(provider, connection);
+        source.Enabled = false;
+        Assert.Contains(providerError, (await (await _host.UpsertAsync(source)).TestConnectionAsync()).Error);
+    }
+
+    [Theory]
     [InlineData("PostgreSQL")]
     [InlineData("MySQL")]
     public async Task Discovery_publishes_tables_rows_counts_and_routines(string provider)
@@ -169,6 +179,18 @@ public sealed class DbLinkTests : HostTests
         await vm.SaveCommand.ExecuteAsync(null);
         _host.WaitForState("db", SourceConnectionState.Connected);
         Assert.Equal(PgConnection, _host.Host.Sources.GetDefinitions().Single().Settings["ConnectionString"], ignoreCase: true);
+
+        // MSSQL and Oracle take port and database in their own forms, and load them back.
+        foreach (var (provider, port, written) in new[] { ("MSSQL", "1433", "Server=127.0.0.1,1433;Database=d"), ("Oracle", "1521", "Data Source=127.0.0.1:1521/d") })
+        {
+            var other = (DbLinkSourceEditorViewModel)_host.Host.Plugins.Single(p => p.SourceTypeId == "norrelio.plugin.dblink").CreateEditorViewModel(_host.Host, null)!;
+            (other.Name, other.Enabled, other.DbProvider, other.Host, other.Port, other.Database) = (provider, false, provider, "127.0.0.1", port, "d");
+            await other.SaveCommand.ExecuteAsync(null);
+            var saved = _host.Host.Sources.GetDefinitions().Single(d => d.Name == provider);
+            Assert.StartsWith(written, saved.Settings["ConnectionString"]);
+            var loaded = (DbLinkSourceEditorViewModel)_host.Host.Plugins.Single(p => p.SourceTypeId == "norrelio.plugin.dblink").CreateEditorViewModel(_host.Host, saved)!;
+            Assert.Equal(("127.0.0.1", port, "d"), (loaded.Host, loaded.Port, loaded.Database));
+        }
     }
 
 }

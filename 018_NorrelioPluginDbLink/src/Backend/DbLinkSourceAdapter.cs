@@ -210,7 +210,7 @@ public sealed class DbLinkSourceAdapter : SourceAdapterBase
             }
             else if (prov == "oracle")
             {
-                var type = Type.GetType("Oracle.ManagedDataAccess.Client.OracleConnection, Oracle.ManagedDataAccess.Core");
+                var type = Type.GetType("Oracle.ManagedDataAccess.Client.OracleConnection, Oracle.ManagedDataAccess");
                 type?.GetMethod("ClearAllPools", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public)?.Invoke(null, null);
             }
         }

@@ -517,7 +517,7 @@ public sealed class SchemaDiscoveryService
 
     private static DbConnection CreateOracleConnection(string connectionString)
     {
-        var type = Type.GetType("Oracle.ManagedDataAccess.Client.OracleConnection, Oracle.ManagedDataAccess.Core")
+        var type = Type.GetType("Oracle.ManagedDataAccess.Client.OracleConnection, Oracle.ManagedDataAccess")
             ?? throw new InvalidOperationException(
                 "Oracle provider not found. Ensure Oracle.EntityFrameworkCore is referenced.");
         return (DbConnection)Activator.CreateInstance(type, connectionString)!;
