@@ -47,7 +47,7 @@ public sealed class MilestoneTests : HostTests
     [Fact]
     public async Task The_connected_source_publishes_the_lists_and_its_catalog()
     {
-        var adapter = await _host.UpsertAsync(Source());
+        var adapter = await _host.UpsertAsync(Source(settings: ("milestone.camerasIntervalMs", "1000")));
         _host.WaitForState("vms", SourceConnectionState.Connected);
         var cameras = _host.WaitForValue("vms", "milestone:cameras").Value.JsonValue!;
         Assert.Contains("Gate Camera", cameras);

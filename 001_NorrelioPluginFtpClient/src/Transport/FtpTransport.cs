@@ -61,15 +61,7 @@ public class FtpTransport : IFtpTransport
 
     public async Task<List<RemoteFileInfo>> ListAsync(string remotePath, string filter, CancellationToken ct)
     {
-        FtpListItem[] listing;
-        await _lock.WaitAsync(ct).ConfigureAwait(false);
-        try
-        {
-            if (_client == null || !_client.IsConnected)
-                throw new InvalidOperationException("FTP client is not connected.");
-            listing = await _client.GetListing(remotePath, FtpListOption.Modify | FtpListOption.Size, ct).ConfigureAwait(false);
-        }
-        finally { _lock.Release(); }
+        var listing = await SerialAsync(client => client.GetListing(remotePath, FtpListOption.Modify | FtpListOption.Size, ct), ct).ConfigureAwait(false);
         var results = new List<RemoteFileInfo>();
         foreach (var item in listing)
         {
@@ -97,36 +89,33 @@ public class FtpTransport : IFtpTransport
 
     public async Task UploadAsync(string localPath, string remotePath, CancellationToken ct)
     {
-        await _lock.WaitAsync(ct).ConfigureAwait(false);
-        try
-        {
-            if (_client == null || !_client.IsConnected)
-                throw new InvalidOperationException("FTP client is not connected.");
-
-            var status = await _client.UploadFile(localPath, remotePath, FtpRemoteExists.Overwrite, verifyOptions: FtpVerify.None, createRemoteDir: true, token: ct)
-                .ConfigureAwait(false);
-            if (status == FtpStatus.Failed)
-                throw new IOException($"Upload of '{localPath}' to '{remotePath}' failed.");
-        }
-        finally { _lock.Release(); }
+        var status = await SerialAsync(client => client.UploadFile(localPath, remotePath, FtpRemoteExists.Overwrite, verifyOptions: FtpVerify.None, createRemoteDir: true, token: ct), ct)
+            .ConfigureAwait(false);
+        if (status == FtpStatus.Failed)
+            throw new IOException($"Upload of '{localPath}' to '{remotePath}' failed.");
     }
 
     public async Task DownloadAsync(string remotePath, string localPath, CancellationToken ct)
+    {
+        var dir = Path.GetDirectoryName(localPath);
+        if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
+            Directory.CreateDirectory(dir);
+
+        var status = await SerialAsync(client => client.DownloadFile(localPath, remotePath, FtpLocalExists.Overwrite, verifyOptions: FtpVerify.None, token: ct), ct)
+            .ConfigureAwait(false);
+        if (status == FtpStatus.Failed)
+            throw new IOException($"Download of '{remotePath}' to '{localPath}' failed.");
+    }
+
+    /// <summary>Runs one operation at a time on the connected client.</summary>
+    private async Task<T> SerialAsync<T>(Func<AsyncFtpClient, Task<T>> operation, CancellationToken ct)
     {
         await _lock.WaitAsync(ct).ConfigureAwait(false);
         try
         {
             if (_client == null || !_client.IsConnected)
                 throw new InvalidOperationException("FTP client is not connected.");
-
-            var dir = Path.GetDirectoryName(localPath);
-            if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
-                Directory.CreateDirectory(dir);
-
-            var status = await _client.DownloadFile(localPath, remotePath, FtpLocalExists.Overwrite, verifyOptions: FtpVerify.None, token: ct)
-                .ConfigureAwait(false);
-            if (status == FtpStatus.Failed)
-                throw new IOException($"Download of '{remotePath}' to '{localPath}' failed.");
+            return await operation(_client).ConfigureAwait(false);
         }
         finally { _lock.Release(); }
     }
