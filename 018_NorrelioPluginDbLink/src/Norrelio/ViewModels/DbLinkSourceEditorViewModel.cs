@@ -157,9 +157,9 @@ namespace Norrelio.ViewModels
                 {
                     Host = h?.ToString() ?? "";
                     // MSSQL "host,port" and Oracle EZ Connect "host[:port]/service" are split back.
-                    var ez = System.Text.RegularExpressions.Regex.Match(Host, @"^([^:/]+)(?::(\d+))?/(.+)$");
                     if (provider == "MSSQL" && Host.Split(',') is [var server, var serverPort]) (Host, Port) = (server, serverPort);
-                    else if (provider == "Oracle" && ez.Success) (Host, Port, Database) = (ez.Groups[1].Value, ez.Groups[2].Value, ez.Groups[3].Value);
+                    else if (provider == "Oracle" && System.Text.RegularExpressions.Regex.Match(Host, @"^([^:/]+)(?::(\d+))?/(.+)$") is { Success: true } ez)
+                        (Host, Port, Database) = (ez.Groups[1].Value, ez.Groups[2].Value, ez.Groups[3].Value);
                     builder.Remove("Host");
                     builder.Remove("Server");
                     builder.Remove("Data Source");
