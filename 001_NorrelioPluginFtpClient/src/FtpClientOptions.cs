@@ -47,10 +47,12 @@ public class FtpClientOptions
         // "abc" keeps 21.
         if (d.TryGetValue("Port",                out var pt) && int.TryParse(pt, out var port))
                                                                opts.Port                = port;
-        // Case-insensitive enum parse, so "sftp" selects SFTP. Port is not changed to match the
-        // protocol.
+        // Case-insensitive enum parse, so "sftp" selects SFTP. SFTP without a port of its own
+        // takes the SSH port 22.
         if (d.TryGetValue("Protocol",            out var pr) && Enum.TryParse<FtpProtocol>(pr, true, out var proto))
                                                                opts.Protocol            = proto;
+        if (opts.Protocol == FtpProtocol.SFTP && !int.TryParse(pt, out _))
+                                                               opts.Port                = 22;
         if (d.TryGetValue("Username",            out var u))  opts.Username            = u!;
         if (d.TryGetValue("Password",            out var pw)) opts.Password            = pw!;
         if (d.TryGetValue("UseTls",              out var ut) && bool.TryParse(ut, out var tls))

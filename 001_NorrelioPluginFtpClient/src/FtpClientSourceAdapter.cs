@@ -290,7 +290,10 @@ public class FtpClientSourceAdapter : SourceAdapterBase
                             }
                         }
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        _logger?.Warn($"Storage source '{src.Name}' catalog could not be loaded: {ex.Message}");
+                    }
                 }
                 snapshot.Values.Add(new SourceItemValue
                 {

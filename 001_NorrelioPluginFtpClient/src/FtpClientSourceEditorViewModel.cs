@@ -149,11 +149,10 @@ namespace Norrelio.Plugin.FtpClient
             if (result == Wpf.Ui.Controls.ContentDialogResult.Primary)
             {
                 Folders.Add(vm.GetFolder());
-                // TotalPages still holds the count from before the add here. Setting CurrentPage
-                // triggers OnCurrentPageChanged and a refresh, and the explicit refresh below then
-                // recounts with the new folder included.
-                CurrentPage = TotalPages;
+                // The refresh recounts the pages with the new folder included, so the last page is
+                // the one that holds it; setting CurrentPage then shows that page.
                 RefreshPagination();
+                CurrentPage = TotalPages;
             }
         }
 

@@ -22,8 +22,8 @@ public class SchedulerPluginDefinition : ISourcePluginDefinition
     public object CreateEditorViewModel(IServiceProvider sp, SourceDto source)
     {
         var ipcClient = (IIpcClient)sp.GetService(typeof(IIpcClient))!;
-        // A null source gets a fresh DTO already typed to this plugin's source type id.
-        return new Frontend.ViewModels.SchedulerSourceEditViewModel(ipcClient, source ?? new SourceDto { SourceType = SourceTypeId });
+        // A null source means a new one; the editor starts from its own new-source defaults.
+        return new Frontend.ViewModels.SchedulerSourceEditViewModel(ipcClient, source);
     }
 
     public Type EditorViewType => typeof(Frontend.Views.SchedulerSourceEditView);

@@ -1,6 +1,7 @@
 // Stand-in for the Hexagon lidar device (it cannot be had here): a plain gRPC server on
 // 127.0.0.1 that checks the login, hands out a token, and streams a zone alarm and a detected
-// object every interval to callers that send the token; DropStreams ends every open stream.
+// object every interval to callers that send the token; DropStreams ends every open stream, and
+// FailDetectedObjects ends the detected-object streams with an error while the main ones go on.
 using A8VgrpcApi;
 using Grpc.Core;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
@@ -11,6 +12,7 @@ public sealed class LidarStandIn : IAsyncDisposable
 {
     private readonly WebApplication _app;
     private CancellationTokenSource _drop = new();
+    private CancellationTokenSource _fail = new();
 
     private LidarStandIn(WebApplication app) => _app = app;
 
@@ -19,6 +21,7 @@ public sealed class LidarStandIn : IAsyncDisposable
     public TimeSpan Interval { get; init; } = TimeSpan.FromMilliseconds(200);
     internal string Token { get; } = Guid.NewGuid().ToString("N");
     internal CancellationToken DropToken => _drop.Token;
+    internal CancellationToken FailToken => _fail.Token;
 
     public static async Task<LidarStandIn> StartAsync(int port, string username = "admin", string password = "secret")
     {
@@ -42,6 +45,13 @@ public sealed class LidarStandIn : IAsyncDisposable
         old.Cancel();
     }
 
+    public void FailDetectedObjects()
+    {
+        var old = _fail;
+        _fail = new CancellationTokenSource();
+        old.Cancel();
+    }
+
     public ValueTask DisposeAsync() => _app.DisposeAsync();
 
     internal sealed class Holder { public LidarStandIn? Lidar; }
@@ -60,10 +70,10 @@ public sealed class LidarStandIn : IAsyncDisposable
     private sealed class Main(Holder holder) : MainService.MainServiceBase
     {
         public override Task StartStream(StartStreamRequest request, IServerStreamWriter<Items> stream, ServerCallContext context) =>
-            Stream(context, n => stream.WriteAsync(new Items { Items_ = { new Item { Action = ItemActionType.Add, ZoneAlarm = new ZoneAlarm { Id = $"{n % 3}", ZoneId = "zone-1" } } } }));
+            Stream(context, default, n => stream.WriteAsync(new Items { Items_ = { new Item { Action = ItemActionType.Add, ZoneAlarm = new ZoneAlarm { Id = $"{n % 3}", ZoneId = "zone-1" } } } }));
 
         public override Task StartCustomStream(CustomStreamRequest request, IServerStreamWriter<CustomStream> stream, ServerCallContext context) =>
-            Stream(context, n => stream.WriteAsync(new CustomStream
+            Stream(context, holder.Lidar!.FailToken, n => stream.WriteAsync(new CustomStream
             {
                 DetectedObjects = new DetectedObjects
                 {
@@ -80,12 +90,12 @@ public sealed class LidarStandIn : IAsyncDisposable
                 },
             }));
 
-        private async Task Stream(ServerCallContext context, Func<int, Task> write)
+        private async Task Stream(ServerCallContext context, CancellationToken fail, Func<int, Task> write)
         {
             var lidar = holder.Lidar!;
             if (context.RequestHeaders.GetValue("token") != lidar.Token)
                 throw new RpcException(new Grpc.Core.Status(StatusCode.Unauthenticated, "Missing or wrong token."));
-            using var ends = CancellationTokenSource.CreateLinkedTokenSource(context.CancellationToken, lidar.DropToken);
+            using var ends = CancellationTokenSource.CreateLinkedTokenSource(context.CancellationToken, lidar.DropToken, fail);
             try
             {
                 for (var n = 0; ; n++)
@@ -93,6 +103,10 @@ public sealed class LidarStandIn : IAsyncDisposable
                     await write(n);
                     await Task.Delay(lidar.Interval, ends.Token);
                 }
+            }
+            catch (OperationCanceledException) when (fail.IsCancellationRequested)
+            {
+                throw new RpcException(new Grpc.Core.Status(StatusCode.Internal, "Detected-object stream failed."));
             }
             catch (OperationCanceledException) when (!context.CancellationToken.IsCancellationRequested)
             {

@@ -68,8 +68,8 @@ public sealed class CameraStandIn : IAsyncDisposable
                 "GetSnapshotUri" => (string?)body.Element(Media + "ProfileToken") == "profile_1"
                     ? Reply(Media, op, new XElement(Media + "MediaUri", new XElement(Media + "Uri", $"http://127.0.0.1:{Port}/snapshot.jpg")))
                     : null,
-                "AbsoluteMove" => Move(op, Vector(body.Element(Ptz + "Position"))),
-                "RelativeMove" => Move(op, Vector(body.Element(Ptz + "Translation")) is var t ? (Position.Pan + t.Pan, Position.Tilt + t.Tilt, Position.Zoom + t.Zoom) : default),
+                "AbsoluteMove" => Move(op, Vector(body.Element(Ptz + "Position"), Position)),
+                "RelativeMove" => Move(op, Vector(body.Element(Ptz + "Translation"), default) is var t ? (Position.Pan + t.Pan, Position.Tilt + t.Tilt, Position.Zoom + t.Zoom) : default),
                 "GotoPreset" => Presets.TryGetValue((string?)body.Element(Ptz + "PresetToken") ?? "", out var preset) ? Move(op, preset) : null,
                 _ => null,
             };
@@ -80,16 +80,20 @@ public sealed class CameraStandIn : IAsyncDisposable
     private XElement Move(string op, (float Pan, float Tilt, float Zoom) position)
     {
         Position = position;
+        Console.WriteLine(FormattableString.Invariant($"{op}: pan {position.Pan} tilt {position.Tilt} zoom {position.Zoom}"));
         return Reply(Ptz, op);
     }
 
-    /// <summary>A PTZ vector's pan, tilt and zoom; a missing vector or part is 0.</summary>
-    private static (float Pan, float Tilt, float Zoom) Vector(XElement? vector)
+    /// <summary>
+    /// A PTZ vector's pan, tilt and zoom; a missing vector or part keeps its value in
+    /// <paramref name="missing"/> (the current position for an absolute move, 0 for a relative one).
+    /// </summary>
+    private static (float Pan, float Tilt, float Zoom) Vector(XElement? vector, (float Pan, float Tilt, float Zoom) missing)
     {
-        float Attr(XElement? e, string name) => float.Parse((string?)e?.Attribute(name) ?? "0", CultureInfo.InvariantCulture);
+        float Attr(XElement? e, string name, float fallback) => e?.Attribute(name) is { } a ? float.Parse(a.Value, CultureInfo.InvariantCulture) : fallback;
         var panTilt = (vector?.Elements() ?? []).FirstOrDefault(e => e.Name.LocalName == "PanTilt");
         var zoom = (vector?.Elements() ?? []).FirstOrDefault(e => e.Name.LocalName == "Zoom");
-        return (Attr(panTilt, "x"), Attr(panTilt, "y"), Attr(zoom, "x"));
+        return (Attr(panTilt, "x", missing.Pan), Attr(panTilt, "y", missing.Tilt), Attr(zoom, "x", missing.Zoom));
     }
 
     private static XElement Reply(XNamespace ns, string op, params object[] content) => new(ns + (op + "Response"), content);

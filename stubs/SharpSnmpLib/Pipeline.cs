@@ -44,13 +44,13 @@ public interface IMembershipProvider
     bool AuthenticateRequest(VersionCode version, OctetString community, bool isSet);
 }
 
-public sealed class Version1MembershipProvider(OctetString getCommunity, OctetString setCommunity) : IMembershipProvider
+public sealed class Version1MembershipProvider(OctetString getCommunity, OctetString? setCommunity) : IMembershipProvider
 {
     public bool AuthenticateRequest(VersionCode version, OctetString community, bool isSet) =>
         version == VersionCode.V1 && (community.Equals(setCommunity) || (!isSet && community.Equals(getCommunity)));
 }
 
-public sealed class Version2MembershipProvider(OctetString getCommunity, OctetString setCommunity) : IMembershipProvider
+public sealed class Version2MembershipProvider(OctetString getCommunity, OctetString? setCommunity) : IMembershipProvider
 {
     public bool AuthenticateRequest(VersionCode version, OctetString community, bool isSet) =>
         version == VersionCode.V2 && (community.Equals(setCommunity) || (!isSet && community.Equals(getCommunity)));

@@ -23,7 +23,7 @@ public sealed class DbLinkTests : HostTests
         "DROP FUNCTION IF EXISTS order_total",
         "CREATE TABLE order_lines (order_id int, line int, qty int, PRIMARY KEY (order_id, line))",
         "CREATE TABLE customers (id serial PRIMARY KEY, name text NOT NULL)",
-        "CREATE TABLE orders (id serial PRIMARY KEY, customer_id int REFERENCES customers(id), amount numeric(10,2), note text)",
+        "CREATE TABLE orders (id serial PRIMARY KEY, customer_id int REFERENCES customers(id), amount numeric(20,2), note text)",
         "CREATE FUNCTION order_total(cust int) RETURNS numeric LANGUAGE sql AS $$ SELECT coalesce(sum(amount), 0) FROM orders WHERE customer_id = cust $$",
     ];
 
@@ -31,10 +31,12 @@ public sealed class DbLinkTests : HostTests
     [
         "DROP TABLE IF EXISTS orders, customers, order_lines",
         "DROP PROCEDURE IF EXISTS add_customer",
+        "DROP PROCEDURE IF EXISTS count_customers",
         "CREATE TABLE order_lines (order_id int, line int, qty int, PRIMARY KEY (order_id, line))",
         "CREATE TABLE customers (id int AUTO_INCREMENT PRIMARY KEY, name varchar(100) NOT NULL)",
-        "CREATE TABLE orders (id int AUTO_INCREMENT PRIMARY KEY, customer_id int, amount decimal(10,2), note LONGTEXT, FOREIGN KEY (customer_id) REFERENCES customers(id))",
+        "CREATE TABLE orders (id int AUTO_INCREMENT PRIMARY KEY, customer_id int, amount decimal(20,2), note LONGTEXT, FOREIGN KEY (customer_id) REFERENCES customers(id))",
         "CREATE PROCEDURE add_customer(IN n varchar(100)) INSERT INTO customers (name) VALUES (n)",
+        "CREATE PROCEDURE count_customers(OUT n int) SELECT count(*) INTO n FROM customers",
     ];
 
     private async Task<ISourceAdapter> Seed(string provider)
@@ -136,6 +138,9 @@ public sealed class DbLinkTests : HostTests
         var write = await adapter.WriteAsync(new SourceWriteRequest { ItemId = "dblink:tables", Value = SourceValueData.FromJson("{\"Action\":\"UPDATE\",\"Table\":\"customers\",\"Data\":{\"id\":1,\"name\":\"Ada L\"}}") });
         Assert.True(write.Success, write.Error);
         Assert.Equal("[{\"name\":\"Ada L\"},{\"name\":\"Bobby\"},{\"name\":\"Dee\"}]", await Names());
+        // A decimal column keeps every digit of the amount.
+        Assert.True((await Run("dblink:cmd:insert", ("Table", "orders"), ("customer_id", 1), ("amount", "123456789012345678.91"))).Success);
+        Assert.Equal("[{\"amount\":123456789012345678.91}]", (await Run("dblink:cmd:query", ("Sql", "SELECT amount FROM orders WHERE id = 4"))).ResultValue!.JsonValue);
 
         Assert.False((await Run("dblink:cmd:update", ("Table", "customers"), ("name", "x"))).Success);
         Assert.False((await Run("dblink:cmd:delete", ("Table", "customers"))).Success);
@@ -150,9 +155,10 @@ public sealed class DbLinkTests : HostTests
         var adapter = await Seed("PostgreSQL");
         var select = await adapter.ExecuteAsync(new SourceCommandRequest { ItemId = "dblink:cmd:query", Parameters = Args(("Sql", "SELECT count(*) AS n FROM orders")) });
         Assert.Equal("[{\"n\":3}]", select.ResultValue!.JsonValue);
-        foreach (var sql in new[] { "DELETE FROM orders", "UPDATE orders SET amount = 0", "  drop table orders" })
+        foreach (var sql in new[] { "DELETE FROM orders", "UPDATE orders SET amount = 0", "  drop table orders", "SELECT 1; DELETE FROM orders" })
             Assert.False((await adapter.ExecuteAsync(new SourceCommandRequest { ItemId = "dblink:cmd:query", Parameters = Args(("Sql", sql)) })).Success, sql);
         Assert.Equal("[{\"n\":3}]", (await adapter.ExecuteAsync(new SourceCommandRequest { ItemId = "dblink:cmd:query", Parameters = Args(("Sql", "SELECT count(*) AS n FROM orders")) })).ResultValue!.JsonValue);
+        Assert.Equal("[{\"s\":\";\"}]", (await adapter.ExecuteAsync(new SourceCommandRequest { ItemId = "dblink:cmd:query", Parameters = Args(("Sql", "SELECT ';' AS s;")) })).ResultValue!.JsonValue);
     }
 
     [Fact]
@@ -168,6 +174,10 @@ public sealed class DbLinkTests : HostTests
         Assert.True((await my.ExecuteAsync(new SourceCommandRequest { ItemId = "dblink:sp:dblink_test_add_customer", Parameters = Args(("n", "Eve")) })).Success);
         var names = await my.ExecuteAsync(new SourceCommandRequest { ItemId = "dblink:cmd:query", Parameters = Args(("Sql", "SELECT name FROM customers WHERE id = 4")) });
         Assert.Equal("[{\"name\":\"Eve\"}]", names.ResultValue!.JsonValue);
+        // An output parameter is bound without a value from the caller and comes back in the result.
+        var count = await my.ExecuteAsync(new SourceCommandRequest { ItemId = "dblink:sp:dblink_test_count_customers" });
+        Assert.True(count.Success, count.Error);
+        Assert.Equal("{\"n\":4}", count.ResultValue!.JsonValue);
     }
 
     [Fact]

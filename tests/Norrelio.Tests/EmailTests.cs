@@ -109,9 +109,17 @@ public sealed class EmailTests : HostTests
     public async Task Pop3_publishes_the_mail_and_deletes_it_when_asked()
     {
         var inbox = await Inbox("Pump stopped");
-        await Upsert("Pop3", 10110, "StartTls", deleteAfterRead: true);
+        var pop = await Upsert("Pop3", 10110, "StartTls", deleteAfterRead: true);
         Assert.Equal("Pump stopped", _host.WaitForValue("mail", "mail:subject").Value.StringValue);
         TestHost.WaitFor(() => { inbox.Check(); return inbox.Count == 0 ? "" : null; });
+
+        // Kept on the server, a mail is published once, not again on every poll.
+        pop.Definition.Settings["email.deleteAfterRead"] = "False";
+        await _host.UpsertAsync(pop.Definition);
+        await Inbox("Pump running");
+        _host.WaitForValue("mail", "mail:subject", v => v.Value.StringValue == "Pump running");
+        await Task.Delay(1500);
+        Assert.Single(_host.Values, v => v.Value.ItemId == "mail:subject" && v.Value.Value.StringValue == "Pump running");
     }
 
     [Fact]
@@ -164,6 +172,12 @@ public sealed class EmailTests : HostTests
         await vm.SaveCommand.ExecuteAsync(null);
         Assert.Equal("Saved", _host.WaitForValue("mail", "mail:subject").Value.StringValue);
         Assert.Equal("Imap", EmailSourceSettingsCodec.ToEditorModel(_host.Host.Sources.GetDefinitions().Single()).Protocol);
+
+        // Settings the editor does not show survive an edit and save.
+        var saved = _host.Host.Sources.GetDefinitions().Single();
+        saved.Settings["custom.key"] = "kept";
+        await ((EmailClientSourceEditorViewModel)_host.Host.Plugins.Single(p => p.SourceTypeId == "norrelio.plugin.emailclient").CreateEditorViewModel(_host.Host, saved)!).SaveCommand.ExecuteAsync(null);
+        Assert.Equal("kept", _host.Host.Sources.GetDefinitions().Single().Settings["custom.key"]);
     }
 
     public override async Task DisposeAsync()

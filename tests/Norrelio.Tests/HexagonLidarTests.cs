@@ -58,10 +58,16 @@ public sealed class HexagonLidarTests : HostTests
         var dropped = DateTimeOffset.UtcNow;
         _host.WaitForValue("lidar", "ZoneAlarm_0", v => v.Timestamp > dropped.AddMilliseconds(100));
 
-        await _lidar.DisposeAsync();
+        // One stream failing while the other runs on is seen at once, and both are reconnected.
+        _lidar.FailDetectedObjects();
         _host.WaitForState("lidar", SourceConnectionState.Error);
+        var failed = DateTimeOffset.UtcNow;
+        _host.WaitForValue("lidar", "DetectedObject_obj-0", v => v.Timestamp > failed);
+
+        await _lidar.DisposeAsync();
+        _host.WaitForState("lidar", SourceConnectionState.Error, 2);
         _lidar = await LidarStandIn.StartAsync(_port);
-        _host.WaitForState("lidar", SourceConnectionState.Connected, 2);
+        _host.WaitForState("lidar", SourceConnectionState.Connected, 3);
 
         await adapter.StopAsync();
         Assert.Equal(SourceConnectionState.Stopped, adapter.ConnectionState);

@@ -43,9 +43,9 @@ public sealed class ModbusTests : HostTests
         new() { Id = "out", Name = "Write only", Area = ModbusPointArea.HoldingRegisters, Address = 9, Access = SourceItemAccess.Write },
     ];
 
-    private Task<ISourceAdapter> Upsert(int? port = null) => _host.UpsertAsync(new SourceDto
+    private Task<ISourceAdapter> Upsert(int? port = null, string type = "norrelio.plugin.modbusclient") => _host.UpsertAsync(new SourceDto
     {
-        Name = "plc", SourceType = "norrelio.plugin.modbusclient", HostOrUrl = "127.0.0.1", Port = port ?? _port,
+        Name = "plc", SourceType = type, HostOrUrl = "127.0.0.1", Port = port ?? _port,
         Settings = { ["modbus.pollIntervalMs"] = "250", ["modbus.reconnectIntervalMs"] = "300", ["modbus.pointsJson"] = JsonSerializer.Serialize(Points) },
     });
 
@@ -96,7 +96,7 @@ public sealed class ModbusTests : HostTests
     [Fact]
     public async Task Browse_types_the_areas_and_test_connects()
     {
-        var adapter = await Upsert();
+        var adapter = await Upsert(type: "Norrelio.Plugin.ModbusClient");
         var catalog = (await adapter.BrowseCatalogAsync(false))!.Items.ToDictionary(i => i.Id);
         Assert.Equal((SourceValueType.Bool, SourceValueType.Bool, SourceValueType.Int32), (catalog["c0"].ValueType, catalog["di0"].ValueType, catalog["ir2"].ValueType));
         Assert.Contains("Direct Access", catalog.Keys);

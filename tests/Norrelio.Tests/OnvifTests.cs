@@ -46,6 +46,18 @@ public sealed class OnvifTests : HostTests
         await _camera!.DisposeAsync();
         _camera = null;
         Assert.False((await adapter.TestConnectionAsync()).Success);
+
+        // A camera that stops answering (the connect times out) is not reported reachable while
+        // the source still shows Connected.
+        using var silent = new System.Net.Sockets.Socket(System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
+        silent.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ReuseAddress, true);
+        silent.Bind(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, _port));
+        silent.Listen(0);
+        var queued = Enumerable.Range(0, 3).Select(_ => new System.Net.Sockets.TcpClient()).ToList();
+        foreach (var client in queued) _ = client.ConnectAsync(System.Net.IPAddress.Loopback, _port);
+        Assert.Equal(SourceConnectionState.Connected, adapter.ConnectionState);
+        Assert.False((await adapter.TestConnectionAsync()).Success);
+        queued.ForEach(c => c.Dispose());
     }
 
     [Fact]
@@ -69,6 +81,8 @@ public sealed class OnvifTests : HostTests
         Assert.Equal((0.5f, 0.25f, 0.1f), _camera!.Position);
         Assert.True((await Write(adapter, "onvif:cmd:ptz_relative_move", new { Pan = -0.25 })).Success);
         Assert.Equal((0.25f, 0.25f, 0.1f), _camera.Position);
+        Assert.True((await Write(adapter, "onvif:cmd:ptz_absolute_move", new { Zoom = 0.3 })).Success);
+        Assert.Equal((0.25f, 0.25f, 0.3f), _camera.Position);
         Assert.True((await Write(adapter, "onvif:cmd:ptz_goto_preset", new { PresetToken = "1" })).Success);
         Assert.Equal(_camera.Presets["1"], _camera.Position);
         Assert.False((await Write(adapter, "onvif:cmd:ptz_goto_preset", new { PresetToken = "none" })).Success);

@@ -110,7 +110,7 @@ public sealed class OpcUaTests : HostTests
     public void Options_take_defaults_minimums_and_every_node_list_form()
     {
         var defaults = OpcUaSourceOptions.From(new SourceDto { Settings = { ["opcua.pollIntervalMs"] = "5", ["reconnectIntervalMs"] = "1" } });
-        Assert.Equal(("None", "Anonymous", 5000, 100, 250, "i=84", true), (defaults.SecurityMode, defaults.AuthMode, defaults.ConnectTimeoutMs, defaults.PollIntervalMs, defaults.ReconnectIntervalMs, defaults.RootNodeId, defaults.AutoBrowse));
+        Assert.Equal(("None", "Anonymous", 5000, 100, 250, "i=84", true, false), (defaults.SecurityMode, defaults.AuthMode, defaults.ConnectTimeoutMs, defaults.PollIntervalMs, defaults.ReconnectIntervalMs, defaults.RootNodeId, defaults.AutoBrowse, defaults.AutoAcceptServerCertificate));
         Assert.Empty(defaults.NamespaceIndexesFilter);
 
         var json = OpcUaSourceOptions.From(new SourceDto { Settings = { ["opcua.nodesJson"] = "[{\"Id\":\"ns=2;s=A\",\"ValueType\":\"Double\"}]", ["namespaceFilter"] = "2; 3,x", ["opcua.autoBrowse"] = "0" } });

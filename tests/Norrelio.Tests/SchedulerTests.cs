@@ -67,6 +67,7 @@ public sealed class SchedulerTests : HostTests
 
         var once = new SchedulerPointDto { ScheduleType = ScheduleType.OneTime, TargetDateTime = new DateTimeOffset(new DateTime(2026, 1, 1, 10, 15, 30)) };
         Assert.Equal(once.TargetDateTime, new SchedulerPointEditViewModel(once).GetDto().TargetDateTime);
+        Assert.Equal(TimeSpan.FromHours(9), new SchedulerPointEditViewModel { TargetTimeStr = "9" }.GetDto().TargetTime);
     }
 
     [Fact]

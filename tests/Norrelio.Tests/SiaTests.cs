@@ -1,6 +1,8 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using ElviZo.Contracts.Sources;
 using Norrelio.ViewModels;
 using TalmeDor.Sources.Abstractions;
@@ -59,6 +61,47 @@ public sealed class SiaTests : HostTests
     }
 
     [Fact]
+    public async Task The_agent_sends_standard_dc09_frames_and_takes_a_plain_ack()
+    {
+        // A plain receiving centre: records each frame and answers a plain "ACK" for its sequence.
+        var listener = new TcpListener(IPAddress.Loopback, _port);
+        listener.Start();
+        var frames = new ConcurrentQueue<string>();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var client = await listener.AcceptTcpClientAsync();
+                var buffer = new byte[1024];
+                var frame = Encoding.ASCII.GetString(buffer, 0, await client.GetStream().ReadAsync(buffer));
+                frames.Enqueue(frame);
+                var ack = Regex.Replace(frame, "^\n.{8}\"\\*?[A-Z-]+\"(\\d{4}#\\w+).*", "\"ACK\"$1[]", RegexOptions.Singleline);
+                await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes($"\n{SiaCrc.CalculateArc(ack):X4}{ack.Length:X4}{ack}\r"));
+            }
+        });
+        var agent = await Agent("TCP");
+        Assert.True((await agent.TestConnectionAsync()).Success);
+        Assert.True((await agent.WriteAsync(Message())).Success);
+        await Task.Delay(1500);
+        Assert.Equal(0, (await agent.RefreshValuesAsync(["QueueCount"]))!.Values.Single().Value.Int32Value);
+        Assert.Single(frames, f => f.Contains("SIA-DCS"));
+
+        await (await Agent("TCP", Key)).WriteAsync(Message());
+        TestHost.WaitFor(() => frames.Count == 3 ? "" : null);
+        listener.Stop();
+        foreach (var frame in frames)
+        {
+            // <LF><CRC-16/ARC of the payload><0LLL, the payload's length><payload><CR>
+            var payload = frame[9..^1];
+            Assert.Equal($"\n{SiaCrc.CalculateArc(payload):X4}{payload.Length:X4}", frame[..9]);
+        }
+        // Encrypted: the identifier is marked '*' and the data and timestamp travel as hex.
+        var encrypted = frames.ToArray()[2][9..^1];
+        Assert.Matches("^\"\\*SIA-DCS\"\\d{4}#1234\\[[0-9A-F]+$", encrypted);
+        Assert.StartsWith("1BA12*door*]_", SiaDecryptor.Decrypt(encrypted[(encrypted.IndexOf('[') + 1)..], Key));
+    }
+
+    [Fact]
     public async Task The_agent_retries_until_acked_and_drops_a_message_past_its_timeout()
     {
         var lost = await Agent("TCP", timeoutMs: 1000);
@@ -106,26 +149,46 @@ public sealed class SiaTests : HostTests
         await _host.UpsertAsync(receiver.Definition);
         _host.WaitForState("arc", SourceConnectionState.Connected);
         Assert.True((await _host.Host.Sources.Find("arc")!.TestConnectionAsync()).Success);
-        async Task<string> Send(string frame)
+        async Task<string> Send(params string[] parts)
         {
             using var client = new TcpClient();
             await client.ConnectAsync(IPAddress.Loopback, _port);
-            await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes(frame));
+            foreach (var part in parts)
+            {
+                await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes(part));
+                await Task.Delay(200);
+            }
             var buffer = new byte[256];
-            try { return Encoding.ASCII.GetString(buffer, 0, await client.GetStream().ReadAsync(buffer).AsTask().WaitAsync(TimeSpan.FromSeconds(2))); }
-            catch (Exception e) when (e is TimeoutException or IOException) { return ""; }
+            var replies = new StringBuilder();
+            try
+            {
+                for (int n; (n = await client.GetStream().ReadAsync(buffer).AsTask().WaitAsync(TimeSpan.FromSeconds(1))) > 0; )
+                    replies.Append(Encoding.ASCII.GetString(buffer, 0, n));
+            }
+            catch (Exception e) when (e is TimeoutException or IOException) { }
+            return replies.ToString();
         }
+        static string Frame(string payload) => $"\n{payload.Length + 8:X4}{SiaCrc.Calculate(payload):X4}{payload}\r";
         var payload = "\"SIA-DCS\"0007#1234[1BA12*door*]";
-        var frame = $"\n{payload.Length + 8:X4}{SiaCrc.Calculate(payload):X4}{payload}\r";
-        Assert.Contains("\"*ACK\"0007#1234[]", await Send(frame));
+        var frame = Frame(payload);
+        var ack = "\"*ACK\"0007#1234[]";
+        Assert.Equal($"\n{ack.Length:X4}{SiaCrc.Calculate(ack):X4}{ack}\r", await Send(frame));
         AssertEventReceived();
         Assert.Equal("", await Send(frame.Replace(payload, payload.Replace("door", "DOOR"))));
+
+        // TCP is a stream: a frame split over two writes, and two frames in one write, are each ACKed.
+        var split = Frame("\"SIA-DCS\"0008#1234[1BA13*split*]");
+        Assert.Contains("\"*ACK\"0008#1234[]", await Send(split[..12], split[12..]));
+        var both = await Send(Frame("\"SIA-DCS\"0009#1234[1BA14*a*]") + Frame("\"SIA-DCS\"0010#1234[1BA15*b*]"));
+        Assert.Contains("\"*ACK\"0009#1234[]", both);
+        Assert.Contains("\"*ACK\"0010#1234[]", both);
     }
 
     [Fact]
     public async Task Editor_save_upserts_agent_and_receiver()
     {
         var receiverVm = (SiaSourceEditorViewModel)_host.Host.Plugins.Single(p => p.SourceTypeId == "norrelio.plugin.siareceiver").CreateEditorViewModel(_host.Host, null)!;
+        Assert.Equal(("New SIA Receiver", true), (receiverVm.Name, receiverVm.Enabled));
         receiverVm.Name = "arc";
         receiverVm.Port = _port;
         await receiverVm.SaveCommand.ExecuteAsync(null);

@@ -50,7 +50,13 @@ public sealed class SignalGeneratorTests : HostTests
     [Fact]
     public async Task Control_items_pause_scale_and_reset_at_run_time()
     {
-        var adapter = await _host.UpsertAsync(Source(false, Point(GeneratorType.SineWave, SourceValueType.Double)));
+        // A time scale stored as "0.5" reads the same under a comma-decimal culture.
+        var source = Source(false, Point(GeneratorType.SineWave, SourceValueType.Double));
+        source.Settings["signal.timeScale"] = "0.5";
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        var adapter = await _host.UpsertAsync(source);
+        System.Globalization.CultureInfo.CurrentCulture = culture;
         await Task.Delay(150);
         Assert.DoesNotContain(_host.Values, v => v.Value.ItemId == "SineWave");
 
@@ -60,7 +66,7 @@ public sealed class SignalGeneratorTests : HostTests
         Assert.False((await adapter.WriteAsync(new SourceWriteRequest { ItemId = "Control/TimeScale", Value = SourceValueData.FromDouble(0) })).Success);
         Assert.False((await adapter.WriteAsync(new SourceWriteRequest { ItemId = "Control/Enabled", Value = SourceValueData.FromString("x") })).Success);
         Assert.False((await adapter.WriteAsync(new SourceWriteRequest { ItemId = "nosuch", Value = SourceValueData.FromDouble(5) })).Success);
-        Assert.Equal(1.0, (await adapter.ReadAsync(new SourceReadRequest { ItemId = "Control/TimeScale" })).ItemValue!.Value.DoubleValue);
+        Assert.Equal(0.5, (await adapter.ReadAsync(new SourceReadRequest { ItemId = "Control/TimeScale" })).ItemValue!.Value.DoubleValue);
         await adapter.WriteAsync(new SourceWriteRequest { ItemId = "Control/TimeScale", Value = SourceValueData.FromDouble(2.5) });
         Assert.Equal(2.5, (await adapter.ReadAsync(new SourceReadRequest { ItemId = "Control/TimeScale" })).ItemValue!.Value.DoubleValue);
         Assert.True((await adapter.WriteAsync(new SourceWriteRequest { ItemId = "Control/Reset", Value = SourceValueData.FromBool(true) })).Success);
@@ -97,6 +103,8 @@ public sealed class SignalGeneratorTests : HostTests
         Assert.Equal(30.0, engine.EvaluatePoint(sequence, 2.5, 1).DoubleValue!.Value, 6);
         sequence.Parameters["PlayMode"] = "PingPong";
         Assert.Equal(15.0, engine.EvaluatePoint(sequence, 3.5, 1).DoubleValue!.Value, 6);
+
+        Assert.Equal(false, engine.EvaluatePoint(Point(GeneratorType.StateMachine, SourceValueType.Bool), 1, 1).BoolValue);
 
         var template = Point(GeneratorType.JsonTemplate, SourceValueType.Json);
         template.Parameters["TemplateText"] = "{\"tick\": {Tick}, \"other\": {x}}";

@@ -69,13 +69,18 @@ public sealed class SnmpTests : HostTests
     [Fact]
     public async Task The_agent_takes_sets_from_the_write_community_only()
     {
-        await Agent("V2c");
+        var agent = await Agent("V2c");
         Assert.Equal(0, Run("snmpset", $"-v2c -c private 127.0.0.1:{_port} .1.3.6.1.4.1.9999.1.1.0 s hello").Exit);
         Assert.Equal("hello", _host.WaitForValue("agent", "label").Value.StringValue);
         Assert.Contains("Timeout", Run("snmpset", $"-v2c -c public 127.0.0.1:{_port} .1.3.6.1.4.1.9999.1.1.0 s nope").Output);
         Assert.Contains("Timeout", Run("snmpget", $"-v2c -c wrong 127.0.0.1:{_port} .1.3.6.1.4.1.9999.1.1.0").Output);
         Assert.Contains("notWritable", Run("snmpset", $"-v2c -c private 127.0.0.1:{_port} .1.3.6.1.4.1.9999.1.3.0 u 9").Output);
         Assert.Contains("No Such Object", Run("snmpget", $"-v2c -c public 127.0.0.1:{_port} .1.3.6.1.4.1.9999.9.0").Output);
+
+        // Without a write community of its own the agent takes no SET, not even with "private".
+        agent.Definition.Settings.Remove("snmp.agent.writeCommunity");
+        await _host.UpsertAsync(agent.Definition);
+        Assert.Contains("Timeout", Run("snmpset", $"-v2c -c private 127.0.0.1:{_port} .1.3.6.1.4.1.9999.1.1.0 s nope").Output);
     }
 
     [Fact]
@@ -151,6 +156,26 @@ public sealed class SnmpTests : HostTests
         _host.WaitForValue("walker", "name");
         var walkerSource = _host.Host.Sources.GetDefinitions().Single(d => d.SourceType == "norrelio.plugin.snmpwalker");
         Assert.Equal("authuser", ((SnmpWalkerSourceEditorViewModel)walkerDefinition.CreateEditorViewModel(_host.Host, walkerSource)!).Username);
+    }
+
+    [Fact]
+    public async Task The_oid_picker_keeps_its_ticks_when_the_filter_changes()
+    {
+        var walker = await Walker();
+        var picker = new SnmpOidSelectionViewModel(_host.Host.Ipc, walker.Definition, [".1.3.6.1.2.1.1.5.0"]);
+        await picker.LoadDataAsync();
+        Assert.Equal("", picker.ErrorMessage);
+        string[] Selected() => picker.SelectedItems.Select(i => i.Oid).Order().ToArray();
+
+        picker.FilterText = "sysLocation";
+        picker.DisplayedItems.Single().IsSelected = true;
+        picker.FilterText = "sysDescr";
+        Assert.Equal(["1.3.6.1.2.1.1.5.0", "1.3.6.1.2.1.1.6.0"], Selected());
+
+        // A preselected item hidden by the filter leaves the selection when it is removed.
+        picker.UnselectItemCommand.Execute(picker.SelectedItems.Single(i => i.Oid == "1.3.6.1.2.1.1.5.0"));
+        picker.FilterText = "";
+        Assert.Equal(["1.3.6.1.2.1.1.6.0"], Selected());
     }
 
     [Theory]

@@ -92,7 +92,8 @@ public static class OnvifCameraFactory
 
             // Step 1: Create a temporary DeviceClient to query device capabilities
             logger.Debug($"Creating DeviceClient for {host}...");
-            var device = await OnvifClientFactory.CreateDeviceClientAsync(host, username, password).ConfigureAwait(false);
+            // Closed when this method ends, whether the media client was built or not.
+            using var device = await OnvifClientFactory.CreateDeviceClientAsync(host, username, password).ConfigureAwait(false);
 
             // Step 2: Get device capabilities including Media XAddr
             logger.Debug("Fetching device capabilities...");

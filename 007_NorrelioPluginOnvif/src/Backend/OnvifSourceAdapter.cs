@@ -169,7 +169,9 @@ public class OnvifSourceAdapter : SourceAdapterBase
         }
         catch (Exception ex)
         {
-            if (ConnectionState == SourceConnectionState.Connected && ex is OperationCanceledException)
+            // Only the caller's own cancellation counts as a delayed probe; the five-second connect
+            // timeout means the camera did not answer.
+            if (ConnectionState == SourceConnectionState.Connected && ex is OperationCanceledException && ct.IsCancellationRequested)
             {
                 return new SourceTestResult { Success = true, Detail = "Camera is connected (background probe delayed)." };
             }

@@ -22,6 +22,8 @@ public class SignalGeneratorSourceAdapter : SourceAdapterBase
     private bool _isEnabled = true;
     private double _timeScale = 1.0;
     private long _tickCount;
+    // Guards the virtual clock and tick count between the loop's step and a reset write.
+    private readonly object _clockSync = new();
 
     private readonly ConcurrentDictionary<string, SourceItemValue> _currentValues = new();
 
@@ -89,11 +91,11 @@ public class SignalGeneratorSourceAdapter : SourceAdapterBase
     protected override Task<SourceCatalogSnapshot> OnBrowseCatalogAsync(bool forceRefresh, CancellationToken ct)
     {
         // The catalog is rebuilt from the current definition, so it can list points the running
-        // loop isn't generating yet.
-        _options = SignalSourceSettingsCodec.Extract(Definition);
+        // loop isn't generating yet; the loop keeps the options it started with.
+        var options = SignalSourceSettingsCodec.Extract(Definition);
         var snapshot = BuildEmptyCatalogSnapshot();
 
-        foreach (var p in _options.Points)
+        foreach (var p in options.Points)
         {
             snapshot.Items.Add(new SourceItemDescriptor
             {
@@ -199,9 +201,12 @@ public class SignalGeneratorSourceAdapter : SourceAdapterBase
         else if (itemId.Equals("Control/Reset", StringComparison.OrdinalIgnoreCase))
         {
             // Reset takes any value; it restarts virtual time and the tick count and publishes
-            // nothing.
-            _virtualTimeSeconds = 0;
-            _tickCount = 0;
+            // nothing. The lock keeps the loop's step from overwriting it.
+            lock (_clockSync)
+            {
+                _virtualTimeSeconds = 0;
+                _tickCount = 0;
+            }
         }
         else error = $"Item '{itemId}' is not writable.";
 
@@ -240,8 +245,11 @@ public class SignalGeneratorSourceAdapter : SourceAdapterBase
                     continue;
                 }
 
-                _virtualTimeSeconds += realElapsedSec * _timeScale;
-                _tickCount++;
+                lock (_clockSync)
+                {
+                    _virtualTimeSeconds += realElapsedSec * _timeScale;
+                    _tickCount++;
+                }
 
                 var changedValues = new List<SourceItemValue>();
                 // Points are evaluated against the previous tick's values, so a point reading

@@ -416,8 +416,9 @@ namespace Norrelio.Plugin.SignalGenerator.Backend
                 return last.Id;
             }
 
-            // Return formatted properly based on target type
-            if (point.OutputType == SourceValueType.Int32 || point.OutputType == SourceValueType.Int64)
+            // Return formatted properly based on target type; a Boolean output is the state's Id,
+            // so the first state (Id 0) reads false and the others true.
+            if (point.OutputType == SourceValueType.Int32 || point.OutputType == SourceValueType.Int64 || point.OutputType == SourceValueType.Boolean)
             {
                 return active.Id;
             }
@@ -510,13 +511,14 @@ namespace Norrelio.Plugin.SignalGenerator.Backend
             if (snapshot != null)
             {
                 // Every snapshot key can be used as a {Key} placeholder. Values are inserted as
-                // plain text without JSON quoting, and a missing value becomes "null".
+                // plain text in the invariant culture without JSON quoting, and a missing value
+                // becomes "null".
                 foreach (var kvp in snapshot)
                 {
                     string placeholder = "{" + kvp.Key + "}";
                     if (result.Contains(placeholder))
                     {
-                        string replacement = kvp.Value?.ToObject()?.ToString() ?? "null";
+                        string replacement = kvp.Value?.ToObject() is { } value ? Convert.ToString(value, CultureInfo.InvariantCulture)! : "null";
                         result = result.Replace(placeholder, replacement);
                     }
                 }

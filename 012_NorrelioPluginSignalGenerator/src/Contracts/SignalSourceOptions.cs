@@ -115,8 +115,9 @@ public sealed class SignalSourceOptions
 
     internal static double ReadDouble(Dictionary<string, string> settings, string key, double defaultValue)
     {
-        // Parses with the current culture, the same culture ApplyTo uses when writing the value.
-        return settings.TryGetValue(key, out var raw) && double.TryParse(raw, out var parsed) ? parsed : defaultValue;
+        // Parses with the invariant culture, the same culture ApplyTo uses when writing the value, so
+        // a setting reads the same on every machine.
+        return settings.TryGetValue(key, out var raw) && double.TryParse(raw, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var parsed) ? parsed : defaultValue;
     }
 
     internal static bool ReadBool(Dictionary<string, string> settings, string key, bool defaultValue)
@@ -132,7 +133,7 @@ public static class SignalSourceSettingsCodec
         // Writes every option back as a string so that From can read it again.
         source.Settings ??= new Dictionary<string, string>();
         source.Settings["signal.baseIntervalMs"] = options.BaseIntervalMs.ToString();
-        source.Settings["signal.timeScale"] = options.TimeScale.ToString();
+        source.Settings["signal.timeScale"] = options.TimeScale.ToString(System.Globalization.CultureInfo.InvariantCulture);
         source.Settings["signal.autoStart"] = options.AutoStart.ToString();
         source.Settings["signal.pointsJson"] = JsonUtil.ToJson(options.Points ?? Array.Empty<SignalPointDto>());
     }

@@ -163,18 +163,24 @@ public sealed class BleSourceAdapter : SourceAdapterBase
         try
         {
             // Connects can start from both the supervisor loop and the status-change handler; the
-            // lock keeps them from rebuilding device state at the same time. If the lock cannot be
-            // taken within 5 seconds, or the wait is cancelled, the caller gets the current
-            // connection flag instead of a fresh result.
+            // lock keeps them from rebuilding device state at the same time. If the wait is
+            // cancelled, the caller gets the current connection flag instead of a fresh result. If
+            // the lock cannot be taken within 5 seconds, another connect is still running and owns
+            // the device: the caller gets true and leaves it alone, and the supervisor looks again
+            // on its next tick.
             lockAcquired = await _connectLock.WaitAsync(TimeSpan.FromSeconds(5), ct);
         }
         catch
         {
             return _isConnectedAndSubscribed;
         }
-        if (!lockAcquired) return _isConnectedAndSubscribed;
+        if (!lockAcquired) return true;
         try
         {
+            // A connect that finished while this one waited for the lock is kept, not rebuilt.
+            if (_isConnectedAndSubscribed && _bluetoothDevice?.ConnectionStatus == BluetoothConnectionStatus.Connected)
+                return true;
+
             // Each attempt starts by tearing down the previous one, so handlers, services and the
             // device object never pile up across reconnects.
             await CleanupDeviceAsync();

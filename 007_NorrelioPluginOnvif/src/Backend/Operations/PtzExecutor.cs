@@ -35,10 +35,11 @@ namespace Norrelio.Plugin.Onvif.Backend.Operations
                 if (string.IsNullOrEmpty(profileToken))
                     throw new Exception("No media profile found.");
 
+                // An axis left empty is left out of the position, so the camera keeps it where it is.
                 var ptzVector = new PTZVector
                 {
-                    PanTilt = new Vector2D { x = pan ?? 0f, y = tilt ?? 0f },
-                    Zoom = new Vector1D { x = zoom ?? 0f }
+                    PanTilt = pan == null && tilt == null ? null : new Vector2D { x = pan ?? 0f, y = tilt ?? 0f },
+                    Zoom = zoom == null ? null : new Vector1D { x = zoom.Value }
                 };
 
                 await camera.Ptz.AbsoluteMoveAsync(profileToken, ptzVector, null);

@@ -190,10 +190,11 @@ namespace Norrelio.Plugin.Scheduler.Frontend.ViewModels
 
         public SchedulerPointDto GetDto()
         {
-            // Falls back to 08:00 when the text does not parse; TimeSpan.TryParse also accepts
-            // forms such as "1.02:00:00", which would carry a day count into the date below.
+            // The text is a time of day: "8" is 08:00, "8:30" and "08:30:15" as written. Falls back
+            // to 08:00 when it does not parse, so a day count ("1.02:00:00") never reaches the date
+            // below.
             TimeSpan time = TimeSpan.FromHours(8);
-            if (TimeSpan.TryParse(TargetTimeStr, out var parsedTime))
+            if (TimeSpan.TryParseExact(TargetTimeStr?.Trim(), new[] { "%h", @"h\:m", @"h\:m\:s" }, System.Globalization.CultureInfo.InvariantCulture, out var parsedTime))
             {
                 time = parsedTime;
             }

@@ -109,13 +109,15 @@ public partial class SignalGeneratorSourceEditorViewModel : ObservableObject,
         RefreshPagination();
 
         // Re-evaluates the preview every 50 ms, about 20 times a second, so generators that depend
-        // on the engine's state keep animating. This timer is never stopped here.
+        // on the engine's state keep animating. Saving or cancelling closes the editor and stops it.
         _previewTimer = new DispatcherTimer
         {
             Interval = TimeSpan.FromMilliseconds(50)
         };
         _previewTimer.Tick += (s, e) => UpdatePreviewCurve();
         _previewTimer.Start();
+        Saved += _previewTimer.Stop;
+        Cancelled += _previewTimer.Stop;
     }
 
     private void RefreshPagination()

@@ -188,8 +188,8 @@ namespace Norrelio.ViewModels
         }
 
         /// <summary>
-        /// Builds new item view models each time, so ticks made on the previous set are lost; only
-        /// the preselected OIDs come back ticked.
+        /// Builds new item view models each time; the OIDs ticked so far (kept in the preselected
+        /// set) come back ticked.
         /// </summary>
         public void RefreshList()
         {
@@ -217,7 +217,8 @@ namespace Norrelio.ViewModels
 
         /// <summary>
         /// Follows AllDescriptors order: shown items count by their checkbox, hidden ones by
-        /// whether they were preselected.
+        /// whether they were preselected. Each shown checkbox is recorded in the preselected set, so
+        /// a tick survives a change of the filter.
         /// </summary>
         private void SyncSelectedItems()
         {
@@ -233,7 +234,9 @@ namespace Norrelio.ViewModels
                     if (displayed.IsSelected)
                     {
                         SelectedItems.Add(displayed);
+                        _preselectedOids.Add(desc.Path.Trim('.'));
                     }
+                    else _preselectedOids.Remove(desc.Path.Trim('.'));
                 }
                 else
                 {
@@ -255,6 +258,7 @@ namespace Norrelio.ViewModels
             // Setting this on a copy that is also shown has no effect on the shown row, hence the
             // lookup below.
             item.IsSelected = false;
+            _preselectedOids.Remove(item.Oid.Trim('.'));
 
             var displayed = DisplayedItems.FirstOrDefault(x => x.Oid == item.Oid);
             if (displayed != null)
@@ -263,6 +267,8 @@ namespace Norrelio.ViewModels
                 // list.
                 displayed.IsSelected = false;
             }
+            // A hidden item has no row to call back; the list is rebuilt here instead.
+            else SyncSelectedItems();
         }
     }
 }

@@ -28,6 +28,9 @@ namespace Norrelio.ViewModels
         [ObservableProperty]
         private string _notes = string.Empty;
 
+        /// <summary>The point's metadata, which the dialog does not edit; it is saved back as it was.</summary>
+        private readonly Dictionary<string, string> _metadata = new Dictionary<string, string>();
+
         /// <summary>
         /// With no point, a fresh GUID id is issued; missing fields of an existing point fall back
         /// to "/" for path and "POST" for method.
@@ -42,6 +45,7 @@ namespace Norrelio.ViewModels
                 _method = point.Method ?? "POST";
                 _category = point.Category ?? string.Empty;
                 _notes = point.Notes ?? string.Empty;
+                _metadata = point.Metadata ?? _metadata;
             }
             else
             {
@@ -62,7 +66,8 @@ namespace Norrelio.ViewModels
                 RelativePath = RelativePath.Trim(),
                 Method = Method.Trim(),
                 Category = string.IsNullOrWhiteSpace(Category) ? null : Category.Trim(),
-                Notes = string.IsNullOrWhiteSpace(Notes) ? null : Notes.Trim()
+                Notes = string.IsNullOrWhiteSpace(Notes) ? null : Notes.Trim(),
+                Metadata = new Dictionary<string, string>(_metadata)
             };
         }
     }

@@ -95,7 +95,8 @@ namespace Norrelio.Plugin.BluetoothLe.Frontend.ViewModels
                 RawAddress = rawAddr,
                 Rssi = 0,
                 IsConfigured = true,
-                IsConnected = true
+                // Marked connected only once its exploration succeeds, so a failed one can be retried.
+                IsConnected = false
             };
             DiscoveredDevices.Add(_preconfiguredDevice);
             // Must come before ConnectAndExploreAsync, which reads SelectedDevice.
@@ -204,10 +205,9 @@ namespace Norrelio.Plugin.BluetoothLe.Frontend.ViewModels
                             var name = item.DisplayName;
                             // A missing or unparseable RSSI becomes 0.
                             var rssi = short.TryParse(GetMeta(item.Metadata, "Rssi", "0"), out var r) ? r : (short)0;
-                            // A missing RawAddress gives "0", which parses to 0. The MAC-derived
-                            // value is used only when the entry is present but not a decimal
-                            // ulong.
-                            var rawAddr = ulong.TryParse(GetMeta(item.Metadata, "RawAddress", "0"), out var raw) ? raw : ParseMacAddress(mac);
+                            // A missing RawAddress, or one that is not a decimal ulong, is derived
+                            // from the MAC address.
+                            var rawAddr = ulong.TryParse(GetMeta(item.Metadata, "RawAddress", ""), out var raw) ? raw : ParseMacAddress(mac);
 
                             // Devices are matched by MAC address, case-insensitively.
                             var existing = DiscoveredDevices.FirstOrDefault(d => string.Equals(d.MacAddress, mac, StringComparison.OrdinalIgnoreCase));

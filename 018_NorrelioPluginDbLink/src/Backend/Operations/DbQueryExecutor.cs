@@ -58,13 +58,13 @@ public sealed class DbQueryExecutor
 
         var sql = sqlValue.StringValue.Trim();
 
-        // Safety: only allow SELECT statements
-        if (!sql.StartsWith("SELECT", StringComparison.OrdinalIgnoreCase))
+        // Safety: only allow a single SELECT statement
+        if (!sql.StartsWith("SELECT", StringComparison.OrdinalIgnoreCase) || HasFurtherStatement(sql))
         {
             return new SourceCommandResult
             {
                 Success = false,
-                Error = "Only SELECT statements are allowed via the query command. Use insert/update/delete commands for mutations.",
+                Error = "Only a single SELECT statement is allowed via the query command. Use insert/update/delete commands for mutations.",
             };
         }
 
@@ -126,6 +126,27 @@ public sealed class DbQueryExecutor
         }
 
         return JsonSerializer.Serialize(rows, new JsonSerializerOptions { WriteIndented = false });
+    }
+
+    /// <summary>
+    /// True when a ';' outside quotes and comments is followed by more text, i.e. the query batches
+    /// a further statement; one trailing ';' is allowed.
+    /// </summary>
+    private static bool HasFurtherStatement(string sql)
+    {
+        for (var i = 0; i < sql.Length; i++)
+        {
+            var c = sql[i];
+            if (c is '\'' or '"' or '`')
+                i = sql.IndexOf(c, i + 1) is var end and >= 0 ? end : sql.Length;
+            else if (c == '-' && i + 1 < sql.Length && sql[i + 1] == '-')
+                i = sql.IndexOf('\n', i) is var end and >= 0 ? end : sql.Length;
+            else if (c == '/' && i + 1 < sql.Length && sql[i + 1] == '*')
+                i = sql.IndexOf("*/", i + 2, StringComparison.Ordinal) is var end and >= 0 ? end + 1 : sql.Length;
+            else if (c == ';' && !string.IsNullOrWhiteSpace(sql[(i + 1)..]))
+                return true;
+        }
+        return false;
     }
 
     private static string QuoteIdentifier(string identifier)

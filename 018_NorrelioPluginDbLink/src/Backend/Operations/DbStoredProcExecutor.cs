@@ -52,9 +52,10 @@ public sealed class DbStoredProcExecutor
             cmd.CommandTimeout = _options.CommandTimeoutSeconds;
 
             // Map parameters
+            // An output parameter is bound even when the caller gives no value for it.
             foreach (var paramInfo in proc.Parameters)
             {
-                if (parameters.TryGetValue(paramInfo.Name, out var sourceValue))
+                if (parameters.TryGetValue(paramInfo.Name, out var sourceValue) || paramInfo.Direction.Equals("OUT", StringComparison.OrdinalIgnoreCase))
                 {
                     var dbParam = cmd.CreateParameter();
                     dbParam.ParameterName = paramInfo.Name;
@@ -99,6 +100,21 @@ public sealed class DbStoredProcExecutor
                         rows.Add(row);
                     }
                 }
+            }
+
+            // Output and in/out parameters are read back once the reader is closed and come back as
+            // one JSON object when the procedure returned no rows.
+            var outputs = cmd.Parameters.Cast<DbParameter>()
+                .Where(p => p.Direction is ParameterDirection.Output or ParameterDirection.InputOutput)
+                .ToDictionary(p => p.ParameterName, p => p.Value is DBNull ? null : p.Value);
+            if (!hasOutput && outputs.Count > 0)
+            {
+                return new SourceCommandResult
+                {
+                    Success = true,
+                    Message = $"Executed {proc.FullName}, returned {outputs.Count} output parameter(s).",
+                    ResultValue = SourceValueData.FromJson(JsonSerializer.Serialize(outputs)),
+                };
             }
 
             if (hasOutput)

@@ -42,8 +42,8 @@ public sealed class DbWriteExecutor
         if (!TryGetTable(parameters, out var table, out var error))
             return new SourceCommandResult { Success = false, Error = error };
 
-        // This runs outside the try block below, so any exception thrown while converting values
-        // is not turned into a failure result.
+        // This runs outside the try block below; a value that does not fit its column is passed on
+        // unconverted, so the driver's error becomes the failure result.
         var columnValues = ExtractColumnValues(parameters, table!);
 
         if (columnValues.Count == 0)
@@ -312,7 +312,10 @@ public sealed class DbWriteExecutor
 
             // A null SourceValueData is treated the same as a null value and becomes DBNull.
             var rawValue = kvp.Value?.ToObject();
-            values[column.Name] = ConvertValueForColumn(rawValue, column);
+            // A value out of the column type's range (a large long, NaN for an integer) stays
+            // unconverted, as the fallback below documents.
+            try { values[column.Name] = ConvertValueForColumn(rawValue, column); }
+            catch (OverflowException) { values[column.Name] = rawValue; }
         }
 
         return values;
@@ -379,9 +382,19 @@ public sealed class DbWriteExecutor
             return rawValue;
         }
 
-        // DOUBLE / FLOAT / REAL / NUMERIC / DECIMAL → double
+        // NUMERIC / DECIMAL → decimal, so exact amounts keep every digit
+        if (dataType == "numeric" || dataType == "decimal")
+        {
+            if (rawValue is decimal dec) return dec;
+            if (rawValue is string s && decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed))
+                return parsed;
+            if (rawValue is double or float or int or long) return Convert.ToDecimal(rawValue, CultureInfo.InvariantCulture);
+            return rawValue;
+        }
+
+        // DOUBLE / FLOAT / REAL → double
         if (dataType.Contains("double") || dataType.Contains("float") ||
-            dataType == "real" || dataType == "numeric" || dataType == "decimal")
+            dataType == "real")
         {
             if (rawValue is double d) return d;
             if (rawValue is float f) return (double)f;

@@ -15,6 +15,8 @@ public partial class EmailClientSourceEditorViewModel : ObservableObject, ISourc
 {
     private readonly IIpcClient? _ipcClient;
     private readonly SourceDto? _originalSource;
+    // Settings of the stored source that the editor does not show; they are saved back unchanged.
+    private readonly Dictionary<string, string>? _extraSettings;
 
     public string SourceType => "norrelio.plugin.emailclient";
     public event Action? Saved;
@@ -74,6 +76,7 @@ public partial class EmailClientSourceEditorViewModel : ObservableObject, ISourc
             _pollInterval = m.PollIntervalMs;
             _pollEnabled = m.PollEnabled;
             _notes = m.Notes;
+            _extraSettings = m.ExtraSettings;
         }
         else
         {
@@ -120,7 +123,8 @@ public partial class EmailClientSourceEditorViewModel : ObservableObject, ISourc
                 SmtpHost = SmtpHost, SmtpPort = SmtpPort, SmtpEncryption = SmtpEncryption,
                 SkipCertificateValidation = SkipCertificateValidation,
                 DeleteAfterRead = DeleteAfterRead,
-                PollIntervalMs = PollInterval, PollEnabled = PollEnabled, Notes = Notes
+                PollIntervalMs = PollInterval, PollEnabled = PollEnabled, Notes = Notes,
+                ExtraSettings = _extraSettings
             };
             var dto = EmailSourceSettingsCodec.ToSourceDto(model, _originalSource);
             var resp = await _ipcClient.SendAsync(new IpcRequestEnvelope

@@ -36,9 +36,9 @@ public class HexagonLidarPluginDefinition : ISourcePluginDefinition
     public object CreateEditorViewModel(IServiceProvider services, SourceDto? source)
     {
         var ipcClient = (IIpcClient?)services.GetService(typeof(IIpcClient));
-        // A null source means a new source is being created, so it is pre-tagged with this
-        // plugin's type id.
-        return new HexagonLidarSourceEditorViewModel(ipcClient!, source ?? new SourceDto { SourceType = SourceTypeId });
+        // A null source means a new source is being created; the editor starts from its own
+        // new-source defaults and saves under this plugin's type id.
+        return new HexagonLidarSourceEditorViewModel(ipcClient!, source);
     }
 
     public Type? EditorViewType => typeof(Norrelio.Views.Editors.HexagonLidarSourceEditorView);

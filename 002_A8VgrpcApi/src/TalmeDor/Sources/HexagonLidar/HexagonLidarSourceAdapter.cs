@@ -152,8 +152,12 @@ namespace TalmeDor.Sources.HexagonLidar
                     var streamTask = ProcessMainStreamAsync(streamCall.ResponseStream, ct);
                     var customStreamTask = ProcessCustomStreamAsync(customStreamCall.ResponseStream, ct);
 
-                    // Wait for both streams to end
+                    // Wait for both streams to end; a stream that fails ends the wait at once, so its
+                    // error reconnects both.
+                    await await Task.WhenAny(streamTask, customStreamTask).ConfigureAwait(false);
                     await Task.WhenAll(streamTask, customStreamTask).ConfigureAwait(false);
+                    // Both ended normally: wait before logging in again, as after an error.
+                    await Task.Delay(_reconnectIntervalMs, ct).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException)
                 {

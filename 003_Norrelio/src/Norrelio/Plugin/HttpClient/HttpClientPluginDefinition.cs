@@ -26,9 +26,9 @@ public class HttpClientPluginDefinition : ISourcePluginDefinition
     public object CreateEditorViewModel(IServiceProvider services, SourceDto? source)
     {
         var ipcClient = services.GetService(typeof(IIpcClient)) as IIpcClient;
-        // With no existing source, the editor starts on a new one already tagged with this
-        // plugin's type id.
-        return new HttpSourceEditorViewModel(ipcClient, source ?? new SourceDto { SourceType = SourceTypeId });
+        // With no existing source, the editor starts from its own new-source defaults and saves
+        // under this plugin's type id.
+        return new HttpSourceEditorViewModel(ipcClient, source);
     }
 
     public Type EditorViewType => typeof(HttpSourceEditorView);

@@ -53,7 +53,7 @@ public sealed class MilestoneSourceAdapter : SourceAdapterBase
     }
     private readonly Dictionary<string, SourceItemDescriptor> _catalogCache = new();
     private readonly ConcurrentDictionary<string, SourceItemValue> _valueCache = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, string> _eventTypeCache = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, string> _eventTypeCache = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<string, string> _deviceNameCache = new(StringComparer.OrdinalIgnoreCase);
     private bool _wasAuthenticated = false;
 
@@ -299,8 +299,8 @@ public sealed class MilestoneSourceAdapter : SourceAdapterBase
 
     /// <summary>
     /// An async void event handler: its exceptions are not seen by the WebSocket client that raised
-    /// the event. Each pushed event is flattened into item values keyed "notif:EVENT:{type
-    /// name}:{field}".
+    /// the event, so a failed publish is caught and logged here. Each pushed event is flattened into
+    /// item values keyed "notif:EVENT:{type name}:{field}".
     /// </summary>
     private async void HandleMilestoneEvent(MilestoneEvent evt)
     {
@@ -404,13 +404,20 @@ public sealed class MilestoneSourceAdapter : SourceAdapterBase
             Timestamp = now
         });
 
-        await base.PublishValuesSnapshotAsync(new SourceValuesSnapshot
+        try
         {
-            SourceId = base.SourceId,
-            Timestamp = now,
-            FullSnapshot = false,
-            Values = values
-        });
+            await base.PublishValuesSnapshotAsync(new SourceValuesSnapshot
+            {
+                SourceId = base.SourceId,
+                Timestamp = now,
+                FullSnapshot = false,
+                Values = values
+            });
+        }
+        catch (Exception ex)
+        {
+            _log.Error("Milestone", ex, $"Failed to publish event {evt.Id}.");
+        }
     }
 
     /// <summary>

@@ -633,7 +633,9 @@ public sealed class ModbusTcpSourceAdapter : SourceAdapterBase
 
                     var instance = new ModbusClient(_options.Host, _options.Port);
                     ConfigureClientIfSupported(instance);
-                    instance.Connect();
+                    // A failed connect releases this attempt's socket before the retry.
+                    try { instance.Connect(); }
+                    catch { try { instance.Disconnect(); } catch { } throw; }
                     return instance;
                 }, ct).ConfigureAwait(false);
 

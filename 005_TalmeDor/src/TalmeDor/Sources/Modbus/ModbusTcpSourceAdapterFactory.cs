@@ -26,8 +26,8 @@ public sealed class ModbusTcpSourceAdapterFactory : ISourceAdapterFactory
     public ISourceAdapter Create(SourceDto definition)
     {
         if (definition == null) throw new ArgumentNullException(nameof(definition));
-        // This check compares ordinally, so the type must match the constant exactly.
-        if (definition.SourceType != ModbusSourceType)
+        // The same case-insensitive match as CanCreate.
+        if (!CanCreate(definition.SourceType))
         {
             throw new InvalidOperationException($"Factory {nameof(ModbusTcpSourceAdapterFactory)} cannot create adapter for source type '{definition.SourceType}'.");
         }

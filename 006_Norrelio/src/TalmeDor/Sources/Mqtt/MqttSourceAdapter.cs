@@ -557,6 +557,8 @@ public sealed class MqttSourceAdapter : SourceAdapterBase
         // The gate serialises creating, replacing and dropping the client with OnDisconnectedAsync
         // and DropClientAsync. Only one of them touches _client at a time.
         await _connectGate.WaitAsync(ct).ConfigureAwait(false);
+        IMqttClient? client = null;
+        var published = false;
         try
         {
             // Another path may have connected while this call waited for the gate. Reusing that
@@ -568,7 +570,7 @@ public sealed class MqttSourceAdapter : SourceAdapterBase
             // never deliver messages into the cache at once.
             await DropClientInternalAsync().ConfigureAwait(false);
 
-            var client = _factory.CreateMqttClient();
+            client = _factory.CreateMqttClient();
             WireClientEvents(client);
 
             var connOptions = BuildConnectOptions(client);
@@ -590,6 +592,7 @@ public sealed class MqttSourceAdapter : SourceAdapterBase
             // _client is published only after the broker accepts the connection. Writes see "not
             // connected" until then. If subscribing fails, the catch drops this client again.
             _client = client;
+            published = true;
 
             var subscribeFilters = _options.Topics
                 .Where(t => t.Subscribe)
@@ -635,6 +638,13 @@ public sealed class MqttSourceAdapter : SourceAdapterBase
         }
         finally
         {
+            // A client this attempt made but never published to _client is unwired and disposed
+            // here, so failed attempts leave no client behind.
+            if (client is not null && !published)
+            {
+                UnwireClientEvents(client);
+                client.Dispose();
+            }
             // Released in finally so a failed or cancelled attempt never leaves the gate held.
             _connectGate.Release();
         }
@@ -701,6 +711,9 @@ public sealed class MqttSourceAdapter : SourceAdapterBase
 
     private async Task OnDisconnectedAsync(MqttClientDisconnectedEventArgs e)
     {
+        // A client that never connected is cleaned up by its connect attempt, which may still hold
+        // the gate; only a lost connection is handled here.
+        if (!e.ClientWasConnected) return;
         var errDetail = e.Exception != null ? e.Exception.GetType().Name + ": " + e.Exception.Message : "None";
         _log.Info($"[{SourceName}] Disconnected from broker. Reason: '{e.Reason}', Exception: '{errDetail}'");
         // Waits for the gate so an in-progress connect or drop completes before this client

@@ -20,7 +20,7 @@ public sealed class MqttSourceAdapterFactory : ISourceAdapterFactory
     public ISourceAdapter Create(SourceDto definition)
     {
         if (definition is null) throw new ArgumentNullException(nameof(definition));
-        if (definition.SourceType != "norrelio.plugin.mqtt")
+        if (!CanCreate(definition.SourceType))
             throw new InvalidOperationException(
                 $"Factory {nameof(MqttSourceAdapterFactory)} cannot create adapter for source type '{definition.SourceType}'.");
 

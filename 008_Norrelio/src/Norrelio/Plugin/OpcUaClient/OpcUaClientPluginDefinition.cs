@@ -25,10 +25,9 @@ namespace Norrelio.Plugin.OpcUaClient
         public object CreateEditorViewModel(IServiceProvider services, SourceDto source)
         {
             var ipcClient = services.GetService(typeof(IIpcClient)) as IIpcClient;
-            // A null source means a new one; it is seeded with this plug-in's type id so the
-            // editor saves it under the right source type.
-            var dto = source ?? new SourceDto { SourceType = SourceTypeId };
-            return new Norrelio.ViewModels.OpcUaSourceEditorViewModel(ipcClient, dto);
+            // A null source means a new one; the editor starts from its default model and saves
+            // it under the right source type.
+            return new Norrelio.ViewModels.OpcUaSourceEditorViewModel(ipcClient, source);
         }
 
         public Type EditorViewType => typeof(Norrelio.Views.Editors.OpcUaSourceEditorView);

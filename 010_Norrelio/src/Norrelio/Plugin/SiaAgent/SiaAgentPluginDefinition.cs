@@ -36,9 +36,9 @@ public class SiaAgentPluginDefinition : ISourcePluginDefinition
     public object CreateEditorViewModel(IServiceProvider services, SourceDto? source)
     {
         var ipc = services.GetService(typeof(IIpcClient)) as IIpcClient;
-        // With no existing source, the editor starts from a new one already tagged with this
-        // plugin's source type id.
-        return new SiaAgentSourceEditorViewModel(ipc, source ?? new SourceDto { SourceType = SourceTypeId });
+        // With no existing source, the editor starts from its own new-source defaults and saves
+        // under this plugin's source type id.
+        return new SiaAgentSourceEditorViewModel(ipc, source);
     }
 
     public Type EditorViewType => typeof(Norrelio.Views.Editors.SiaAgentSourceEditorView);

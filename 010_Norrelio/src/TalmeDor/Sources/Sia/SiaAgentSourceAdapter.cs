@@ -428,7 +428,8 @@ public sealed class SiaAgentSourceAdapter : SourceAdapterBase
 
     private string BuildSiaPayload(SiaAgentMessage msg, string id = "SIA-DCS")
     {
-        // Format: "SIA-DCS" + Seq + #Account[ContentOrEncryptedHex] + _TimeDateStamp
+        // Format: "SIA-DCS" + Seq + #Account[Content] + _TimeDateStamp, or encrypted:
+        // "*SIA-DCS" + Seq + #Account[EncryptedHex of "Content]_TimeDateStamp"
         string seq = (_nextSeq++ % 10000).ToString("D4");
         // The timestamp comes from the message's own offset, not from a conversion to UTC.
         // Messages created in OnWriteAsync carry UtcNow, so the stamp is in UTC, for example
@@ -445,10 +446,11 @@ public sealed class SiaAgentSourceAdapter : SourceAdapterBase
 
         if (_options.UseEncryption)
         {
-            // When encryption is enabled, only the bracketed content is replaced with the
-            // encrypted hex. Sequence, account and timestamp stay in clear text.
-            string hex = SiaEncryptor.Encrypt(rawContent, _options.EncryptionKey);
-            return $"\"{id}\"{seq}#{msg.Account}[{hex}]{ts}";
+            // When encryption is enabled, the identifier is marked with '*' and everything after
+            // the '[' (the content, its closing ']' and the timestamp) is sent as encrypted hex.
+            // Sequence and account stay in clear text.
+            string hex = SiaEncryptor.Encrypt($"{rawContent}]{ts}", _options.EncryptionKey);
+            return $"\"*{id}\"{seq}#{msg.Account}[{hex}";
         }
         else
         {
@@ -458,17 +460,17 @@ public sealed class SiaAgentSourceAdapter : SourceAdapterBase
 
     private byte[] WrapInDc09(string payload)
     {
-        // The length field counts the eight hex characters of the length and CRC fields plus the
-        // payload, not the leading line feed or the trailing carriage return. For a 40-character
-        // payload this gives 48, written as 0030.
-        ushort crc = SiaCrc.Calculate(payload);
-        int length = 8 + payload.Length;
+        // The CRC (CRC-16/ARC) and the length field count the payload only, from its first quote
+        // to the character before the trailing carriage return. For a 40-character payload the
+        // length is 40, written as 0028.
+        ushort crc = SiaCrc.CalculateArc(payload);
+        int length = payload.Length;
 
-        // The frame is a line feed, four uppercase hex digits of length, four of CRC, the payload
-        // and a carriage return. ASCII encoding turns any non-ASCII character in the account or
-        // text into '?', so the CRC and length are computed over characters that may differ from
-        // the bytes actually sent.
-        string packet = $"\n{length:X4}{crc:X4}{payload}\r";
+        // The frame is a line feed, four uppercase hex digits of CRC, four of length ("0LLL"), the
+        // payload and a carriage return. ASCII encoding turns any non-ASCII character in the
+        // account or text into '?', so the CRC and length are computed over characters that may
+        // differ from the bytes actually sent.
+        string packet = $"\n{crc:X4}{length:X4}{payload}\r";
         return Encoding.ASCII.GetBytes(packet);
     }
 
@@ -511,10 +513,10 @@ public sealed class SiaAgentSourceAdapter : SourceAdapterBase
         if (bytesRead > 0)
         {
             string resp = Encoding.ASCII.GetString(buffer, 0, bytesRead);
-            // Any reply containing "*ACK" counts as success. A reply without it, such as a
-            // negative acknowledgement, and a closed connection with zero bytes both count as
-            // failure.
-            if (resp.Contains("*ACK")) return true;
+            // Any reply containing the plain "ACK" or the encrypted "*ACK" counts as success. A
+            // reply without either, such as a negative acknowledgement, and a closed connection
+            // with zero bytes both count as failure.
+            if (resp.Contains("\"ACK\"") || resp.Contains("*ACK")) return true;
         }
         return false;
     }
@@ -542,7 +544,7 @@ public sealed class SiaAgentSourceAdapter : SourceAdapterBase
         if (result.Buffer.Length > 0)
         {
             string resp = Encoding.ASCII.GetString(result.Buffer);
-            if (resp.Contains("*ACK")) return true;
+            if (resp.Contains("\"ACK\"") || resp.Contains("*ACK")) return true;
         }
         return false;
     }

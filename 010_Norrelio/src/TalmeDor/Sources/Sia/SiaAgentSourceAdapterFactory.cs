@@ -23,7 +23,7 @@ public sealed class SiaAgentSourceAdapterFactory : ISourceAdapterFactory
     {
         if (definition is null) throw new ArgumentNullException(nameof(definition));
 
-        if (definition.SourceType != "norrelio.plugin.siaagent")
+        if (!CanCreate(definition.SourceType))
         {
             throw new InvalidOperationException(
                 $"Factory {nameof(SiaAgentSourceAdapterFactory)} cannot create adapter for source type '{definition.SourceType}'.");

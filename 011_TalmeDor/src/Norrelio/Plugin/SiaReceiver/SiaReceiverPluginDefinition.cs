@@ -30,7 +30,7 @@ namespace Norrelio.Plugin.SiaReceiver
         public object? CreateEditorViewModel(IServiceProvider services, ElviZo.Contracts.Sources.SourceDto? source)
         {
             var ipcClient = services.GetService(typeof(IIpcClient)) as IIpcClient;
-            return new SiaSourceEditorViewModel(ipcClient!, source ?? new ElviZo.Contracts.Sources.SourceDto { SourceType = SourceTypeId });
+            return new SiaSourceEditorViewModel(ipcClient!, source);
         }
 
         public Type? EditorViewType => typeof(SiaSourceEditorView);

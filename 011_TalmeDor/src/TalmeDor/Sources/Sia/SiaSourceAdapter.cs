@@ -221,18 +221,26 @@ public sealed class SiaSourceAdapter : SourceAdapterBase
         {
             using var stream = client.GetStream();
             var buffer = new byte[4096];
+            // TCP carries a byte stream: a frame may arrive in pieces, or several in one read. Each
+            // frame ends with its CR, so the text is taken frame by frame up to each CR.
+            var pending = "";
             
             while (!ct.IsCancellationRequested && client.Connected)
             {
                 int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length, ct);
                 if (bytesRead == 0) break;
 
-                var raw = System.Text.Encoding.ASCII.GetString(buffer, 0, bytesRead);
-                var response = await ProcessRawMessageAsync(raw);
-                if (response is not null)
+                pending += System.Text.Encoding.ASCII.GetString(buffer, 0, bytesRead);
+                for (int end; (end = pending.IndexOf('\r')) >= 0; )
                 {
-                    var responseBytes = System.Text.Encoding.ASCII.GetBytes(response);
-                    await stream.WriteAsync(responseBytes, 0, responseBytes.Length, ct);
+                    var raw = pending[..(end + 1)];
+                    pending = pending[(end + 1)..];
+                    var response = await ProcessRawMessageAsync(raw);
+                    if (response is not null)
+                    {
+                        var responseBytes = System.Text.Encoding.ASCII.GetBytes(response);
+                        await stream.WriteAsync(responseBytes, 0, responseBytes.Length, ct);
+                    }
                 }
             }
         }
@@ -254,7 +262,9 @@ public sealed class SiaSourceAdapter : SourceAdapterBase
         // Regex to parse the SIA DC-09 message.
         // Format: [Optional CRC/Len][Frame Identifier]Seq[Prefix]#Account[Data]_Timestamp
         // e.g.: xvQB"SIA-DCS"0021L0#18306[|XA002]
-        var mainMatch = Regex.Match(working, @"^([0-9A-F]{4})?([0-9A-F]{4})?[""']?(?<id>\*?(?:SIA-DCS|NULL|ADM-CID))[""']?(?<seq>\d{4})(?<prefix>R(?<rcvr>\d+)L(?<line>\d+))?#(?<acc>[0-9a-zA-Z]{1,16})\[(?<data>.*)\](?<ts>_.*)?$");
+        // An encrypted frame ("*SIA-DCS") carries only hex after the '[': its data, closing ']'
+        // and timestamp are inside the encryption.
+        var mainMatch = Regex.Match(working, @"^([0-9A-F]{4})?([0-9A-F]{4})?[""']?(?<id>\*?(?:SIA-DCS|NULL|ADM-CID))[""']?(?<seq>\d{4})(?<prefix>R(?<rcvr>\d+)L(?<line>\d+))?#(?<acc>[0-9a-zA-Z]{1,16})\[(?:(?<data>.*)\](?<ts>_.*)?|(?<data>[0-9A-Fa-f]+))$");
         if (!mainMatch.Success)
         {
             _log.Warn("Invalid SIA message format or unknown header: " + working);
@@ -379,15 +389,22 @@ public sealed class SiaSourceAdapter : SourceAdapterBase
                 });
                 _log.Info($"SIA Event: Acc={account}, Event={eventCode}, Zone={zone}, Text={text}");
             }
+            else
+            {
+                // Nothing was published, so nothing is ACKed: the sender keeps the event and retries.
+                _log.Warn("Unparsable SIA event data, not acknowledged: " + data);
+                return null;
+            }
         }
 
         // Build ACK: <LF>[CRC][LEN]"*ACK"SEQQ(0000)RRRR(0000)LLLL(0000)#AAAA[]<CR>
-        // According to Sur-Gard documents: LEN includes the 8-char header (CRC+Len) plus the ACK payload.
+        // LEN counts the ACK payload, from its first quote to the character before the CR, as
+        // the CRC does.
         
         // Example ACK payload:
         // "*ACK"0021L0#18306[]
         string ackPayload = $"\"*ACK\"{seq}{prefix}#{account}[]";
-        int totalLen = 8 + ackPayload.Length;
+        int totalLen = ackPayload.Length;
         string ackLenHex = totalLen.ToString("X4");
         
         string stringToCrc = crcIncludesLen ? ackLenHex + ackPayload : ackPayload;

@@ -23,7 +23,7 @@ public sealed class SiaSourceAdapterFactory : ISourceAdapterFactory
     {
         if (definition is null) throw new ArgumentNullException(nameof(definition));
 
-        if (definition.SourceType != "norrelio.plugin.siareceiver")
+        if (!CanCreate(definition.SourceType))
         {
             throw new InvalidOperationException(
                 $"Factory {nameof(SiaSourceAdapterFactory)} cannot create adapter for source type '{definition.SourceType}'.");

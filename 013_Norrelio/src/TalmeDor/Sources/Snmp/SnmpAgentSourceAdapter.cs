@@ -135,7 +135,8 @@ public sealed class SnmpAgentSourceAdapter : SourceAdapterBase
         GetSetting("snmp.agent.writeCommunity", "snmp.writeCommunity", out var rwStr);
 
         var roComm = new OctetString(roStr ?? "public");
-        var rwComm = new OctetString(rwStr ?? "private");
+        // Without a write community of its own the agent takes no SET.
+        var rwComm = string.IsNullOrEmpty(rwStr) ? null : new OctetString(rwStr);
 
         var providers = new List<IMembershipProvider>();
         if (_snmpVersion == SnmpVersion.V1)
@@ -486,9 +487,11 @@ public sealed class SnmpAgentSourceAdapter : SourceAdapterBase
             
             await File.WriteAllTextAsync(_storageFilePath, JsonSerializer.Serialize(toSave));
         }
-        catch
+        catch (Exception ex)
         {
-            // Ignored persistence errors
+            // The values stay dirty, so the next save tries again.
+            Interlocked.Exchange(ref _isDirty, 1);
+            _log.Error($"[{SourceName}] Failed to save persistent values to {_storageFilePath}: {ex.Message}");
         }
     }
 

@@ -107,11 +107,12 @@ public sealed class TcpClientSourceAdapter(SourceDto definition, IAviLogger log)
             try
             {
                 _log.Info($"[{SourceName}] Connecting to {host}:{port}...");
-                var connectTask = _client.ConnectAsync(host, port, ct);
+                // The ValueTask is turned into one Task, which is both raced and awaited.
+                var connectTask = _client.ConnectAsync(host, port, ct).AsTask();
                 // The connect is raced against a delay of ConnectTimeoutMs because ConnectAsync
                 // has no timeout of its own. If the delay wins, the pending connect is left to end
                 // when the client is cleaned up.
-                if (await Task.WhenAny(connectTask.AsTask(), Task.Delay(ConnectTimeoutMs, ct)).ConfigureAwait(false) != connectTask.AsTask())
+                if (await Task.WhenAny(connectTask, Task.Delay(ConnectTimeoutMs, ct)).ConfigureAwait(false) != connectTask)
                 {
                     throw new TimeoutException("Connection timeout.");
                 }
@@ -432,8 +433,8 @@ public sealed class TcpClientSourceAdapter(SourceDto definition, IAviLogger log)
             // The test uses a separate short-lived client, so it never disturbs the running worker
             // connection.
             using var testClient = new TcpClient();
-            var connectTask = testClient.ConnectAsync(Definition.HostOrUrl, Definition.Port, ct);
-            if (await Task.WhenAny(connectTask.AsTask(), Task.Delay(ConnectTimeoutMs, ct)).ConfigureAwait(false) != connectTask.AsTask())
+            var connectTask = testClient.ConnectAsync(Definition.HostOrUrl, Definition.Port, ct).AsTask();
+            if (await Task.WhenAny(connectTask, Task.Delay(ConnectTimeoutMs, ct)).ConfigureAwait(false) != connectTask)
             {
                 return new SourceTestResult { Success = false, Error = "Connection timeout." };
             }

@@ -9,8 +9,7 @@ public sealed class TcpClientSourceAdapterFactory(IAviLogger log) : ISourceAdapt
     private readonly IAviLogger _log = log ?? throw new ArgumentNullException(nameof(log));
 
     /// <summary>
-    /// The type name is compared case-insensitively here, but Create below needs an exact match, so
-    /// a name that differs only in case passes CanCreate and then fails in Create.
+    /// The type name is compared case-insensitively, here and in Create below.
     /// </summary>
     public bool CanCreate(string sourceType) =>
         string.Equals(sourceType, "norrelio.plugin.tcpclient", StringComparison.OrdinalIgnoreCase);
@@ -19,7 +18,7 @@ public sealed class TcpClientSourceAdapterFactory(IAviLogger log) : ISourceAdapt
     {
         ArgumentNullException.ThrowIfNull(definition);
 
-        if (definition.SourceType != "norrelio.plugin.tcpclient")
+        if (!CanCreate(definition.SourceType))
         {
             throw new InvalidOperationException(
                 $"Factory {nameof(TcpClientSourceAdapterFactory)} cannot create adapter for source type '{definition.SourceType}'.");

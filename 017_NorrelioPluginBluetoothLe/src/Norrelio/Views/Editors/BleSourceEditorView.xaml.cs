@@ -21,7 +21,7 @@ public partial class BleSourceEditorView : UserControl
         catch
         {
             // Fall back to the version-less resource path.
-            var resourceLocator = new Uri("/Norrelio.Plugin.BluetoothLe;component/frontend/views/blesourceeditorview.xaml", UriKind.Relative);
+            var resourceLocator = new Uri("/Norrelio.Plugin.BluetoothLe;component/views/editors/blesourceeditorview.xaml", UriKind.Relative);
             Application.LoadComponent(this, resourceLocator);
         }
     }

@@ -34,6 +34,9 @@ public sealed class EmailClientSourceAdapter : SourceAdapterBase
     private string _lastMailFrom = "";
     private string _lastMailBody = "";
     private string _lastMailDate = "";
+    // POP3 has no seen flag: the UIDs of messages already published are kept, so a mailbox that is
+    // not emptied is not published again on every poll.
+    private readonly HashSet<string> _seenPop3Uids = new(StringComparer.Ordinal);
 
     public EmailClientSourceAdapter(SourceDto definition, IAviLogger log)
         : base(definition, new SourceCapabilities
@@ -412,6 +415,8 @@ public sealed class EmailClientSourceAdapter : SourceAdapterBase
             for (int i = 0; i < client.Count; i++)
             {
                 if (ct.IsCancellationRequested) break;
+                if (!_options.DeleteAfterRead && client.SupportsUids && !_seenPop3Uids.Add(await client.GetMessageUidAsync(i, ct)))
+                    continue;
 
                 var message = await client.GetMessageAsync(i, ct);
                 _lastMailSubject = message.Subject ?? "";

@@ -26,6 +26,9 @@ namespace Norrelio.Plugin.ImageProcessors.Backend.Engine.Pipeline
         private OnnxPlateDetector _plateDetector;
         private string _currentCustomFolder;
         private readonly object _detectorLock = new object();
+        // One job at a time builds and uses the detectors, so a job with another model folder
+        // cannot replace or dispose them while they detect.
+        private readonly SemaphoreSlim _detectionGate = new SemaphoreSlim(1, 1);
 
         public DefaultImageProcessorPipeline(IAviLogger logger = null)
         {
@@ -81,8 +84,11 @@ namespace Norrelio.Plugin.ImageProcessors.Backend.Engine.Pipeline
         {
             var output = new ProcessingOutput();
             var sw = Stopwatch.StartNew();
+            var gateHeld = false;
             try
             {
+                await _detectionGate.WaitAsync(ct);
+                gateHeld = true;
                 // Must run first so a changed CustomModelFolder takes effect for this call.
                 EnsureDetectors(options.CustomModelFolder);
 
@@ -127,6 +133,8 @@ namespace Norrelio.Plugin.ImageProcessors.Backend.Engine.Pipeline
                 }
 
                 output.Detections = allDetections;
+                _detectionGate.Release();
+                gateHeld = false;
 
                 // With no detections the image is still re-encoded, so the output format always
                 // follows OutputFormat.
@@ -188,6 +196,7 @@ namespace Norrelio.Plugin.ImageProcessors.Backend.Engine.Pipeline
             }
             finally
             {
+                if (gateHeld) _detectionGate.Release();
                 sw.Stop();
                 output.ExecutionTimeMs = sw.ElapsedMilliseconds;
 

@@ -25,7 +25,7 @@ public sealed class OpcUaSourceEditorModel
 
 	public string RootNodeId { get; set; } = "i=84";
 	public bool AutoBrowse { get; set; } = true;
-	public bool AutoAcceptServerCertificate { get; set; } = true;
+	public bool AutoAcceptServerCertificate { get; set; }
 
 	public string NodesJson { get; set; } = "";
 	public List<SourceItemDescriptor> SelectedNodes { get; set; } = new();
@@ -52,7 +52,7 @@ public sealed class OpcUaSourceOptions
 
 	public string RootNodeId { get; init; } = "i=84";
 	public bool AutoBrowse { get; init; } = true;
-	public bool AutoAcceptServerCertificate { get; init; } = true;
+	public bool AutoAcceptServerCertificate { get; init; }
 
 	public List<string> SelectedNodeIds { get; init; } = new();
 	public List<SourceItemDescriptor> SelectedNodes { get; init; } = new();
@@ -102,7 +102,7 @@ public sealed class OpcUaSourceOptions
 		var autoBrowse = OpcUaSourceSettingsCodec.FirstBool(definition.Settings, true,
 			"opcua.autoBrowse", "autoBrowse");
 
-		var autoAcceptCert = OpcUaSourceSettingsCodec.FirstBool(definition.Settings, true,
+		var autoAcceptCert = OpcUaSourceSettingsCodec.FirstBool(definition.Settings, false,
 			"opcua.autoAcceptServerCertificate", "autoAcceptServerCertificate");
 
 		var nodesJson = OpcUaSourceSettingsCodec.FirstNonEmpty(definition.Settings,

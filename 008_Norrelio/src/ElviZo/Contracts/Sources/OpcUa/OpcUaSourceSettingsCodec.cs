@@ -38,7 +38,7 @@ public static class OpcUaSourceSettingsCodec
 			HealthCheckIntervalMs = FirstInt(source.Settings, 5000, "opcua.healthCheckIntervalMs", "healthCheckIntervalMs"),
 			RootNodeId = FirstNonEmpty(source.Settings, "opcua.rootNodeId", "rootNodeId") ?? "i=84",
 			AutoBrowse = FirstBool(source.Settings, true, "opcua.autoBrowse", "autoBrowse"),
-			AutoAcceptServerCertificate = FirstBool(source.Settings, true, "opcua.autoAcceptServerCertificate", "autoAcceptServerCertificate"),
+			AutoAcceptServerCertificate = FirstBool(source.Settings, false, "opcua.autoAcceptServerCertificate", "autoAcceptServerCertificate"),
 			NodesJson = FirstNonEmpty(source.Settings, "opcua.nodesJson", "nodesJson") ?? "",
 			SelectedNodes = ParseNodes(FirstNonEmpty(source.Settings, "opcua.nodesJson", "nodesJson")),
 			NamespaceIndexes = FirstNonEmpty(source.Settings, "opcua.namespaceIndexes", "namespaceIndexes", "opcua.namespaceFilter", "namespaceFilter") ?? "",

@@ -43,7 +43,7 @@ public static class SiaAgentSourceSettingsCodec
     /// </summary>
     public static SiaAgentSourceOptions Decode(SourceDto source)
     {
-        if (source.SourceType != "norrelio.plugin.siaagent") throw new InvalidOperationException($"Expected SiaAgent, got {source.SourceType}");
+        if (!string.Equals(source.SourceType, "norrelio.plugin.siaagent", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException($"Expected SiaAgent, got {source.SourceType}");
         var opt = new SiaAgentSourceOptions
         {
             Host = source.HostOrUrl ?? "127.0.0.1",

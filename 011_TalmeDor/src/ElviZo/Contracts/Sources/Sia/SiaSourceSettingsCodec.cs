@@ -11,7 +11,7 @@ namespace ElviZo.Contracts.Sources.Sia
 
         public static SiaSourceOptions Decode(SourceDto source)
         {
-            if (source.SourceType != "norrelio.plugin.siareceiver") throw new InvalidOperationException("Expected SiaReceiver, got " + source.SourceType);
+            if (!string.Equals(source.SourceType, "norrelio.plugin.siareceiver", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Expected SiaReceiver, got " + source.SourceType);
 
             var options = new SiaSourceOptions
             {

@@ -161,8 +161,8 @@ public static class SnmpOidDictionary
         if (_oids.TryGetValue(normalized, out name))
             return name;
 
-        // Sub-branch matching: use the first known parent OID
-        foreach (var kvp in _oids)
+        // Sub-branch matching: use the longest known parent OID
+        foreach (var kvp in _oids.OrderByDescending(k => k.Key.Length))
         {
             // Appending '.' stops ".1.3.6.1.2.1.2.2.1.1" from matching ".1.3.6.1.2.1.2.2.1.10";
             // e.g. ".1.3.6.1.2.1.2.2.1.2.5" gives "ifDescr.5".

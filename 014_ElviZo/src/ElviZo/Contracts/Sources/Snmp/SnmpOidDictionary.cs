@@ -153,7 +153,7 @@ public static class SnmpOidDictionary
         }
 
         // 3. Prefix match for arrays/indexed values (e.g. ifDescr.1)
-        foreach (var kvp in _oids)
+        foreach (var kvp in _oids.OrderByDescending(k => k.Key.Length))
         {
             if (normalized.StartsWith(kvp.Key + "."))
             {

@@ -39,7 +39,7 @@ public static class SnmpWalkerSettingsCodec
     {
         if (source is null) throw new ArgumentNullException(nameof(source));
 
-        if (source.SourceType != "norrelio.plugin.snmpwalker")
+        if (!string.Equals(source.SourceType, "norrelio.plugin.snmpwalker", StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException($"Source '{source.Name}' is not a SnmpWalker source.");
 
         var settings = source.Settings ?? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
