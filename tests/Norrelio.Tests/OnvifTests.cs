@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using ElviZo.Contracts.Sources;
 using Norrelio.Plugin.Onvif.Frontend;
@@ -49,12 +51,12 @@ public sealed class OnvifTests : HostTests
 
         // A camera that stops answering (the connect times out) is not reported reachable while
         // the source still shows Connected.
-        using var silent = new System.Net.Sockets.Socket(System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
-        silent.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ReuseAddress, true);
-        silent.Bind(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, _port));
+        using var silent = new Socket(SocketType.Stream, ProtocolType.Tcp);
+        silent.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+        silent.Bind(new IPEndPoint(IPAddress.Loopback, _port));
         silent.Listen(0);
-        var queued = Enumerable.Range(0, 3).Select(_ => new System.Net.Sockets.TcpClient()).ToList();
-        foreach (var client in queued) _ = client.ConnectAsync(System.Net.IPAddress.Loopback, _port);
+        var queued = Enumerable.Range(0, 3).Select(_ => new TcpClient()).ToList();
+        foreach (var client in queued) _ = client.ConnectAsync(IPAddress.Loopback, _port);
         Assert.Equal(SourceConnectionState.Connected, adapter.ConnectionState);
         Assert.False((await adapter.TestConnectionAsync()).Success);
         queued.ForEach(c => c.Dispose());
