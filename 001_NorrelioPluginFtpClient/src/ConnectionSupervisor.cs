@@ -29,7 +29,7 @@ internal sealed class ConnectionSupervisor : IAsyncDisposable
 
     // Heartbeat every 5s when healthy unless ReconnectIntervalMs sets another — detects connection loss quickly
     private const int HeartbeatIntervalMs  = 5_000;
-    // Back off to 30s after consecutive failures
+    // Back off to 30s after consecutive failures, or keep a longer ReconnectIntervalMs
     private const int BackoffIntervalMs    = 30_000;
     // Consecutive failures before backing off and reporting Failed
     private const int MaxConsecutiveFailures = 5;
@@ -115,10 +115,10 @@ internal sealed class ConnectionSupervisor : IAsyncDisposable
 
             while (!ct.IsCancellationRequested)
             {
-                // Example: after 5 failed attempts checks drop from every 5s to every 30s, until a
-                // connect succeeds and resets the counter.
+                // Example: after 5 failed attempts checks drop from every 5s to every 30s (a
+                // configured 60s stays 60s), until a connect succeeds and resets the counter.
                 int delayMs = _consecutiveFailures >= MaxConsecutiveFailures
-                    ? BackoffIntervalMs
+                    ? Math.Max(BackoffIntervalMs, _options.ReconnectIntervalMs)
                     : _options.ReconnectIntervalMs > 0 ? _options.ReconnectIntervalMs : HeartbeatIntervalMs;
 
                 await Task.Delay(delayMs, ct).ConfigureAwait(false);

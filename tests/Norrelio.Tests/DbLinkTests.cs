@@ -32,11 +32,13 @@ public sealed class DbLinkTests : HostTests
         "DROP TABLE IF EXISTS orders, customers, order_lines",
         "DROP PROCEDURE IF EXISTS add_customer",
         "DROP PROCEDURE IF EXISTS count_customers",
+        "DROP PROCEDURE IF EXISTS first_customer",
         "CREATE TABLE order_lines (order_id int, line int, qty int, PRIMARY KEY (order_id, line))",
         "CREATE TABLE customers (id int AUTO_INCREMENT PRIMARY KEY, name varchar(100) NOT NULL)",
         "CREATE TABLE orders (id int AUTO_INCREMENT PRIMARY KEY, customer_id int, amount decimal(20,2), note LONGTEXT, FOREIGN KEY (customer_id) REFERENCES customers(id))",
         "CREATE PROCEDURE add_customer(IN n varchar(100)) INSERT INTO customers (name) VALUES (n)",
         "CREATE PROCEDURE count_customers(OUT n int) SELECT count(*) INTO n FROM customers",
+        "CREATE PROCEDURE first_customer(OUT n int) BEGIN SELECT name FROM customers WHERE id = 1; SELECT count(*) INTO n FROM customers; END",
     ];
 
     private async Task<ISourceAdapter> Seed(string provider)
@@ -159,6 +161,16 @@ public sealed class DbLinkTests : HostTests
             Assert.False((await adapter.ExecuteAsync(new SourceCommandRequest { ItemId = "dblink:cmd:query", Parameters = Args(("Sql", sql)) })).Success, sql);
         Assert.Equal("[{\"n\":3}]", (await adapter.ExecuteAsync(new SourceCommandRequest { ItemId = "dblink:cmd:query", Parameters = Args(("Sql", "SELECT count(*) AS n FROM orders")) })).ResultValue!.JsonValue);
         Assert.Equal("[{\"s\":\";\"}]", (await adapter.ExecuteAsync(new SourceCommandRequest { ItemId = "dblink:cmd:query", Parameters = Args(("Sql", "SELECT ';' AS s;")) })).ResultValue!.JsonValue);
+
+        // A ';' after a quote in the database's own string and comment forms still ends the statement.
+        foreach (var (provider, sql) in new[] { ("PostgreSQL", "SELECT E'it\\'s'; DELETE FROM orders"), ("PostgreSQL", "SELECT $$it's$$; DELETE FROM orders"),
+                     ("MySQL", "SELECT 'it\\'s'; DELETE FROM orders"), ("MySQL", "SELECT 1 # it's\n; DELETE FROM orders") })
+        {
+            await _host.DisposeAsync();
+            adapter = await Seed(provider);
+            Assert.False((await adapter.ExecuteAsync(new SourceCommandRequest { ItemId = "dblink:cmd:query", Parameters = Args(("Sql", sql)) })).Success, sql);
+            Assert.Equal("[{\"n\":3}]", (await adapter.ExecuteAsync(new SourceCommandRequest { ItemId = "dblink:cmd:query", Parameters = Args(("Sql", "SELECT count(*) AS n FROM orders")) })).ResultValue!.JsonValue);
+        }
     }
 
     [Fact]
@@ -178,6 +190,9 @@ public sealed class DbLinkTests : HostTests
         var count = await my.ExecuteAsync(new SourceCommandRequest { ItemId = "dblink:sp:dblink_test_count_customers" });
         Assert.True(count.Success, count.Error);
         Assert.Equal("{\"n\":4}", count.ResultValue!.JsonValue);
+        // Rows and output parameters together come back side by side.
+        var first = await my.ExecuteAsync(new SourceCommandRequest { ItemId = "dblink:sp:dblink_test_first_customer" });
+        Assert.Equal("{\"rows\":[{\"name\":\"Ada\"}],\"outputs\":{\"n\":4}}", first.ResultValue!.JsonValue);
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System.Data.Common;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Norrelio.Plugin.DbLink.Backend.Schema;
 using ElviZo.Contracts.Sources;
 
@@ -130,18 +131,37 @@ public sealed class DbQueryExecutor
 
     /// <summary>
     /// True when a ';' outside quotes and comments is followed by more text, i.e. the query batches
-    /// a further statement; one trailing ';' is allowed.
+    /// a further statement; one trailing ';' is allowed. Quotes and comments are read in the
+    /// provider's own forms: MySQL's backslash escapes, '#' and '-- ' comments and executable
+    /// '/*!' comments, PostgreSQL's E'…' and $tag$…$tag$ strings. Whether a backslash escapes a
+    /// MySQL string depends on the server's mode, so the text is read both ways.
     /// </summary>
-    private static bool HasFurtherStatement(string sql)
+    private bool HasFurtherStatement(string sql) => HasFurtherStatement(sql, true) || HasFurtherStatement(sql, false);
+
+    private static readonly Regex DollarQuote = new(@"\G\$([A-Za-z_]\w*)?\$");
+
+    private bool HasFurtherStatement(string sql, bool backslashEscapes)
     {
+        var provider = _options.DbProvider.ToLower();
+        var (mysql, pg) = (provider == "mysql", provider == "postgresql");
+        bool WordBefore(int at) => at > 0 && (char.IsLetterOrDigit(sql[at - 1]) || sql[at - 1] is '_' or '$');
         for (var i = 0; i < sql.Length; i++)
         {
             var c = sql[i];
+            var next = i + 1 < sql.Length ? sql[i + 1] : '\0';
             if (c is '\'' or '"' or '`')
-                i = sql.IndexOf(c, i + 1) is var end and >= 0 ? end : sql.Length;
-            else if (c == '-' && i + 1 < sql.Length && sql[i + 1] == '-')
+            {
+                var escapes = c != '`' && (backslashEscapes && mysql
+                    || pg && c == '\'' && i > 0 && sql[i - 1] is 'E' or 'e' && !WordBefore(i - 1));
+                for (i++; i < sql.Length && sql[i] != c; i++)
+                    if (escapes && sql[i] == '\\') i++;
+            }
+            else if (pg && c == '$' && !WordBefore(i) && DollarQuote.Match(sql, i) is { Success: true } tag)
+                i = sql.IndexOf(tag.Value, i + tag.Length, StringComparison.Ordinal) is var end and >= 0 ? end + tag.Length - 1 : sql.Length;
+            else if (c == '-' && next == '-' && (!mysql || i + 2 >= sql.Length || char.IsWhiteSpace(sql[i + 2]) || char.IsControl(sql[i + 2]))
+                || mysql && c == '#')
                 i = sql.IndexOf('\n', i) is var end and >= 0 ? end : sql.Length;
-            else if (c == '/' && i + 1 < sql.Length && sql[i + 1] == '*')
+            else if (c == '/' && next == '*' && !(mysql && (sql.AsSpan(i + 2).StartsWith("!") || sql.AsSpan(i + 2).StartsWith("M!"))))
                 i = sql.IndexOf("*/", i + 2, StringComparison.Ordinal) is var end and >= 0 ? end + 1 : sql.Length;
             else if (c == ';' && !string.IsNullOrWhiteSpace(sql[(i + 1)..]))
                 return true;

@@ -64,7 +64,8 @@ public sealed class DbStoredProcExecutor
                     var direction = paramInfo.Direction.ToUpper() switch
                     {
                         "OUT" => ParameterDirection.Output,
-                        "INOUT" => ParameterDirection.InputOutput,
+                        // Oracle names an in/out parameter IN/OUT.
+                        "INOUT" or "IN/OUT" => ParameterDirection.InputOutput,
                         _ => ParameterDirection.Input,
                     };
                     dbParam.Direction = direction;
@@ -103,7 +104,7 @@ public sealed class DbStoredProcExecutor
             }
 
             // Output and in/out parameters are read back once the reader is closed and come back as
-            // one JSON object when the procedure returned no rows.
+            // one JSON object; with rows as well, the result is {"rows":[…],"outputs":{…}}.
             var outputs = cmd.Parameters.Cast<DbParameter>()
                 .Where(p => p.Direction is ParameterDirection.Output or ParameterDirection.InputOutput)
                 .ToDictionary(p => p.ParameterName, p => p.Value is DBNull ? null : p.Value);
@@ -119,11 +120,13 @@ public sealed class DbStoredProcExecutor
 
             if (hasOutput)
             {
-                var json = JsonSerializer.Serialize(rows, new JsonSerializerOptions { WriteIndented = false });
+                var json = outputs.Count > 0
+                    ? JsonSerializer.Serialize(new { rows, outputs })
+                    : JsonSerializer.Serialize(rows, new JsonSerializerOptions { WriteIndented = false });
                 return new SourceCommandResult
                 {
                     Success = true,
-                    Message = $"Executed {proc.FullName}, returned {rows.Count} row(s).",
+                    Message = $"Executed {proc.FullName}, returned {rows.Count} row(s)" + (outputs.Count > 0 ? $" and {outputs.Count} output parameter(s)." : "."),
                     ResultValue = SourceValueData.FromJson(json),
                 };
             }

@@ -42,9 +42,11 @@ public sealed class DbWriteExecutor
         if (!TryGetTable(parameters, out var table, out var error))
             return new SourceCommandResult { Success = false, Error = error };
 
-        // This runs outside the try block below; a value that does not fit its column is passed on
-        // unconverted, so the driver's error becomes the failure result.
-        var columnValues = ExtractColumnValues(parameters, table!);
+        // This runs outside the try block below; a value that does not fit its column is returned
+        // as a failure result.
+        var columnValues = ExtractColumnValues(parameters, table!, out error);
+        if (error != null)
+            return new SourceCommandResult { Success = false, Error = error };
 
         if (columnValues.Count == 0)
             return new SourceCommandResult { Success = false, Error = "No column values provided for INSERT." };
@@ -96,7 +98,9 @@ public sealed class DbWriteExecutor
         if (!TryGetTable(parameters, out var table, out var error))
             return new SourceCommandResult { Success = false, Error = error };
 
-        var columnValues = ExtractColumnValues(parameters, table!);
+        var columnValues = ExtractColumnValues(parameters, table!, out error);
+        if (error != null)
+            return new SourceCommandResult { Success = false, Error = error };
 
         if (columnValues.Count == 0)
             return new SourceCommandResult { Success = false, Error = "No column values provided for UPDATE." };
@@ -187,7 +191,9 @@ public sealed class DbWriteExecutor
         if (!TryGetTable(parameters, out var table, out var error))
             return new SourceCommandResult { Success = false, Error = error };
 
-        var columnValues = ExtractColumnValues(parameters, table!);
+        var columnValues = ExtractColumnValues(parameters, table!, out error);
+        if (error != null)
+            return new SourceCommandResult { Success = false, Error = error };
 
         var pkColumns = table!.Columns
             .Where(c => c.IsPrimaryKey)
@@ -291,8 +297,9 @@ public sealed class DbWriteExecutor
     /// excluding reserved keys (Table, Where, Operation, Action).
     /// </summary>
     private static Dictionary<string, object?> ExtractColumnValues(
-        Dictionary<string, SourceValueData> parameters, DbTableInfo table)
+        Dictionary<string, SourceValueData> parameters, DbTableInfo table, out string? error)
     {
+        error = null;
         // Keys take the schema's column-name casing, so "ID" and "id" land on the same entry and
         // the later one in parameter order wins.
         var values = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
@@ -312,10 +319,10 @@ public sealed class DbWriteExecutor
 
             // A null SourceValueData is treated the same as a null value and becomes DBNull.
             var rawValue = kvp.Value?.ToObject();
-            // A value out of the column type's range (a large long, NaN for an integer) stays
-            // unconverted, as the fallback below documents.
+            // A value out of the column type's range (a large long, NaN for an integer, a time in
+            // milliseconds for a timestamp) is reported, not written.
             try { values[column.Name] = ConvertValueForColumn(rawValue, column); }
-            catch (OverflowException) { values[column.Name] = rawValue; }
+            catch (Exception ex) when (ex is OverflowException or ArgumentOutOfRangeException) { error = $"Value for column '{column.Name}' is out of range: {ex.Message}"; }
         }
 
         return values;

@@ -489,8 +489,9 @@ public sealed class SnmpAgentSourceAdapter : SourceAdapterBase
         }
         catch (Exception ex)
         {
-            // The values stay dirty, so the next save tries again.
+            // The values stay dirty and the save is tried again after the same delay.
             Interlocked.Exchange(ref _isDirty, 1);
+            _persistenceTimer.Change(TimeSpan.FromSeconds(2), Timeout.InfiniteTimeSpan);
             _log.Error($"[{SourceName}] Failed to save persistent values to {_storageFilePath}: {ex.Message}");
         }
     }

@@ -20,8 +20,8 @@ public partial class BleSourceEditorView : UserControl
         }
         catch
         {
-            // Fall back to the version-less resource path.
-            var resourceLocator = new Uri("/Norrelio.Plugin.BluetoothLe;component/views/editors/blesourceeditorview.xaml", UriKind.Relative);
+            // Fall back to the version-less resource path in the assembly the view is built into.
+            var resourceLocator = new Uri($"/{typeof(BleSourceEditorView).Assembly.GetName().Name};component/views/editors/blesourceeditorview.xaml", UriKind.Relative);
             Application.LoadComponent(this, resourceLocator);
         }
     }
