@@ -136,7 +136,8 @@ public sealed class DbQueryExecutor
     /// '/*!' comments, PostgreSQL's E'…' and $tag$…$tag$ strings. Whether a backslash escapes a
     /// MySQL string depends on the server's mode, so the text is read both ways.
     /// </summary>
-    private bool HasFurtherStatement(string sql) => HasFurtherStatement(sql, true) || HasFurtherStatement(sql, false);
+    private bool HasFurtherStatement(string sql) => HasFurtherStatement(sql, false)
+        || _options.DbProvider.Equals("mysql", StringComparison.OrdinalIgnoreCase) && HasFurtherStatement(sql, true);
 
     private static readonly Regex DollarQuote = new(@"\G\$([A-Za-z_]\w*)?\$");
 
