@@ -21,7 +21,7 @@ public partial class BleSourceEditorView : UserControl
         catch
         {
             // Fall back to the version-less resource path in the assembly the view is built into.
-            var resourceLocator = new Uri($"/{typeof(BleSourceEditorView).Assembly.GetName().Name};component/views/editors/blesourceeditorview.xaml", UriKind.Relative);
+            var resourceLocator = new Uri($"/{typeof(BleSourceEditorView).Assembly.GetName().Name};component/norrelio/views/editors/blesourceeditorview.xaml", UriKind.Relative);
             Application.LoadComponent(this, resourceLocator);
         }
     }

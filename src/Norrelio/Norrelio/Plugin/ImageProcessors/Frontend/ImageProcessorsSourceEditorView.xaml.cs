@@ -33,7 +33,7 @@ namespace Norrelio.Plugin.ImageProcessors.Frontend
             try
             {
                 var resourceUri = new Uri(
-                    $"/{assemblyName};component/frontend/imageprocessorssourceeditorview.xaml",
+                    $"/{assemblyName};component/norrelio/plugin/imageprocessors/frontend/imageprocessorssourceeditorview.xaml",
                     UriKind.Relative);
                 // Uses the assembly's simple name without the version segment the generated loader
                 // embeds, so it can still resolve when the versioned URI fails.

@@ -20,7 +20,7 @@ public partial class BlePointEditDialog : UserControl
         catch
         {
             // Fall back to the version-less resource path in the assembly the view is built into.
-            var resourceLocator = new Uri($"/{typeof(BlePointEditDialog).Assembly.GetName().Name};component/views/blepointeditdialog.xaml", UriKind.Relative);
+            var resourceLocator = new Uri($"/{typeof(BlePointEditDialog).Assembly.GetName().Name};component/norrelio/plugin/bluetoothle/frontend/views/blepointeditdialog.xaml", UriKind.Relative);
             Application.LoadComponent(this, resourceLocator);
         }
         // Assigned after either load path succeeds, so bindings resolve against the given view
