@@ -907,21 +907,21 @@ public sealed class BleSourceAdapter : SourceAdapterBase
 
         // Only the low 16 bits are kept, so 70000 becomes 4464.
         short s16 = (short)finalInt32Value;
-        long i64 = valData.Int64Value ?? (long)finalInt32Value;
-        double dVal = valData.DoubleValue ?? (double.TryParse(strVal, out var dv) ? dv : (double)finalInt32Value);
+        long i64 = valData.Int64Value ?? finalInt32Value;
+        double dVal = valData.DoubleValue ?? (double.TryParse(strVal, out var dv) ? dv : finalInt32Value);
         bool bVal = valData.BoolValue ?? (bool.TryParse(strVal, out var bv) ? bv : (finalInt32Value != 0));
 
         if (t == "int32be" || t == "uint32be")
         {
             // GetBytes uses machine order, so a reverse on little-endian machines is needed to get
             // big-endian. For example, int16be 258 gives the bytes 0x01 and 0x02.
-            var outBytes = BitConverter.GetBytes((int)finalInt32Value);
+            var outBytes = BitConverter.GetBytes(finalInt32Value);
             if (BitConverter.IsLittleEndian) Array.Reverse(outBytes);
             return outBytes;
         }
         else if (t == "int16be" || t == "uint16be")
         {
-            var outBytes = BitConverter.GetBytes((short)s16);
+            var outBytes = BitConverter.GetBytes(s16);
             if (BitConverter.IsLittleEndian) Array.Reverse(outBytes);
             return outBytes;
         }
@@ -933,7 +933,7 @@ public sealed class BleSourceAdapter : SourceAdapterBase
         {
             "int16" => BitConverter.GetBytes(s16),
             "uint16" => BitConverter.GetBytes((ushort)finalInt32Value),
-            "int32" => BitConverter.GetBytes((int)finalInt32Value),
+            "int32" => BitConverter.GetBytes(finalInt32Value),
             "uint32" => BitConverter.GetBytes((uint)i64),
             "float" => BitConverter.GetBytes((float)dVal),
             "double" => BitConverter.GetBytes(dVal),

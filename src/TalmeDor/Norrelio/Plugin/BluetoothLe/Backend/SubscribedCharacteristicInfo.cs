@@ -99,13 +99,13 @@ internal sealed class SubscribedCharacteristicInfo : IDisposable
         // type yields the byte at the offset as decimal text.
         return DataType.ToLowerInvariant() switch
         {
-            "int16" => availableBytes >= 2 ? BitConverter.ToInt16(rawData, safeOffset) : (short)rawData[safeOffset],
-            "uint16" => availableBytes >= 2 ? BitConverter.ToUInt16(rawData, safeOffset) : (ushort)rawData[safeOffset],
-            "int32" => availableBytes >= 4 ? BitConverter.ToInt32(rawData, safeOffset) : (int)rawData[safeOffset],
-            "int32be" => availableBytes >= 4 ? System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(rawData.AsSpan(safeOffset)) : (int)rawData[safeOffset],
-            "uint32be" => availableBytes >= 4 ? System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(rawData.AsSpan(safeOffset)) : (uint)rawData[safeOffset],
+            "int16" => availableBytes >= 2 ? BitConverter.ToInt16(rawData, safeOffset) : rawData[safeOffset],
+            "uint16" => availableBytes >= 2 ? BitConverter.ToUInt16(rawData, safeOffset) : rawData[safeOffset],
+            "int32" => availableBytes >= 4 ? BitConverter.ToInt32(rawData, safeOffset) : rawData[safeOffset],
+            "int32be" => availableBytes >= 4 ? System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(rawData.AsSpan(safeOffset)) : rawData[safeOffset],
+            "uint32be" => availableBytes >= 4 ? System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(rawData.AsSpan(safeOffset)) : rawData[safeOffset],
             "hex" => Convert.ToHexString(rawData, safeOffset, availableBytes),
-            "uint32" => availableBytes >= 4 ? BitConverter.ToUInt32(rawData, safeOffset) : (uint)rawData[safeOffset],
+            "uint32" => availableBytes >= 4 ? BitConverter.ToUInt32(rawData, safeOffset) : rawData[safeOffset],
             "float" => availableBytes >= 4 ? BitConverter.ToSingle(rawData, safeOffset) : 0f,
             "double" => availableBytes >= 8 ? BitConverter.ToDouble(rawData, safeOffset) : 0d,
             "bool" or "boolean" => rawData[safeOffset] != 0,
