@@ -137,7 +137,7 @@ public static class OnvifCameraFactory
                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
                 null,
                 new object[] { binding, endpoint },
-                (CultureInfo?)null)!;
+                null)!;
 
             // Set HTTP Digest credentials
             if (media.ClientCredentials != null)
