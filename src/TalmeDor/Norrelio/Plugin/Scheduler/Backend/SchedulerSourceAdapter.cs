@@ -210,7 +210,7 @@ public class SchedulerSourceAdapter : SourceAdapterBase, IDisposable
         {
             _lastFiredTimes.TryGetValue(point.Id, out var lastFired);
             // A missing entry comes back as default, which is taken as never fired.
-            DateTimeOffset? lastFiredOpt = lastFired == default ? (DateTimeOffset?)null : lastFired;
+            DateTimeOffset? lastFiredOpt = lastFired == default ? null : lastFired;
 
             if (ScheduleEvaluator.ShouldFire(point, now, lastFiredOpt, tzInfo))
             {
@@ -244,14 +244,14 @@ public class SchedulerSourceAdapter : SourceAdapterBase, IDisposable
                 valData.StringValue = "true";
                 valData.Int32Value = 1;
                 valData.Int64Value = unixSec;
-                valData.DoubleValue = (double)unixMs;
+                valData.DoubleValue = unixMs;
                 break;
 
             case SchedulePayloadType.Int32:
                 valData.ValueType = SourceValueType.Int32;
                 valData.Int32Value = point.CustomIntValue;
                 valData.Int64Value = unixSec;
-                valData.DoubleValue = (double)unixMs;
+                valData.DoubleValue = unixMs;
                 valData.StringValue = point.CustomIntValue.ToString();
                 break;
 
@@ -260,13 +260,13 @@ public class SchedulerSourceAdapter : SourceAdapterBase, IDisposable
                 valData.Int64Value = unixSec;
                 // Truncates to int; exact only until the Unix seconds exceed Int32.MaxValue.
                 valData.Int32Value = (int)unixSec;
-                valData.DoubleValue = (double)unixMs;
+                valData.DoubleValue = unixMs;
                 valData.StringValue = unixSec.ToString();
                 break;
 
             case SchedulePayloadType.UnixTimeMilliseconds:
                 valData.ValueType = SourceValueType.Int64;
-                valData.DoubleValue = (double)unixMs;
+                valData.DoubleValue = unixMs;
                 valData.Int64Value = unixMs;
                 valData.StringValue = unixMs.ToString();
                 break;
@@ -275,7 +275,7 @@ public class SchedulerSourceAdapter : SourceAdapterBase, IDisposable
                 valData.ValueType = SourceValueType.String;
                 valData.StringValue = point.CustomStringValue;
                 valData.Int64Value = unixSec;
-                valData.DoubleValue = (double)unixMs;
+                valData.DoubleValue = unixMs;
                 break;
 
             case SchedulePayloadType.DateTime:
@@ -283,7 +283,7 @@ public class SchedulerSourceAdapter : SourceAdapterBase, IDisposable
                 valData.ValueType = SourceValueType.String;
                 valData.StringValue = isoStr;
                 valData.Int64Value = unixSec;
-                valData.DoubleValue = (double)unixMs;
+                valData.DoubleValue = unixMs;
                 break;
         }
 
