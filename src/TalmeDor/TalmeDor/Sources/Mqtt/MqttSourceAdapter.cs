@@ -437,8 +437,8 @@ public sealed class MqttSourceAdapter : SourceAdapterBase
                 Error = $"Topic '{topic.Name}' is not configured for publishing.",
             };
 
-        var client2 = _client;
-        if (client2 == null || !client2.IsConnected)
+        var currentClient = _client;
+        if (currentClient == null || !currentClient.IsConnected)
             return new SourceWriteResult { Success = false, Error = "MQTT client is not connected." };
 
         try
@@ -452,7 +452,7 @@ public sealed class MqttSourceAdapter : SourceAdapterBase
                 .Build();
 
             _log.Debug($"[{SourceName}] Write: Publishing to topic '{topic.Topic}' (QoS: {topic.QoS}, Retain: {topic.Retain}): '{payload}'");
-            await client2.PublishAsync(msg, ct).ConfigureAwait(false);
+            await currentClient.PublishAsync(msg, ct).ConfigureAwait(false);
 
             _lastIoUtc = DateTimeOffset.UtcNow;
 
