@@ -97,7 +97,7 @@ namespace TalmeDor.Sources.WebHook
         // ─────────────────────────────────────────────────────────────────────
         // Kestrel endpoint configuration
         // ─────────────────────────────────────────────────────────────────────
-        private void Kestrel_Options(Microsoft.AspNetCore.Server.Kestrel.Core.KestrelServerOptions options)
+        private void ConfigureKestrel(Microsoft.AspNetCore.Server.Kestrel.Core.KestrelServerOptions options)
         {
             // HTTPS needs the flag and an existing certificate file (OnStartAsync refuses to start
             // without one); without the flag it listens on plain HTTP.
@@ -130,7 +130,7 @@ namespace TalmeDor.Sources.WebHook
             var builder = Host.CreateDefaultBuilder();
             builder.ConfigureWebHostDefaults(webBuilder =>
             {
-                webBuilder.UseKestrel(Kestrel_Options);
+                webBuilder.UseKestrel(ConfigureKestrel);
                 webBuilder.Configure(app => app.Run(HandleRequestAsync));
             });
 
