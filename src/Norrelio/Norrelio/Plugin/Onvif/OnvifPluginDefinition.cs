@@ -20,8 +20,7 @@ public class OnvifPluginDefinition : ISourcePluginDefinition
     {
         // A missing logger service falls back to the null logger, so the factory always gets a
         // non-null logger.
-        var loggerObj = services.GetService(typeof(ElviZo.Logging.IAviLogger));
-        var logger = (ElviZo.Logging.IAviLogger?)loggerObj ?? ElviZo.Logging.NullAviLogger.Instance;
+        var logger = (ElviZo.Logging.IAviLogger?)services.GetService(typeof(ElviZo.Logging.IAviLogger)) ?? ElviZo.Logging.NullAviLogger.Instance;
         return new Backend.OnvifSourceAdapterFactory(SourceTypeId, logger);
     }
 
