@@ -44,7 +44,7 @@ namespace TalmeDor.Sources.HexagonLidar
             _username = settings.TryGetValue("hexagon.username", out var u) ? u : "";
             _password = settings.TryGetValue("hexagon.password", out var p) ? p : "";
             
-            if (settings.TryGetValue("ReconnectIntervalMs", out var intervalObj) && int.TryParse(intervalObj, out var parsedInterval))
+            if (settings.TryGetValue("ReconnectIntervalMs", out var intervalText) && int.TryParse(intervalText, out var parsedInterval))
                 _reconnectIntervalMs = parsedInterval;
             else
                 _reconnectIntervalMs = 5000;
