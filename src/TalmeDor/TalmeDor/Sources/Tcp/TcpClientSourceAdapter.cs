@@ -266,7 +266,7 @@ public sealed class TcpClientSourceAdapter(SourceDto definition, IAviLogger log)
 
         // The read-back echoes the message and write type that were sent, not anything the device
         // replies.
-        var (success, err, msg) = await SendPayloadAsync(message ?? string.Empty, writeType ?? "String", ct).ConfigureAwait(false);
+        var (success, err, _) = await SendPayloadAsync(message ?? string.Empty, writeType ?? "String", ct).ConfigureAwait(false);
         if (!success)
             return new SourceWriteResult { Success = false, Error = err };
 
