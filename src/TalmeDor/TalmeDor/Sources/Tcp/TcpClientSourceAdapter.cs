@@ -223,7 +223,7 @@ public sealed class TcpClientSourceAdapter(SourceDto definition, IAviLogger log)
             {
                 Id = SendDataItemId,
                 DisplayName = "Send Data",
-                Kind = SourceItemKind.Command, // Changed to Command so mappings dialog UI logic auto-shows Commands section and Write section
+                Kind = SourceItemKind.Command, // A command, so the mappings dialog shows both its Commands and Write sections
                 Access = SourceItemAccess.Execute, // Treated as Execute so it shows in command forms
                 ValueType = SourceValueType.Json, // To accept multiple inputs
                 Metadata = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
