@@ -67,8 +67,8 @@ public class FtpClientOptions
                                                                opts.MaxRetries          = maxR;
         if (d.TryGetValue("ConnectTimeoutMs",    out var ct) && int.TryParse(ct, out var cto))
                                                                opts.ConnectTimeoutMs    = cto;
-        if (d.TryGetValue("ReconnectIntervalMs", out var ri) && int.TryParse(ri, out var ri2))
-                                                               opts.ReconnectIntervalMs = ri2;
+        if (d.TryGetValue("ReconnectIntervalMs", out var ri) && int.TryParse(ri, out var interval))
+                                                               opts.ReconnectIntervalMs = interval;
 
         // Deserialise remote folders from JSON string
         if (d.TryGetValue("FoldersJson", out var fj) && !string.IsNullOrWhiteSpace(fj))
