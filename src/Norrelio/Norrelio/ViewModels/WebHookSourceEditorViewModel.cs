@@ -105,9 +105,9 @@ public partial class WebHookSourceEditorViewModel : ObservableObject, ISourceEdi
         if (source != null)
         {
             var decodedPoints = WebHookSourceSettingsCodec.DecodePoints(source);
-            foreach (var p2 in decodedPoints)
+            foreach (var point in decodedPoints)
             {
-                Points.Add(p2);
+                Points.Add(point);
             }
         }
 
