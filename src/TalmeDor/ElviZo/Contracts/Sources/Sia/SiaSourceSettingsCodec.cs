@@ -18,17 +18,17 @@ namespace ElviZo.Contracts.Sources.Sia
                 Port = source.Port > 0 ? source.Port : 10002
             };
 
-            if (source.Settings.TryGetValue(KeyEncryptionKey, out var v))
+            if (source.Settings.TryGetValue(KeyEncryptionKey, out var key))
             {
-                options.EncryptionKey = v;
+                options.EncryptionKey = key;
             }
 
-            if (source.Settings.TryGetValue(KeyProtocol, out var v2) && Enum.TryParse<SiaProtocol>(v2, true, out var protocol))
+            if (source.Settings.TryGetValue(KeyProtocol, out var protocolText) && Enum.TryParse<SiaProtocol>(protocolText, true, out var protocol))
             {
                 options.Protocol = protocol;
             }
 
-            if (source.Settings.TryGetValue(KeyEncryptionAlgorithm, out var v3) && Enum.TryParse<SiaEncryptionAlgorithm>(v3, true, out var algo))
+            if (source.Settings.TryGetValue(KeyEncryptionAlgorithm, out var algorithmText) && Enum.TryParse<SiaEncryptionAlgorithm>(algorithmText, true, out var algo))
             {
                 options.EncryptionAlgorithm = algo;
             }
