@@ -472,17 +472,17 @@ namespace Norrelio.Plugin.SignalGenerator.Backend
 
             var rawStr = rawPoints[currentIdx];
 
-            if (interpolation.Equals("Linear", StringComparison.OrdinalIgnoreCase) && double.TryParse(rawStr, NumberStyles.Any, CultureInfo.InvariantCulture, out double cur1))
+            if (interpolation.Equals("Linear", StringComparison.OrdinalIgnoreCase) && double.TryParse(rawStr, NumberStyles.Any, CultureInfo.InvariantCulture, out double currentValue))
             {
                 // The next sample follows the same play mode: Loop wraps to the first sample,
                 // OneShot holds the last, PingPong turns back.
                 long nextIdx = IndexAt(stepNum + 1);
-                if (double.TryParse(rawPoints[nextIdx], NumberStyles.Any, CultureInfo.InvariantCulture, out double next1))
+                if (double.TryParse(rawPoints[nextIdx], NumberStyles.Any, CultureInfo.InvariantCulture, out double nextValue))
                 {
                     // For example, with a 1000 ms interval and t = 1.25 s, the fraction is 0.25.
                     // Between 10 and 20 that gives 12.5.
                     double fraction = (t * 1000.0 % sampleIntervalMs) / sampleIntervalMs;
-                    return cur1 + ((next1 - cur1) * fraction);
+                    return currentValue + ((nextValue - currentValue) * fraction);
                 }
             }
 
