@@ -57,8 +57,7 @@ public class FtpClientSourceAdapter : SourceAdapterBase
             var folder = _options.Folders[i];
             if (folder.PollIntervalSeconds > 0)
             {
-                var folderIndex = i;
-                _pollingTasks.Add(FolderPollLoopAsync(folderIndex, _pollingCts.Token));
+                _pollingTasks.Add(FolderPollLoopAsync(i, _pollingCts.Token));
                 _logger?.Info($"Polling loop started for folder '{folder.Path}' every {folder.PollIntervalSeconds}s");
             }
         }
