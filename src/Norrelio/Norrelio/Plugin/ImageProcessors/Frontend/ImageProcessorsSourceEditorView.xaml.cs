@@ -60,7 +60,7 @@ namespace Norrelio.Plugin.ImageProcessors.Frontend
                         var key = entry.Key?.ToString() ?? "";
 
                         // Resource keys may differ in case, so the match ignores case.
-                        if (key.Equals("frontend/imageprocessorssourceeditorview.baml", StringComparison.OrdinalIgnoreCase))
+                        if (key.Equals("norrelio/plugin/imageprocessors/frontend/imageprocessorssourceeditorview.baml", StringComparison.OrdinalIgnoreCase))
                         {
                             if (entry.Value is Stream bamlStream)
                             {
