@@ -512,11 +512,8 @@ public sealed class SiaAgentSourceAdapter : SourceAdapterBase
         }
         if (bytesRead > 0)
         {
-            string resp = Encoding.ASCII.GetString(buffer, 0, bytesRead);
-            // Any reply containing the plain "ACK" or the encrypted "*ACK" counts as success. A
-            // reply without either, such as a negative acknowledgement, and a closed connection
-            // with zero bytes both count as failure.
-            if (resp.Contains("\"ACK\"") || resp.Contains("*ACK")) return true;
+            // A closed connection with zero bytes counts as failure.
+            if (IsAck(Encoding.ASCII.GetString(buffer, 0, bytesRead))) return true;
         }
         return false;
     }
@@ -543,11 +540,16 @@ public sealed class SiaAgentSourceAdapter : SourceAdapterBase
         }
         if (result.Buffer.Length > 0)
         {
-            string resp = Encoding.ASCII.GetString(result.Buffer);
-            if (resp.Contains("\"ACK\"") || resp.Contains("*ACK")) return true;
+            if (IsAck(Encoding.ASCII.GetString(result.Buffer))) return true;
         }
         return false;
     }
+
+    /// <summary>
+    /// Any reply containing the plain "ACK" or the encrypted "*ACK" counts as success. A reply
+    /// without either, such as a negative acknowledgement, counts as failure.
+    /// </summary>
+    private static bool IsAck(string resp) => resp.Contains("\"ACK\"") || resp.Contains("*ACK");
 
     private class SiaEventCodeDto
     {
