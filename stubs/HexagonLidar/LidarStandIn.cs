@@ -38,17 +38,15 @@ public sealed class LidarStandIn : IAsyncDisposable
         return lidar;
     }
 
-    public void DropStreams()
-    {
-        var old = _drop;
-        _drop = new CancellationTokenSource();
-        old.Cancel();
-    }
+    public void DropStreams() => CancelAndRenew(ref _drop);
 
-    public void FailDetectedObjects()
+    public void FailDetectedObjects() => CancelAndRenew(ref _fail);
+
+    /// <summary>Cancels the streams that hold the token, and hands later streams a fresh one.</summary>
+    private static void CancelAndRenew(ref CancellationTokenSource source)
     {
-        var old = _fail;
-        _fail = new CancellationTokenSource();
+        var old = source;
+        source = new CancellationTokenSource();
         old.Cancel();
     }
 
